@@ -1,0 +1,3 @@
+using System.Windows.Forms;
+namespace JalvaRio;
+public sealed class SmoothGrid : DataGridView { public SmoothGrid() { DoubleBuffered = true; } }
