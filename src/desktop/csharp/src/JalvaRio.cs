@@ -29,14 +29,14 @@ namespace JalvaRio {
    var register=new LinkLabel{Text="Hesabınız yok mu? Yeni firma hesabı oluşturun",Bounds=new Rectangle(253,456,382,32),LinkColor=Theme.Ink,AccessibleName="Hesap oluştur"};
    register.LinkClicked+=async(s,e)=>{
     submit.Enabled=register.Enabled=false;
-    try{using(var d=new EditForm("Yeni firma hesabı",Registration.Fields(),Json.Obj(),async data=>{var response=await api.SendAsync("register",Registration.Payload(data),lifetime.Token,keepAlive:true);
+    try{using(var d=new EditForm("Yeni firma hesabı",Registration.Fields(),Json.Obj(),async data=>{var response=await api.SendAsync("register",Registration.Payload(data),lifetime.Token);
      api.Token=Json.Text(response,"token"); if(string.IsNullOrEmpty(api.Token))throw new InvalidOperationException("Hesap açıldı ancak oturum alınamadı. Giriş ekranından devam edin."); if(!fixture)store.Save(api.Token);},"Hesabımı oluştur")){if(d.ShowDialog(this)==DialogResult.OK){password.Clear();DialogResult=DialogResult.OK;Close();}}}
     finally{if(!IsDisposed)submit.Enabled=register.Enabled=true;}
     await Task.FromResult(0);
    };
    Controls.AddRange(new Control[]{left,title,sub,emailLabel,emailSurface,passwordLabel,passwordSurface,submit,message,register});AcceptButton=submit;
    submit.Click+=async(s,e)=>{submit.Enabled=register.Enabled=false;message.Text="Bağlanılıyor…";try{
-    var data=await api.SendAsync("login",Json.Obj("email",email.Text.Trim(),"password",password.Text),lifetime.Token,keepAlive:true);
+    var data=await api.SendAsync("login",Json.Obj("email",email.Text.Trim(),"password",password.Text),lifetime.Token);
     if(IsDisposed)return;api.Token=Json.Text(data,"token");if(!fixture)store.Save(api.Token);password.Clear();DialogResult=DialogResult.OK;Close();
    }catch(OperationCanceledException){}catch(Exception ex){if(!IsDisposed)message.Text=ex.Message;}finally{if(!IsDisposed)submit.Enabled=register.Enabled=true;}};
    FormClosed+=(s,e)=>{lifetime.Cancel();lifetime.Dispose();};
