@@ -140,6 +140,9 @@ namespace MigraDoc.Rendering
         }
         internal static void Gdi(Graphics g, List<Op> ops)
         {
+            // libgdiplus mishandles text under PageUnit.Point: fold the page unit into the world transform and draw in pixels.
+            var m = g.Transform; float k = g.PageScale * (g.PageUnit == GraphicsUnit.Point ? g.DpiX / 72f : g.PageUnit == GraphicsUnit.Display ? g.DpiX / 100f : 1);
+            m.Scale(k, k, System.Drawing.Drawing2D.MatrixOrder.Append); var gs = g.Save(); g.PageUnit = GraphicsUnit.Pixel; g.PageScale = 1; g.Transform = m;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
             foreach (var o in ops)
             {
@@ -149,6 +152,7 @@ namespace MigraDoc.Rendering
                 if (o.K == 3) using (var ms = new MemoryStream(o.I)) using (var i = Image.FromStream(ms)) g.DrawImage(i, x, y, w, (float)o.H);
                 if (o.K == 2) { var st = o.B ? FontStyle.Bold : FontStyle.Regular; var fam = Fonts.Gdi; using (var f = new System.Drawing.Font(fam, (float)o.S, st, GraphicsUnit.World)) using (var b = new SolidBrush(c)) g.DrawString(o.T, f, b, x, (float)(o.Y - o.S * fam.GetCellAscent(st) / fam.GetEmHeight(st)), StringFormat.GenericTypographic); }
             }
+            g.Restore(gs);
         }
         internal void Pdf(string path, DocumentInfo info)
         {
