@@ -38,6 +38,7 @@ namespace MigraDoc.Rendering
             }
         }
     }
+    // Every family (the document asks for Segoe UI) resolves to DejaVu Sans, or Segoe UI where DejaVu is absent, in both outputs.
     class Fonts : IFontResolver
     {
         static readonly string[] Files = { "/usr/share/fonts/truetype/dejavu/DejaVuSans", Environment.GetEnvironmentVariable("WINDIR") + @"\Fonts\segoeui" };
@@ -95,7 +96,7 @@ namespace MigraDoc.Rendering
         }
         double First(object e, double x, double w) => e is Table t ? t.R.TakeWhile(r => r.HeadingFormat).Concat(t.R.SkipWhile(r => r.HeadingFormat).Take(1)).Sum(r => Row(t, r, x, 0, null)) : Elem(e, x, 0, w, null);
         double Elem(object e, double x, double y, double w, List<Op> o) { if (e is Paragraph p) return Para(p, new[] { N, p.Format }, x, y, w, o); var t = (Table)e; double h = 0; foreach (var r in t.R) h += Row(t, r, x, y + h, o); return h; }
-        static double W(string s, C.XFont f) => Fonts.M.MeasureString(s, f).Width;
+        static double W(string s, C.XFont f) { lock (Fonts.M) return Fonts.M.MeasureString(s, f).Width; }
         double Para(Paragraph p, ParagraphFormat[] ch, double x, double y, double w, List<Op> o)
         {
             var f = new Fmt(ch); var xf = Fonts.Get(f.Sz, f.B); var st = xf.Style; var fam = xf.FontFamily; double em = fam.GetEmHeight(st), lh = f.Sz * fam.GetLineSpacing(st) / em, asc = f.Sz * fam.GetCellAscent(st) / em, h = f.Sb;
@@ -118,7 +119,7 @@ namespace MigraDoc.Rendering
         double Row(Table t, Row r, double x, double y, List<Op> o)
         {
             double P(Unit a, Unit b, double d) => a.Set ? a.Point : b.Set ? b.Point : d;
-            double tp = P(r.TopPadding, t.TopPadding, 0), bp = P(r.BottomPadding, t.BottomPadding, 0), lp = P(t.LeftPadding, t.LeftPadding, 3.4), rp = P(t.RightPadding, t.RightPadding, 3.4), tw = t.C.Sum();
+            double tp = P(r.TopPadding, t.TopPadding, 0), bp = P(r.BottomPadding, t.BottomPadding, 0), lp = P(t.LeftPadding, default, 3.4), rp = P(t.RightPadding, default, 3.4), tw = t.C.Sum();
             double Cells(List<Op> ops)
             {
                 double H = 0, cx = x;
@@ -159,6 +160,7 @@ namespace MigraDoc.Rendering
             using (var d = new PdfSharpCore.Pdf.PdfDocument())
             {
                 d.Info.Title = info.Title ?? ""; d.Info.Author = info.Author ?? "";
+                var im = new Dictionary<byte[], C.XImage>();
                 foreach (var ops in Pages)
                 {
                     var pg = d.AddPage(); pg.Width = PW; pg.Height = PH;
@@ -169,7 +171,7 @@ namespace MigraDoc.Rendering
                             if (o.K == 0) g.DrawRectangle(new C.XSolidBrush(c), o.X, o.Y, o.W, o.H);
                             if (o.K == 1) g.DrawLine(new C.XPen(c, o.S), o.X, o.Y, o.X + o.W, o.Y);
                             if (o.K == 2) g.DrawString(o.T, Fonts.Get(o.S, o.B), new C.XSolidBrush(c), o.X, o.Y);
-                            if (o.K == 3) { var b = o.I; g.DrawImage(C.XImage.FromImageSource(Img.FromStream("logo", () => new MemoryStream(b))), o.X, o.Y, o.W, o.H); }
+                            if (o.K == 3) { var b = o.I; if (!im.ContainsKey(b)) im[b] = C.XImage.FromImageSource(Img.FromStream("logo", () => new MemoryStream(b))); g.DrawImage(im[b], o.X, o.Y, o.W, o.H); }
                         }
                 }
                 d.Save(path);
