@@ -1,0 +1,74 @@
+// Stand-in for the Kömür ERP server: the shared tables and the figures derived from them.
+// Tables of a company (Tenant[name]); every row has id and created_at, numbers are decimal, dates yyyy-MM-dd:
+//  contacts, products, warehouses, vehicles, accounts, instruments, categories (name, type income|expense)
+//  invoices (kind sales|purchase, number, issue_date, due_date, contact_id, warehouse_id, vehicle_id, status open|partial|paid|cancelled,
+//            subtotal, discount_total, vat_total, grand_total, ...), invoice_items (invoice_id, product_id, quantity, unit_price, discount_rate, vat_rate, line_total)
+//  shipments, weighings, quotes, quote_items, approvals, audit
+//  transactions (tx_date, type collection|payment|income|expense|transfer_in|transfer_out, account_id, contact_id, category_id, amount,
+//                currency, description, invoice_id, shipment_id, cancelled 1 when its document was cancelled)
+//  stock_moves (product_id, warehouse_id, move_date, direction in|out, quantity, source_type, source_id, stock_effect 1|0, reason, document_no, contact_id)
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+
+namespace ErpServer
+{
+    /// <summary>Marks the method that gives the rows of a v10_list module.</summary>
+    [AttributeUsage(AttributeTargets.Method)] public sealed class Rows : Attribute { public readonly string Module; public Rows(string module) { Module = module; } }
+
+    public sealed partial class Erp
+    {
+        static readonly Dictionary<string, MethodInfo> RowSources = typeof(Erp).GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Where(m => m.GetCustomAttribute<Rows>() != null).ToDictionary(m => m.GetCustomAttribute<Rows>().Module);
+        static readonly CultureInfo Turkish = CultureInfo.GetCultureInfo("tr-TR");
+
+        public static List<Dictionary<string, object>> RowsOf(Ctx c, string module)
+        {
+            MethodInfo source;
+            if (!RowSources.TryGetValue(module, out source)) throw new ErpError("Liste tanımlı değil: " + module);
+            return ((IEnumerable<Dictionary<string, object>>)source.Invoke(null, new object[] { c })).ToList();
+        }
+
+        [Act("v10_list")]
+        static object List(Ctx c)
+        {
+            string module = S(c.Body, "module"), type = S(c.Body, "contact_type"), q = S(c.Body, "q").Trim();
+            var rows = RowsOf(c, module);
+            if (module == "contacts" && type.Length > 0) rows = rows.Where(r => S(r, "type") == type || (type != "both" && S(r, "type") == "both")).ToList();
+            if (q.Length > 0) rows = rows.Where(r => r.Values.OfType<string>().Any(v => Turkish.CompareInfo.IndexOf(v, q, CompareOptions.IgnoreCase) >= 0)).ToList();
+            int offset = Math.Max(0, I(c.Body, "offset"));
+            return Obj("data", rows.Skip(offset).Take(100).ToList(), "has_more", rows.Count > offset + 100);
+        }
+
+        public static bool Live(Dictionary<string, object> r) { return S(r, "status") != "cancelled" && I(r, "cancelled") != 1; }
+        public static IEnumerable<Dictionary<string, object>> Transactions(Ctx c) { return c.T["transactions"].Where(Live); }
+
+        /// <summary>Stock of a product, in one warehouse or (0) in all: the moves that count (stock_effect 1), in less out.</summary>
+        public static decimal Stock(Ctx c, int productId, int warehouseId = 0)
+        {
+            return c.T["stock_moves"].Where(m => I(m, "product_id") == productId && I(m, "stock_effect") == 1 && (warehouseId == 0 || I(m, "warehouse_id") == warehouseId)).Sum(m => S(m, "direction") == "in" ? N(m, "quantity") : -N(m, "quantity"));
+        }
+
+        /// <summary>Positive: the contact owes us. Opening + sales + shipments - purchases - collections + payments.</summary>
+        public static decimal ContactBalance(Ctx c, int contactId)
+        {
+            var contact = Find(c, "contacts", contactId);
+            decimal invoices = c.T["invoices"].Where(i => Live(i) && I(i, "contact_id") == contactId).Sum(i => S(i, "kind") == "purchase" ? -N(i, "grand_total") : N(i, "grand_total"));
+            decimal shipments = c.T["shipments"].Where(s => Live(s) && I(s, "contact_id") == contactId).Sum(s => N(s, "grand_total"));
+            decimal money = Transactions(c).Where(t => I(t, "contact_id") == contactId).Sum(t => S(t, "type") == "collection" ? -N(t, "amount") : S(t, "type") == "payment" ? N(t, "amount") : 0);
+            return N(contact, "opening_balance") + invoices + shipments + money;
+        }
+
+        /// <summary>Opening + collection + income + transfer_in - payment - expense - transfer_out.</summary>
+        public static decimal AccountBalance(Ctx c, int accountId)
+        {
+            return N(Find(c, "accounts", accountId), "opening_balance") + Transactions(c).Where(t => I(t, "account_id") == accountId).Sum(t => AccountEffect(t));
+        }
+        public static decimal AccountEffect(Dictionary<string, object> t) { string type = S(t, "type"); return type is "collection" or "income" or "transfer_in" ? N(t, "amount") : type is "payment" or "expense" or "transfer_out" ? -N(t, "amount") : 0; }
+
+        /// <summary>What was paid or collected against an invoice or a shipment.</summary>
+        public static decimal Paid(Ctx c, string key, int id) { return Transactions(c).Where(t => I(t, key) == id).Sum(t => N(t, "amount")); }
+        public static string PayStatus(decimal total, decimal paid) { return paid <= 0 ? "open" : paid >= total ? "paid" : "partial"; }
+    }
+}
