@@ -1,12 +1,26 @@
 // Stand-in for the Kömür ERP server: the shared tables and the figures derived from them.
-// Tables of a company (Tenant[name]); every row has id and created_at, numbers are decimal, dates yyyy-MM-dd:
-//  contacts, products, warehouses, vehicles, accounts, instruments, categories (name, type income|expense)
-//  invoices (kind sales|purchase, number, issue_date, due_date, contact_id, warehouse_id, vehicle_id, status open|partial|paid|cancelled,
-//            subtotal, discount_total, vat_total, grand_total, ...), invoice_items (invoice_id, product_id, quantity, unit_price, discount_rate, vat_rate, line_total)
-//  shipments, weighings, quotes, quote_items, approvals, audit
+// Tables of a company (Tenant[name]); every row has id and created_at, numbers are decimal, dates yyyy-MM-dd, flags 1|0:
+//  contacts (name, type customer|supplier|both, tax_office, tax_no, phone, email, address, opening_balance, credit_limit, notes, active)
+//  products (name, sku, barcode, coal_type, origin, unit, buy_price, sell_price, vat_rate, min_stock, track_stock, active)
+//  warehouses (name, address, active), vehicles (plate, driver_name, driver_phone, carrier_contact_id, capacity_ton, notes, active)
+//  accounts (name, type cash|bank|credit_card, bank_name, iban, currency, opening_balance, active), categories (name, type income|expense)
+//  instruments (kind, direction, contact_id, issue_date, due_date, amount, bank, number, status, description)
+//  invoices (kind sales|purchase, number, document_type, issue_date, due_date, contact_id, warehouse_id, vehicle_id, gross_kg, tare_kg, net_kg,
+//            subtotal, discount_total, vat_total, grand_total, account_id, notes, record_source, status open|partial|paid|cancelled)
+//  invoice_items / quote_items (invoice_id | quote_id, product_id, description, quantity, unit, unit_price, discount_rate, vat_rate, line_total)
+//  quotes (number, quote_date, valid_until, contact_id, status draft|sent|accepted|rejected, notes, subtotal, discount_total, vat_total, grand_total)
+//  shipments (shipment_no, shipment_date, due_date, contact_id, product_id, warehouse_id, vehicle_id, source_supplier_contact_id, gross_kg, tare_kg,
+//             net_kg, quantity_ton, sale_price_per_ton, vat_rate, sale_subtotal, vat_total, grand_total, carrier_contact_id, freight_calc trip|ton,
+//             freight_rate, freight_amount, account_id, delivery_address, notes, status open|partial|paid|cancelled)
+//  weighings (weigh_date, slip_no, contact_id, product_id, warehouse_id, vehicle_id, gross_kg, tare_kg, net_kg, quantity_ton, notes, status)
 //  transactions (tx_date, type collection|payment|income|expense|transfer_in|transfer_out, account_id, contact_id, category_id, amount,
 //                currency, description, invoice_id, shipment_id, cancelled 1 when its document was cancelled)
-//  stock_moves (product_id, warehouse_id, move_date, direction in|out, quantity, source_type, source_id, stock_effect 1|0, reason, document_no, contact_id)
+//  stock_moves (product_id, warehouse_id, move_date, direction in|out, quantity, source_type stock_count|adjustment|transfer|purchase|invoice|shipment,
+//               source_id (the document's id), stock_effect 1|0 (0 once its document is cancelled), reason, document_no, contact_id)
+//  approvals (entity_type shipment|weighing, entity_id, reason, old_snapshot_json, payload_json, status pending|approved|rejected,
+//             requester_name, reviewer_name, review_note, reviewed_at), audit (actor_name, action, entity, entity_id, detail)
+// A table is found by name and a row by id (Add, Find, Need in Server.cs); figures such as balances and stock are computed from the rows
+// here, never stored.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
