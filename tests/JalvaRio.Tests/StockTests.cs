@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -18,7 +20,7 @@ namespace JalvaRio.Tests
             using var s = new Stand().Company();
             int p = s.Save("product", "name", "Kriko Kömür", "unit", "Ton"), a = s.Save("warehouse", "name", "Merkez Depo"); s.Save("warehouse", "name", "Saha 2");
             s.Call("v10_stock_adjust", Json.Obj("data", Json.Obj("product_id", p, "warehouse_id", a, "direction", "in", "quantity", 5, "reason", "Açılış")));
-            StockForm f = null;
+            StockForm f = null; string csv = Path.Combine(Path.GetTempPath(), "stok-" + Guid.NewGuid().ToString("N") + ".csv");
             Ui.Run(() => f = new StockForm(s.Api, p, true),
                 () => Idle(f) && Ui.Get<Label>(f, "heading").Text == "Kriko Kömür · Stok yönetimi" && Balance(f, "Merkez Depo") == 5 && Balance(f, "Saha 2") == 0,
                 () => Ui.Fill(f, "stockWarehouse", "Merkez Depo", "stockAmount", "7", "stockReason", "Yıl sonu sayımı") && Ui.Click(f, "Stok düzeltmesini kaydet"),
@@ -30,7 +32,19 @@ namespace JalvaRio.Tests
                 () => s.Call("v10_stock_adjust", Json.Obj("data", Json.Obj("product_id", p, "warehouse_id", a, "direction", "out", "quantity", 2, "reason", "Fire"))) != null && Ui.Fill(f, "stockAmount", "4") && Ui.Click(f, "Çıkışı kaydet"),
                 () => Idle(f) && Ui.Get<Label>(f, "message").Text.StartsWith("Yetersiz stok: Merkez Depo deposunda 2 Ton var; 4 Ton düşülemez."),
                 () => Ui.Click(f, "Hareketleri getir"),
-                () => Idle(f) && Balance(f, "Merkez Depo") == 2 && Ui.Get<List<Dictionary<string, object>>>(f, "movements").Count == 5);
+                () => Idle(f) && Balance(f, "Merkez Depo") == 2 && Ui.Get<List<Dictionary<string, object>>>(f, "movements").Count == 5 && Ui.Click(f, "Excel'e aktar"),
+                () => Application.OpenForms.Cast<Form>().LastOrDefault(d => d.Visible && d.GetType().Name == "DialogForm") is { } d && SaveAs(d, csv),
+                () => File.Exists(csv) && File.ReadAllText(csv).Contains("Depo transferi") && Ui.Get<Label>(f, "message").Text == "Bu sayfadaki 5 hareket dışa aktarıldı.",
+                () => { var g = Ui.Get<DataGridView>(f, "ledger"); g.Rows[0].Selected = true; return Ui.Click(f, "Hareket detayı"); },
+                () => Ui.Dialog("Stok hareketi") is { } d && Ui.All(d).Any(t => t.AccessibleName == "Gerekçe" && t.Text == "Fire"));
+            File.Delete(csv);
+        }
+
+        /// <summary>Types the file name into mono's save dialog and presses its Save button, as a user would.</summary>
+        static bool SaveAs(Form dialog, string path)
+        {
+            var owner = Ui.Get<FileDialog>(dialog, "owner"); Func<string, object> field = n => typeof(FileDialog).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+            ((ComboBox)field("fileNameComboBox")).Text = path; var save = (Button)field("openSaveButton"); dialog.BeginInvoke(new Action(() => save.PerformClick())); return true;
         }
     }
 }
