@@ -1,4 +1,5 @@
-// Stand-in for the Kömür ERP server: cards (contacts, products, warehouses, vehicles, accounts, instruments) and form options.
+// Stand-in for the Kömür ERP server: cards (contacts, products, warehouses, vehicles, accounts, instruments), their lists,
+// form options, delete / archive, and the İşlem Geçmişi (audit) list.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -7,6 +8,7 @@ namespace ErpServer
     public sealed partial class Erp
     {
         static readonly Dictionary<string, string> CardTables = new Dictionary<string, string> { ["contact"] = "contacts", ["product"] = "products", ["warehouse"] = "warehouses", ["vehicle"] = "vehicles", ["account"] = "accounts", ["instrument"] = "instruments" };
+        static string CardName(string entity, Dictionary<string, object> row) { return S(row, entity == "vehicle" ? "plate" : entity == "instrument" ? "number" : "name"); }
 
         [Act("v10_save")]
         static object SaveCard(Ctx c)
@@ -14,10 +16,41 @@ namespace ErpServer
             string entity = S(c.Body, "entity"), table;
             if (!CardTables.TryGetValue(entity, out table)) throw new ErpError("Kayıt türü tanımlı değil: " + entity);
             var data = c.Data; int id = c.Id;
-            var row = id == 0 ? Add(c, table, Obj("active", 1)) : Need(c, table, id);
-            foreach (var pair in data) row[pair.Key] = pair.Value is string text ? text.Trim() : pair.Value;
-            Audit(c, id == 0 ? "create" : "update", entity, I(row, "id"), S(row, entity == "vehicle" ? "plate" : entity == "instrument" ? "number" : "name"));
+            var row = id == 0 ? Add(c, table, entity == "instrument" ? Obj() : entity == "product" ? Obj("active", 1, "track_stock", 1) : Obj("active", 1)) : Need(c, table, id);
+            foreach (var pair in data) row[pair.Key] = pair.Key == "active" || pair.Key.EndsWith("_id") ? I(data, pair.Key) : pair.Value is string text ? text.Trim() : pair.Value;
+            Audit(c, id == 0 ? "create" : "update", entity, I(row, "id"), CardName(entity, row));
             return Obj("id", I(row, "id"));
+        }
+
+        // ---- the rows of the card lists: every stored field (the edit form starts from the row) and the derived columns ----
+        static Dictionary<string, object> With(Dictionary<string, object> row, params object[] kv) { var r = new Dictionary<string, object>(row); foreach (var p in Obj(kv)) r[p.Key] = p.Value; return r; }
+        static IEnumerable<Dictionary<string, object>> Newest(Ctx c, string table) { return c.T[table].OrderByDescending(r => I(r, "id")); }
+
+        [Rows("contacts")] static IEnumerable<Dictionary<string, object>> ContactRows(Ctx c) { return Newest(c, "contacts").Select(r => With(r, "balance", ContactBalance(c, I(r, "id")))); }
+        [Rows("warehouses")] static IEnumerable<Dictionary<string, object>> WarehouseRows(Ctx c) { return Newest(c, "warehouses"); }
+        [Rows("accounts")] static IEnumerable<Dictionary<string, object>> AccountRows(Ctx c) { return Newest(c, "accounts").Select(r => With(r, "balance", AccountBalance(c, I(r, "id")))); }
+        [Rows("instruments")] static IEnumerable<Dictionary<string, object>> InstrumentRows(Ctx c) { return c.T["instruments"].OrderBy(r => S(r, "due_date")).Select(r => With(r, "contact_name", NameOf(c, "contacts", Get(r, "contact_id")))); }
+        [Rows("audit")] static IEnumerable<Dictionary<string, object>> AuditRows(Ctx c) { return Newest(c, "audit"); }
+
+        [Rows("products")]
+        static IEnumerable<Dictionary<string, object>> ProductRows(Ctx c)
+        {
+            return Newest(c, "products").Select(r => { decimal stock = Stock(c, I(r, "id")); return With(r, "current_stock", stock, "stock_state", StockState(r, stock)); });
+        }
+        /// <summary>The product list's Durum: Pasif for an archived card, Kritik below its minimum, Stok yok at zero, else Hazır.</summary>
+        public static string StockState(Dictionary<string, object> product, decimal stock)
+        {
+            return I(product, "active") == 0 ? "Pasif" : Has(product, "track_stock") && I(product, "track_stock") == 0 ? "Takip dışı" : stock <= 0 ? "Stok yok" : stock < N(product, "min_stock") ? "Kritik" : "Hazır";
+        }
+
+        [Rows("vehicles")]
+        static IEnumerable<Dictionary<string, object>> VehicleRows(Ctx c)
+        {
+            return Newest(c, "vehicles").Select(r =>
+            {
+                var trips = c.T["shipments"].Where(s => Live(s) && I(s, "vehicle_id") == I(r, "id")).ToList();
+                return With(r, "carrier_name", NameOf(c, "contacts", Get(r, "carrier_contact_id")), "total_trips", trips.Count, "total_carried_ton", trips.Sum(s => N(s, "quantity_ton")));
+            });
         }
 
         static List<Dictionary<string, object>> Pick(IEnumerable<Dictionary<string, object>> rows, params string[] keys) { return rows.Where(r => I(r, "active") == 1 || !r.ContainsKey("active")).Select(r => keys.ToDictionary(k => k, k => Get(r, k))).ToList(); }
@@ -26,8 +59,37 @@ namespace ErpServer
         static object Options(Ctx c)
         {
             var contacts = Pick(c.T["contacts"], "id", "name", "type");
-            return Obj("data", Obj("contacts", contacts, "products", Pick(c.T["products"], "id", "name", "unit"), "warehouses", Pick(c.T["warehouses"], "id", "name"), "accounts", Pick(c.T["accounts"], "id", "name"),
-                "categories", Pick(c.T["categories"], "id", "name", "type"), "carriers", contacts.Where(k => S(k, "type") != "customer").Select(k => Obj("id", k["id"], "name", k["name"])).ToList(), "vehicles", Pick(c.T["vehicles"], "id", "plate")));
+            var data = Obj("contacts", contacts, "products", Pick(c.T["products"], "id", "name", "unit"), "warehouses", Pick(c.T["warehouses"], "id", "name"), "accounts", Pick(c.T["accounts"], "id", "name"),
+                "categories", Pick(c.T["categories"], "id", "name", "type"), "carriers", contacts.Where(k => S(k, "type") != "customer").Select(k => Obj("id", k["id"], "name", k["name"])).ToList(), "vehicles", Pick(c.T["vehicles"], "id", "plate"));
+            if (S(c.Body, "form") == "user")
+            {
+                data["role_templates"] = RoleTemplates.ToDictionary(p => p.Key, p => (object)Obj("label", p.Value[0], "perms", p.Value.Skip(1).ToList()));
+                data["permission_catalog"] = PermissionCatalog;
+                var user = c.Erp.Users.FirstOrDefault(u => I(u, "id") == I(c.Body, "user_id") && I(u, "tenant_id") == c.T.Id);
+                data["current_permissions"] = user == null ? new List<string>() : Get(user, "permissions");
+            }
+            return Obj("data", data);
+        }
+
+        // ---- delete: a card other records use is archived (active 0), else removed ----
+        [Act("v10_delete")]
+        static object Delete(Ctx c)
+        {
+            string entity = S(c.Body, "entity"), table; int id = c.Id;
+            if (entity == "transaction")
+            {
+                var tx = Need(c, "transactions", id);
+                // a transfer is two rows written together: the pair goes with it
+                c.T["transactions"].RemoveAll(t => t == tx || S(tx, "type").StartsWith("transfer_") && S(t, "type") == (S(tx, "type") == "transfer_in" ? "transfer_out" : "transfer_in") && System.Math.Abs(I(t, "id") - id) == 1 && N(t, "amount") == N(tx, "amount"));
+                Audit(c, "delete", "transaction", id, S(tx, "description").Length > 0 ? S(tx, "description") : S(tx, "type") + " " + N(tx, "amount"));
+                return Obj("data", Obj("deleted", true));
+            }
+            if (!CardTables.TryGetValue(entity, out table)) throw new ErpError("Kayıt türü tanımlı değil: " + entity);
+            var row = Need(c, table, id); string key = entity + "_id";
+            bool used = c.T.Tables.Where(t => t.Key != "audit").SelectMany(t => t.Value).Any(r => r != row && r.Any(p => p.Key.EndsWith(key) && I(r, p.Key) == id));
+            if (used) row["active"] = 0; else c.T[table].Remove(row);
+            Audit(c, used ? "archive" : "delete", entity, id, CardName(entity, row) + (used ? " · başka kayıtlarda kullanıldığı için pasife alındı" : ""));
+            return Obj("data", Obj("archived", used));
         }
     }
 }
