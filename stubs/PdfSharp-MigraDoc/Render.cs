@@ -141,9 +141,10 @@ namespace MigraDoc.Rendering
         }
         internal static void Gdi(Graphics g, List<Op> ops)
         {
-            // libgdiplus mishandles text under PageUnit.Point: fold the page unit into the world transform and draw in pixels.
-            var m = g.Transform; float k = g.PageScale * (g.PageUnit == GraphicsUnit.Point ? g.DpiX / 72f : g.PageUnit == GraphicsUnit.Display ? g.DpiX / 100f : 1);
-            m.Scale(k, k, System.Drawing.Drawing2D.MatrixOrder.Append); var gs = g.Save(); g.PageUnit = GraphicsUnit.Pixel; g.PageScale = 1; g.Transform = m;
+            // libgdiplus mishandles text under PageUnit.Point on bitmaps: fold the page unit into the world transform and draw in pixels.
+            // A printer's surface (300 dpi and up, PostScript) places text in points whatever the unit: there points are drawn as they are.
+            var m = g.Transform; float k = g.PageScale * (g.PageUnit == GraphicsUnit.Point ? g.DpiX / 72f : g.PageUnit == GraphicsUnit.Display ? g.DpiX / 100f : 1); var gs = g.Save();
+            if (g.DpiX < 150 || g.PageUnit != GraphicsUnit.Point) { m.Scale(k, k, System.Drawing.Drawing2D.MatrixOrder.Append); g.PageUnit = GraphicsUnit.Pixel; g.PageScale = 1; g.Transform = m; }
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
             foreach (var o in ops)
             {

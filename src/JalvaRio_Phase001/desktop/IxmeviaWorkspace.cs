@@ -67,7 +67,7 @@ namespace JalvaRio
             }
             if (columns.Any(s => s[0] == "field"))
             {
-                grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells;
+                grid.AutoSizeRowsMode = Type.GetType("Mono.Runtime") == null ? DataGridViewAutoSizeRowsMode.AllCells : DataGridViewAutoSizeRowsMode.None; // mono's auto-sized rows draw no text
                 grid.DefaultCellStyle.Padding = new Padding(12, 9, 12, 9);
             }
             else
