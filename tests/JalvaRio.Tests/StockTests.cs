@@ -40,6 +40,55 @@ namespace JalvaRio.Tests
             File.Delete(csv);
         }
 
+        static bool Pick(MainForm m, string column, string text) => Ui.Table(m) is { } t && t.Columns.Contains(column) && Ui.Select(m, column, text);
+        static Dictionary<string, object> Shipment(Stand s, int id) => ((System.Collections.IEnumerable)s.Call("v10_list", Json.Obj("module", "shipments"))["data"]).Cast<Dictionary<string, object>>().First(r => Json.Id(r, "id") == id);
+        static (int p, int k, int sh, string no) Goods(Stand s)
+        {
+            int p = s.Save("product", "name", "Kriko Kömür", "unit", "Ton", "sell_price", 1000, "vat_rate", 20), a = s.Save("warehouse", "name", "Merkez Depo"), k = s.Save("contact", "name", "Kaya İnşaat", "type", "both"); s.Save("warehouse", "name", "Saha 2");
+            s.Call("v10_purchase_create", Json.Obj("entity", "purchase", "id", 0, "data", Json.Obj("contact_id", k, "product_id", p, "warehouse_id", a, "quantity", 30, "unit_price", 800)));
+            var r = s.Call("v10_shipment_create", Json.Obj("entity", "shipment", "id", 0, "data", Json.Obj("contact_id", k, "product_id", p, "warehouse_id", a, "gross_kg", 30000, "tare_kg", 10000)));
+            return (p, k, Json.Id(r, "id"), Json.Text(r, "shipment_no"));
+        }
+
+        [Fact]
+        public void WarehouseStockTransferRefusesTooMuchThenMovesAndStockFormListsTheDocuments()
+        {
+            using var s = new Stand().Company(); var (p, k, sh, no) = Goods(s); MainForm main = null; EditForm f = null; StockForm sf = null;
+            Func<string, Dictionary<string, object>> move = type => Ui.Get<List<Dictionary<string, object>>>(sf, "movements").FirstOrDefault(m => Json.Text(m, "source_type") == type);
+            Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
+                () => Ui.Click(main, "Depo / Saha"),
+                () => Pick(main, "Depo / Saha", "Merkez Depo") && Ui.Click(main, "Stok Transferi"),
+                () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "product_id", "Kriko Kömür", "from_warehouse_id", "Merkez Depo", "to_warehouse_id", "Saha 2", "quantity", "11", "reason", "Sahaya") && Ui.Click(f, "Kaydet"),
+                () => Ui.Texts(f).Contains("Yetersiz stok: Merkez Depo deposunda 10 Ton var; 11 Ton düşülemez.") && Ui.Fill(f, "quantity", "4") && Ui.Click(f, "Kaydet"),
+                () => Ui.Open<EditForm>() == null && Ui.Click(main, "Kömür / Stok"),
+                () => Pick(main, "Kömür", "Kriko Kömür") && Ui.Click(main, "Stok / Hareketler"),
+                () => (sf = Ui.Open<StockForm>()) != null && Idle(sf) && Balance(sf, "Merkez Depo") == 6 && Balance(sf, "Saha 2") == 4 && move("transfer") != null,
+                () => Json.Text(move("shipment"), "_target_entity") == "shipment" && Json.Id(move("shipment"), "_target_id") == sh && Json.Text(move("shipment"), "document_no") == no && Json.Text(move("shipment"), "contact_name") == "Kaya İnşaat"
+                    && Json.Text(move("purchase"), "_target_entity") == "invoice" && Json.Number(move("purchase"), "quantity") == 30 && Json.Text(move("transfer"), "_target_entity") == "");
+        }
+
+        [Fact]
+        public void ACorrectionRequestWaitsForReviewApprovalRecomputesTheShipmentRejectionLeavesIt()
+        {
+            using var s = new Stand().Company(); var (p, k, sh, no) = Goods(s); MainForm main = null; EditForm f = null; Form shown = null;
+            Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
+                () => Ui.Click(main, "Satış / Sevkiyat"),
+                () => Pick(main, "Sevkiyat", no) && Ui.Click(main, "Düzeltme Talebi"),
+                () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "tare_kg", "12000", "reason", "Dara yanlış girildi") && Ui.Click(f, "Kaydet"),
+                () => Ui.Open<EditForm>() == null && Json.Number(Json.Get(s.Call("v10_bootstrap", Json.Obj())["data"], "dashboard"), "pending_approvals") == 1 && Ui.Click(main, "Düzeltme Onayları"),
+                () => Pick(main, "Durum", "Bekliyor") && Ui.Table(main).Rows[0]["Talep eden"].Equals("Ayşe Kaya") && Ui.Click(main, "Karar Ver"),
+                () => (shown = Ui.Dialog("Düzeltme Talebi · ")) != null && Ui.All(shown).OfType<DataGridView>().First().DataSource is System.Data.DataTable t && t.Rows.Count == 1
+                    && t.Rows[0][0].Equals("Dara kg") && t.Rows[0][1].Equals("10000") && t.Rows[0][2].Equals("12000") && Ui.Click(shown, "Kapat"),
+                () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "decision", "approve", "note", "Fiş görüldü") && Ui.Click(f, "Kararı Kaydet"),
+                () => Pick(main, "Durum", "Onaylandı") && Ui.Table(main).Rows[0]["İnceleyen"].Equals("Ayşe Kaya") && Json.Number(Shipment(s, sh), "quantity_ton") == 18 && Json.Number(Shipment(s, sh), "grand_total") == 21600
+                    && s.Call("v10_change_request", Json.Obj("entity", "shipment", "id", sh, "reason", "Brüt", "payload", Json.Obj("gross_kg", 40000))) != null && Ui.Click(main, "Yenile"),
+                () => Pick(main, "Durum", "Bekliyor") && Ui.Click(main, "Karar Ver"),
+                () => (shown = Ui.Dialog("Düzeltme Talebi · ")) != null && Ui.Click(shown, "Kapat"),
+                () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "decision", "reject", "note", "Fiş yok") && Ui.Click(f, "Kararı Kaydet"),
+                () => Pick(main, "Durum", "Reddedildi") && Ui.Table(main).Rows[0]["İnceleme notu"].Equals("Fiş yok") && Json.Number(Shipment(s, sh), "quantity_ton") == 18 && Json.Number(Shipment(s, sh), "gross_kg") == 30000);
+            Assert.Equal(new[] { "reject", "request_edit", "approve", "request_edit" }, ((System.Collections.IEnumerable)s.Call("v10_list", Json.Obj("module", "audit"))["data"]).Cast<Dictionary<string, object>>().Where(a => Json.Text(a, "entity") == "shipment" && Json.Id(a, "entity_id") == sh).Select(a => Json.Text(a, "action")).Take(4));
+        }
+
         /// <summary>Types the file name into mono's save dialog and presses its Save button, as a user would.</summary>
         static bool SaveAs(Form dialog, string path)
         {
