@@ -50,9 +50,8 @@ namespace ErpServer
         {
             if (amount <= 0) throw new ErpError("Tutar sıfırdan büyük olmalı.");
             if (accountId == 0 || Find(c, "accounts", accountId) == null) throw new ErpError(type == "collection" ? "Tahsilat için kasa / banka hesabı seçin." : "Ödeme için kasa / banka hesabı seçin.");
-            var tx = Add(c, "transactions", Obj("tx_date", date.Length > 0 ? date : Today(), "type", type, "account_id", accountId, "contact_id", I(doc, "contact_id"), "category_id", 0, "amount", amount,
+            Add(c, "transactions", Obj("tx_date", date.Length > 0 ? date : Today(), "type", type, "account_id", accountId, "contact_id", I(doc, "contact_id"), "category_id", 0, "amount", amount,
                 "currency", Currency(c, accountId), "description", description, "invoice_id", key == "invoice_id" ? I(doc, "id") : 0, "shipment_id", key == "shipment_id" ? I(doc, "id") : 0, "cancelled", 0));
-            Audit(c, "create", "transaction", I(tx, "id"), (type == "collection" ? "Tahsilat " : "Ödeme ") + amount.ToString("0.##") + " · " + S(doc, key == "invoice_id" ? "number" : "shipment_no"));
         }
         static string Currency(Ctx c, int accountId) { string cur = NameOf(c, "accounts", accountId, "currency"); return cur.Length > 0 ? cur : "TRY"; }
         static Dictionary<string, object> Product(Ctx c, Dictionary<string, object> doc) { return Find(c, "products", I(doc, "product_id")) ?? throw new ErpError("Kömür / ürün seçin."); }
@@ -81,7 +80,7 @@ namespace ErpServer
             Add(c, "invoice_items", Obj("invoice_id", id, "product_id", I(product, "id"), "description", S(product, "name"), "quantity", quantity, "unit", S(product, "unit"), "unit_price", price, "discount_rate", 0m, "vat_rate", rate, "line_total", sub));
             if (purchase || I(inv, "warehouse_id") > 0) SyncMove(c, purchase ? "purchase" : "invoice", inv, buying ? "in" : "out", quantity, S(inv, "issue_date"), S(inv, "number"));
             if (purchase && S(data, "update_buy_price") == "1") product["buy_price"] = price;
-            Audit(c, "create", purchase ? "purchase" : "invoice", id, S(inv, "number"));
+            Audit(c, "create", purchase ? "purchase" : "invoice", id, S(inv, "number") + (paid > 0 ? " · peşin " + paid.ToString("0.##") : ""));
             if (paid > 0) Pay(c, buying ? "payment" : "collection", "invoice_id", inv, I(data, "account_id"), paid, S(inv, "issue_date"), "Peşin · " + S(inv, "number"));
             Settle(c, inv);
             return Obj("id", id, "number", inv["number"]);
@@ -94,7 +93,7 @@ namespace ErpServer
 
         static Dictionary<string, object> InvoiceRow(Ctx c, Dictionary<string, object> inv)
         {
-            int id = I(inv, "id"); var item = c.T["invoice_items"].FirstOrDefault(i => I(i, "invoice_id") == id); decimal paid = Paid(c, "invoice_id", id);
+            int id = I(inv, "id"); var item = c.T["invoice_items"].FirstOrDefault(i => I(i, "invoice_id") == id); decimal paid = Paid(c, "invoice_id", id); Settle(c, inv);
             var row = new Dictionary<string, object>(inv);
             row["contact_name"] = NameOf(c, "contacts", inv["contact_id"]); row["product_name"] = NameOf(c, "products", Get(item, "product_id")); row["warehouse_name"] = NameOf(c, "warehouses", Get(inv, "warehouse_id"));
             row["plate"] = NameOf(c, "vehicles", Get(inv, "vehicle_id"), "plate"); row["quantity_total"] = N(item, "quantity"); row["unit_price"] = N(item, "unit_price"); row["unit"] = S(item, "unit");
@@ -136,7 +135,7 @@ namespace ErpServer
             if (paid > N(s, "grand_total")) throw new ErpError("Peşin tahsilat, sevkiyat toplamından büyük olamaz.");
             if (paid > 0 && (I(s, "account_id") == 0 || Find(c, "accounts", I(s, "account_id")) == null)) throw new ErpError("Tahsilat için kasa / banka hesabı seçin.");
             if (!Has(s, "shipment_no")) s["shipment_no"] = NextNo(c, "shipments", "shipment_no", "SVK");
-            Add(c, "shipments", s); Audit(c, "create", "shipment", I(s, "id"), S(s, "shipment_no"));
+            Add(c, "shipments", s); Audit(c, "create", "shipment", I(s, "id"), S(s, "shipment_no") + (paid > 0 ? " · peşin " + paid.ToString("0.##") : ""));
             if (paid > 0) Pay(c, "collection", "shipment_id", s, I(s, "account_id"), paid, S(s, "shipment_date"), "Peşin · " + S(s, "shipment_no"));
             ComputeShipment(c, s);
             return Obj("id", I(s, "id"), "shipment_no", s["shipment_no"]);
@@ -147,7 +146,7 @@ namespace ErpServer
         {
             return c.T["shipments"].AsEnumerable().Reverse().Select(s => { var r = new Dictionary<string, object>(s); r["contact_name"] = NameOf(c, "contacts", s["contact_id"]); r["product_name"] = NameOf(c, "products", s["product_id"]);
                 r["source_supplier_name"] = NameOf(c, "contacts", Get(s, "source_supplier_contact_id")); r["carrier_name"] = NameOf(c, "contacts", Get(s, "carrier_contact_id")); r["warehouse_name"] = NameOf(c, "warehouses", Get(s, "warehouse_id"));
-                r["plate"] = NameOf(c, "vehicles", Get(s, "vehicle_id"), "plate"); r["paid_total"] = Paid(c, "shipment_id", I(s, "id")); return r; });
+                r["plate"] = NameOf(c, "vehicles", Get(s, "vehicle_id"), "plate"); r["paid_total"] = Paid(c, "shipment_id", I(s, "id")); if (Live(s)) r["status"] = PayStatus(N(s, "grand_total"), N(r, "paid_total")); return r; });
         }
 
         // ---- weighings ----
