@@ -17,7 +17,7 @@ namespace JalvaRio.Tests
                 Coal = S.Save("product", "name", "Kriko Kömür", "unit", "Ton", "buy_price", 4000, "sell_price", 5200, "vat_rate", 20);
                 Depot = S.Save("warehouse", "name", "Merkez Saha"); Cash = S.Save("account", "name", "Merkez Kasa", "type", "cash", "opening_balance", 0); Bank = S.Save("account", "name", "Ziraat", "type", "bank", "opening_balance", 0);
             }
-            public void Buy() => S.Call("v10_purchase_create", Json.Obj("entity", "purchase", "id", 0, "data", Json.Obj("contact_id", Supplier, "product_id", Coal, "warehouse_id", Depot, "quantity", 25)));
+            public void Buy() => S.Call("v10_purchase_create", Json.Obj("entity", "purchase", "id", 0, "data", Json.Obj("contact_id", Supplier, "product_id", Coal, "warehouse_id", Depot, "gross_kg", 37500, "tare_kg", 12500, "unit_price", "")));
             public ErpServer.Ctx Ctx => new ErpServer.Ctx { T = Ui.Get<ErpServer.Erp>(S.Server, "erp").Tenants.Values.Single() };
             public decimal Stock => ErpServer.Erp.Stock(Ctx, Coal);
             public decimal Account(int id) => ErpServer.Erp.AccountBalance(Ctx, id);
