@@ -13,16 +13,19 @@ namespace JalvaRio.Tests
         static DataRow Row(MainForm m, string column, string text) => Table(m, column)?.Rows.Cast<DataRow>().FirstOrDefault(r => Convert.ToString(r[column]) == text);
         static string Names(MainForm m, string column) => Table(m, column) is { } t ? string.Join(",", t.Rows.Cast<DataRow>().Select(r => r[column]).OrderBy(n => n)) : "";
         static bool Is(DataRow r, params object[] kv) { for (int i = 0; r != null && i < kv.Length; i += 2) if (!Equals(r[(string)kv[i]], kv[i + 1])) return false; return r != null; }
+        static int Id(Stand s, string module, string q) => Json.Id(((System.Collections.IEnumerable)s.Call("v10_list", Json.Obj("module", module, "q", q))["data"]).Cast<object>().First(), "id");
         static int Count(Stand s, string module) => ((System.Collections.ICollection)s.Call("v10_list", Json.Obj("module", module))["data"]).Count;
 
         [Fact]
         public void NewCardsThroughEditFormShowInTheirListsWithTurkishLabelsAndTheFiltersNarrowThem()
         {
             using var s = new Stand().Company(); MainForm main = null; EditForm f = null;
-            int carrier = s.Save("contact", "name", "Yıldız Nakliyat", "type", "supplier"); s.Save("contact", "name", "Demir Enerji", "type", "both");
+            int carrier = s.Save("contact", "name", "Yıldız Nakliyat", "type", "supplier"); int both = s.Save("contact", "name", "Demir Enerji", "type", "both");
             s.Save("account", "name", "Merkez Kasa", "type", "cash", "currency", "TRY", "opening_balance", 1500);
             s.Save("instrument", "kind", "check", "direction", "received", "contact_id", carrier, "amount", 25000, "number", "ÇK-1", "status", "portfolio");
             s.Save("warehouse", "name", "Liman Sahası"); s.Save("warehouse", "name", "Eski Saha", "active", 0);
+            Func<bool> move = () => { int p = Id(s, "products", "Kriko"), w = Id(s, "warehouses", "Liman"); s.Call("v10_purchase_create", Json.Obj("entity", "purchase", "id", 0, "data", Json.Obj("contact_id", carrier, "product_id", p, "warehouse_id", w, "quantity", 12)));
+                return s.Call("v10_shipment_create", Json.Obj("entity", "shipment", "id", 0, "data", Json.Obj("contact_id", both, "product_id", p, "warehouse_id", w, "vehicle_id", Id(s, "vehicles", "KMR"), "quantity_ton", 4))) != null; };
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
                 () => Ui.Click(main, "Cariler"),
                 () => Ui.Table(main)?.Rows.Count == 2 && Ui.Click(main, "Yeni kayıt"),
@@ -39,7 +42,9 @@ namespace JalvaRio.Tests
                 () => Is(Row(main, "Kömür", "Kriko Kömür"), "Birim", "Ton", "Alış ₺", 4000m, "Satış ₺", 5200m, "KDV %", 20m, "Stok", 0m, "Durum", "Stok yok") && Ui.Click(main, "Araç / Şoför"),
                 () => Table(main, "Plaka") != null && Ui.Click(main, "Yeni kayıt"),
                 () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "plate", "34 KMR 34", "driver_name", "Ali Yol", "carrier_contact_id", "Yıldız Nakliyat", "capacity_ton", "30") && Ui.Click(f, "Kaydet"),
-                () => Is(Row(main, "Plaka", "34 KMR 34"), "Nakliyeci", "Yıldız Nakliyat", "Kapasite ton", 30m, "Sefer", 0m, "Durum", "Aktif") && Ui.Click(main, "Kasa / Banka"),
+                () => Is(Row(main, "Plaka", "34 KMR 34"), "Nakliyeci", "Yıldız Nakliyat", "Kapasite ton", 30m, "Sefer", 0m, "Durum", "Aktif") && move() && Ui.Click(main, "Yenile"),
+                () => Is(Row(main, "Plaka", "34 KMR 34"), "Sefer", 1m, "Taşınan ton", 4m) && Ui.Click(main, "Kömür / Stok"),
+                () => Is(Row(main, "Kömür", "Kriko Kömür"), "Stok", 8m, "Durum", "Kritik") && Ui.Click(main, "Kasa / Banka"),
                 () => Is(Row(main, "Hesap", "Merkez Kasa"), "Tür", "Kasa", "Bakiye", 1500m) && Ui.Click(main, "Çek / Senet"),
                 () => Is(Row(main, "Evrak", "ÇK-1"), "Tür", "Çek", "Yön", "Alınan", "Cari", "Yıldız Nakliyat", "Tutar ₺", 25000m, "Durum", "Portföy") && Ui.Click(main, "Depo / Saha"),
                 () => Table(main, "Depo / Saha")?.Rows.Count == 2 && (Ui.Get<ComboBox>(main, "statusFilter").SelectedItem = "Pasif") != null,
