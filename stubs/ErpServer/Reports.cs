@@ -1,4 +1,4 @@
-// Stand-in for the Kömür ERP server: the coal reports (v10_report) and the shipment rows the dashboard and the reports show.
+// Stand-in for the Kömür ERP server: the coal reports (v10_report) computed from the stored shipments, products and stock moves.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,14 +7,6 @@ namespace ErpServer
 {
     public sealed partial class Erp
     {
-        /// <summary>A stored shipment with the names of its contact, product and vehicle (dashboard and report rows).</summary>
-        public static Dictionary<string, object> ShipmentView(Ctx c, Dictionary<string, object> s)
-        {
-            var row = new Dictionary<string, object>(s);
-            row["contact_name"] = NameOf(c, "contacts", Get(s, "contact_id")); row["product_name"] = NameOf(c, "products", Get(s, "product_id")); row["plate"] = NameOf(c, "vehicles", Get(s, "vehicle_id"), "plate");
-            return row;
-        }
-
         /// <summary>The shipment's cost at its product's buy price, or null when the product has none.</summary>
         static decimal? ShipmentCost(Ctx c, Dictionary<string, object> s) { decimal price = N(Find(c, "products", I(s, "product_id")), "buy_price"); return price > 0 ? N(s, "quantity_ton") * price : (decimal?)null; }
         static decimal? ShipmentProfit(Ctx c, Dictionary<string, object> s) { var cost = ShipmentCost(c, s); return cost == null ? null : N(s, "sale_subtotal") - cost - N(s, "freight_amount"); }
@@ -31,19 +23,14 @@ namespace ErpServer
         {
             string from = S(c.Body, "from"), to = S(c.Body, "to");
             if (from.Length > 0 && to.Length > 0 && string.CompareOrdinal(from, to) > 0) throw new ErpError("Tarih aralığı geçersiz: başlangıç, bitişten sonra olamaz.");
-            var shipments = c.T["shipments"].Where(s => Live(s) && (from.Length == 0 || string.CompareOrdinal(S(s, "shipment_date"), from) >= 0) && (to.Length == 0 || string.CompareOrdinal(S(s, "shipment_date"), to) <= 0))
+            var shipments = RowsOf(c, "shipments").Where(s => Live(s) && (from.Length == 0 || string.CompareOrdinal(S(s, "shipment_date"), from) >= 0) && (to.Length == 0 || string.CompareOrdinal(S(s, "shipment_date"), to) <= 0))
                 .OrderBy(s => S(s, "shipment_date")).ThenBy(s => I(s, "id")).ToList();
             var total = SalesGroup(c, "", shipments);
             int unknown = I(total, "unknown_cost_trips");
             var summary = Obj("ton", total["ton"], "sales_ex_vat", total["sales"], "profit_incl_freight", total["known_profit"], "unknown_cost_trips", unknown, "profit_reliable", unknown == 0);
             var products = shipments.GroupBy(s => NameOf(c, "products", Get(s, "product_id"))).Select(g => SalesGroup(c, g.Key.Length == 0 ? "Ürün belirtilmemiş" : g.Key, g.ToList())).OrderByDescending(r => N(r, "ton")).ThenBy(r => S(r, "name")).ToList();
             var months = shipments.GroupBy(s => S(s, "shipment_date").Substring(0, Math.Min(7, S(s, "shipment_date").Length))).OrderBy(g => g.Key).Select(g => SalesGroup(c, g.Key, g.ToList())).ToList();
-            var rows = shipments.Select(s =>
-            {
-                var row = ShipmentView(c, s); var profit = ShipmentProfit(c, s);
-                row["cost_state"] = profit == null ? "Maliyet eksik" : "Maliyet kayıtlı"; row["profit"] = profit == null ? "—" : profit.Value.ToString("N2", Turkish);
-                return row;
-            }).ToList();
+            foreach (var s in shipments) { var profit = ShipmentProfit(c, s); s["cost_state"] = profit == null ? "Maliyet eksik" : "Maliyet kayıtlı"; s["profit"] = profit == null ? "—" : profit.Value.ToString("N2", Turkish); }
             var stock = c.T["products"].Where(p => I(p, "active") == 1 && (!p.ContainsKey("track_stock") || I(p, "track_stock") == 1)).OrderBy(p => S(p, "name")).Select(p =>
             {
                 decimal qty = Stock(c, I(p, "id")), cost = qty * N(p, "buy_price"), sales = qty * N(p, "sell_price");
@@ -54,7 +41,7 @@ namespace ErpServer
                 "critical_count", stock.Count(p => N(p, "min_stock") > 0 && N(p, "current_stock") <= N(p, "min_stock")));
             var warehouses = c.T["warehouses"].Where(w => I(w, "active") == 1).OrderBy(w => S(w, "name")).SelectMany(w => stock.Select(p => Obj("warehouse_id", w["id"], "warehouse_name", S(w, "name"), "product_id", p["id"],
                 "product_name", S(p, "name"), "unit", S(p, "unit"), "qty", Stock(c, I(p, "id"), I(w, "id"))))).Where(r => N(r, "qty") != 0).ToList();
-            return Obj("data", Obj("from", from, "to", to, "summary", summary, "stock_summary", stockSummary, "sales_products", products, "sales_months", months, "shipments", rows, "stock", stock, "warehouses", warehouses));
+            return Obj("data", Obj("from", from, "to", to, "summary", summary, "stock_summary", stockSummary, "sales_products", products, "sales_months", months, "shipments", shipments, "stock", stock, "warehouses", warehouses));
         }
     }
 }
