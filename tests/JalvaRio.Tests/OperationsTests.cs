@@ -38,7 +38,10 @@ namespace JalvaRio.Tests
                 () => (decimal)row["Toplam ₺"] == 120000 && (decimal)row["Ödenen ₺"] == 1000 && (decimal)row["Kalan ₺"] == 119000 && (decimal)row["Miktar"] == 25 && k.Stock == 25 && k.Account(k.Cash) == -1000,
                 () => Ui.Select(main, "Durum", "Kısmi ödeme") && Ui.Click(main, "Ödeme"),
                 () => (form = Ui.Dialog("Ödeme · Alış")) != null && Ui.Fill(form, "account_id", "Merkez Kasa") && Ui.Click(form, "Kaydet"),
-                () => (row = Row(main, "Durum", "Ödendi")) != null && (decimal)row["Kalan ₺"] == 0 && k.Account(k.Cash) == -120000 && k.Contact(k.Supplier) == 0);
+                () => (row = Row(main, "Durum", "Ödendi")) != null && (decimal)row["Kalan ₺"] == 0 && k.Account(k.Cash) == -120000 && k.Contact(k.Supplier) == 0 && Ui.Select(main, "Durum", "Ödendi"),
+                // scrolled sideways to "Durum", the grid is emptied while the next list loads, as on a nav click: it must still paint (mono kept its first column)
+                () => { var g = Ui.Get<DataGridView>(main, "grid"); g.DataSource = null; g.Refresh(); return Ui.Click(main, "Kasa / Banka"); },
+                () => Loaded(main, "Kasa / Banka") && Row(main, "Hesap", "Merkez Kasa") != null);
         }
 
         [Fact]
