@@ -42,8 +42,10 @@ namespace JalvaRio.Tests
         }
 
         static bool Pick(MainForm m, string column, string text) => Ui.Table(m) is { } t && t.Columns.Contains(column) && Ui.Select(m, column, text);
-        // selects by a left column: mono's grid fails to paint a rebind while scrolled sideways
+        // the top row has the status; selects it by a left column
         static bool Top(MainForm m, string status) => Ui.Table(m) is { } t && t.Columns.Contains("Durum") && t.Rows.Count > 0 && t.Rows[0]["Durum"].Equals(status) && Ui.Select(m, "Talep eden", "Ayşe Kaya");
+        // Yenile with a far-right cell selected (grid scrolled sideways): the grid, emptied until the rows come, must paint (mono kept its scroll column index)
+        static bool Painted(MainForm m) { Ui.All(m).OfType<Button>().First(b => b.Text == "Yenile").PerformClick(); Ui.Get<DataGridView>(m, "grid").Refresh(); return true; }
         static IEnumerable<Row> Rows(Stand s, string module) => ((System.Collections.IEnumerable)s.Call("v10_list", Json.Obj("module", module))["data"]).Cast<Row>();
         static decimal Shipment(Stand s, int id, string key) => Json.Number(Rows(s, "shipments").First(r => Json.Id(r, "id") == id), key);
         static (int sh, string no) Goods(Stand s)
@@ -86,7 +88,8 @@ namespace JalvaRio.Tests
                 () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "decision", "approve", "note", "Fiş görüldü") && Ui.Click(f, "Kararı Kaydet"),
                 () => Idle(main) && Top(main, "Onaylandı") && Ui.Table(main).Rows[0]["İnceleyen"].Equals("Ayşe Kaya") && Shipment(s, sh, "quantity_ton") == 18 && Shipment(s, sh, "grand_total") == 21600
                     && Json.Number(Rows(s, "products").First(), "current_stock") == 12
-                    && s.Call("v10_change_request", Json.Obj("entity", "shipment", "id", sh, "reason", "Brüt", "payload", Json.Obj("gross_kg", 40000))) != null && Ui.Click(main, "Yenile"),
+                    && s.Call("v10_change_request", Json.Obj("entity", "shipment", "id", sh, "reason", "Brüt", "payload", Json.Obj("gross_kg", 40000))) != null
+                    && Ui.Select(main, "İnceleme notu", "Fiş görüldü") && Painted(main),
                 () => Idle(main) && Top(main, "Bekliyor") && Ui.Click(main, "Karar Ver"),
                 () => (shown = Ui.Dialog("Düzeltme Talebi · ")) != null && Ui.Click(shown, "Kapat"),
                 () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "decision", "reject", "note", "Fiş yok") && Ui.Click(f, "Kararı Kaydet"),
