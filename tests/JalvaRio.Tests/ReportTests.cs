@@ -37,6 +37,8 @@ namespace JalvaRio.Tests
         static string Cell(object v) => v is decimal d ? d.ToString("0.##", CultureInfo.InvariantCulture) : v is DateTime t ? t.ToString("dd.MM.yyyy") : Convert.ToString(v);
         static string[] Lines(MainForm main) => Ui.Table(main) is DataTable t ? t.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(Cell))).ToArray() : new string[0];
         static bool Report(MainForm main, int kind) { Ui.Get<ComboBox>(main, "reportKind").SelectedIndex = kind; return true; }
+        // to the last column, as a user scrolls sideways: mono then threw in the grid's OnPaint once the next load unbound it (painted at once here)
+        static bool Right(MainForm main) { var g = Ui.Get<DataGridView>(main, "grid"); g.DataSourceChanged += (_, _) => g.Refresh(); g.CurrentCell = g[g.ColumnCount - 1, 0]; return g.HorizontalScrollingOffset > 0; }
 
         [Fact]
         public void DashboardShowsTodaysShipmentSalesReceivableCashAndTheCoalChart()
@@ -66,7 +68,7 @@ namespace JalvaRio.Tests
                 () => Report(main, 3) && Lines(main).SequenceEqual(new[] { "Kriko Kömür|Ton|5|4000|5200|20000|26000|6000", "Toz Kömür|Ton|5|0|4000|0|20000|20000" })
                     && Kpis(main).SequenceEqual(new[] { "Stok tonajı: 10,00 ton", "Stok maliyeti: 20.000,00 ₺", "Satış değeri: 46.000,00 ₺", "Kritik ürün: 2" }),
                 () => Report(main, 4) && Lines(main).SequenceEqual(new[] { "Merkez Saha|Kriko Kömür|Ton|5", "Merkez Saha|Toz Kömür|Ton|5" }),
-                () => Report(main, 0) && (Ui.Get<ComboBox>(main, "reportPeriod").SelectedIndex = 3) == 3,
+                () => Report(main, 2) && Right(main) && (Ui.Get<ComboBox>(main, "reportPeriod").SelectedIndex = 3) == 3,
                 () => Ui.Get<object>(main, "reportData") != null && Lines(main).Length == 0 && Kpis(main)[0] == "Sevkiyat tonajı: 0,00 ton",
                 () => { Ui.Get<DateTimePicker>(main, "to").Value = new DateTime(2020, 1, 1); waited = DateTime.Now; return Ui.Get<Label>(main, "status").Text.StartsWith("Tarih aralığı geçersiz"); },
                 () => DateTime.Now - waited > TimeSpan.FromSeconds(1.5) && Ui.Get<object>(main, "reportData") == null && Ui.Get<ComboBox>(main, "reportPeriod").Text == "Özel aralık");
