@@ -104,7 +104,7 @@ public sealed class MainForm:Form{
   if(reportTimer!=null)reportTimer.Stop();
   int ticket=views.Begin();var cancellation=views.Token;
   bool sameView=current.Key==key;
-  current=Catalog.Find(key);loading=true;rows.Clear();ScrollLeft();grid.DataSource=null;
+  current=Catalog.Find(key);loading=true;rows.Clear();grid.DataSource=null;
   if(!sameView)
   {
    bindingFilter=true;statusFilter.Items.Clear();bindingFilter=false;
@@ -165,10 +165,8 @@ public sealed class MainForm:Form{
   }finally{arrangingDashboard=false;}
  }
  void AddKpi(string label,string value){string target=label.Contains("sevkiyat")?"shipments":label.Contains("tonaj")||label.Contains("ton")?"weighings":label.Contains("Stok")?"products":label.Contains("Kasa")?"accounts":"transactions";string detail=label.Contains("Bugün")?DateTime.Today.ToString("dd MMMM"):label.Contains("Bu ay")?DateTime.Today.ToString("MMMM yyyy"):label.Contains("alacak")?"Cari hesap toplamı":label.Contains("Kasa")?"Aktif TL hesapları":"Seçilen dönem";string caption=label.Replace(" · KDV hariç","");if(label.Contains("KDV hariç"))detail="KDV hariç";kpis.Controls.Add(new MetricCard(caption,value,detail,target,kpis.Controls.Count%2==0?Color.FromArgb(164,116,31):Color.FromArgb(57,125,134)));}
- //mono keeps the first shown column over a rebind: a sideways-scrolled grid rebound with fewer (or no) columns throws in OnPaint
- void ScrollLeft(){if(Type.GetType("Mono.Runtime")!=null&&grid.Rows.Count>0&&grid.Columns.Cast<DataGridViewColumn>().FirstOrDefault(c=>c.Visible) is{}left)grid.CurrentCell=grid[left.Index,0];}
  void BindGrid(string specification,List<Dictionary<string,object?>>data){DataTable table=Table(specification,data);
-  ScrollLeft();grid.DataSource=table;RecordView.Configure(grid,specification,false);
+  grid.DataSource=table;RecordView.Configure(grid,specification,false);
   empty.Visible=data.Count==0;empty.Text=current.Key=="approvals"?"Düzeltme talebi bulunmuyor.":"Bu görünümde kayıt bulunamadı.";if(empty.Visible)empty.BringToFront();else grid.BringToFront();status.Text=$"{data.Count} kayıt · {DateTime.Now:HH:mm:ss} güncellendi{(listHasMore?" · Sonraki sayfada devam ediyor":"")}";
   string selected=Convert.ToString(statusFilter.SelectedItem)!;bindingFilter=true;statusFilter.Items.Clear();statusFilter.Items.Add("Tüm durumlar");if(table.Columns.Contains("Durum"))foreach(string value in table.Rows.Cast<DataRow>().Select(r=>Convert.ToString(r["Durum"])!).Where(v=>v.Length>0).Distinct().OrderBy(v=>v))statusFilter.Items.Add(value);statusFilter.SelectedIndex=statusFilter.Items.Contains(selected)?statusFilter.Items.IndexOf(selected):0;bindingFilter=false;statusFilter.Visible=table.Columns.Contains("Durum");ApplyStatusFilter();
   connection.Text=fixture?"●  Örnek veriler":"●  Canlı bağlantı";connection.ForeColor=Color.FromArgb(43,133,94);grid.ClearSelection();UpdateButtons();}
