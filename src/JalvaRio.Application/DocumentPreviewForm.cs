@@ -174,8 +174,8 @@ namespace JalvaRio
                             -e.PageSettings.HardMarginX * 72f / 100f,
                             -e.PageSettings.HardMarginY * 72f / 100f);
                         float scale = (float)Math.Min(
-                            e.PageBounds.Width * 72 / 100.0 / size.Width,
-                            e.PageBounds.Height * 72 / 100.0 / size.Height);
+                            e.PageSettings.Bounds.Width * 72 / 100.0 / size.Width,
+                            e.PageSettings.Bounds.Height * 72 / 100.0 / size.Height);
                         e.Graphics.ScaleTransform(scale, scale);
                         document.Draw(e.Graphics, current++);
                         e.HasMorePages = current <= last;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
@@ -31,8 +32,19 @@ namespace JalvaRio.Tests
         static string PdfText(DocumentPreviewForm f, out string raw)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf"); Ui.Get<BusinessDocument>(f, "document").Save(path); raw = File.ReadAllText(path, System.Text.Encoding.GetEncoding(28591));
-            var p = Process.Start(new ProcessStartInfo("pdftotext", "-layout -enc UTF-8 \"" + path + "\" -") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 });
-            string text = p.StandardOutput.ReadToEnd(); p.WaitForExit(); File.Delete(path); return text;
+            string text = ToText("-layout", path); File.Delete(path); return text;
+        }
+        static string ToText(string option, string path)
+        {
+            var p = Process.Start(new ProcessStartInfo("pdftotext", option + " -enc UTF-8 \"" + path + "\" -") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 });
+            string text = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return text;
+        }
+        // How far right the words of the printout in ~/PDF (cups-pdf) reach, as a share of the sheet's width.
+        static double PrintedWidth(DateTime since, string mark)
+        {
+            var t = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/PDF").GetFiles("*.pdf").Where(x => x.LastWriteTime >= since).Select(x => ToText("-bbox", x.FullName)).FirstOrDefault(x => x.Contains(mark) && x.Contains("</doc>"));
+            double N(Match m) => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            return t == null ? 0 : Regex.Matches(t, "xMax=\"([0-9.]+)").Cast<Match>().Max(N) / N(Regex.Match(t, "width=\"([0-9.]+)"));
         }
         static bool Sel(MainForm m, string column, string text) => Ui.Table(m)?.Columns.Contains(column) == true && Ui.Select(m, column, text);
         static bool Has(string text, params string[] parts) => parts.All(text.Contains);
@@ -40,7 +52,7 @@ namespace JalvaRio.Tests
         [Fact]
         public void CariEkstreShowsTheRunningBalanceAndItsPdfHasTheSameFiguresAndTheLogo()
         {
-            using var s = Arrange(); MainForm main = null; DossierForm d = null; DocumentPreviewForm f = null; string text = "", raw = "";
+            using var s = Arrange(); MainForm main = null; DossierForm d = null; DocumentPreviewForm f = null; string text = "", raw = ""; var since = DateTime.Now;
             using (var png = new Bitmap(40, 20)) using (var ms = new MemoryStream()) { Graphics.FromImage(png).Clear(Color.Gold); png.Save(ms, System.Drawing.Imaging.ImageFormat.Png); s.Call("v10_document_logo", Json.Obj("logo", Convert.ToBase64String(ms.ToArray()))); }
             var ledger = Json.Rows(Json.Get(Json.Get(s.Call("v10_dossier", Json.Obj("entity", "account", "id", account, "mode", "ledger")), "data"), "rows"));
             Assert.Equal(new[] { 5000m, 6000m }, ledger.Select(r => Json.Number(r, "balance")));
@@ -55,7 +67,10 @@ namespace JalvaRio.Tests
                 () => Ready(d) && Records(d).Count == 3 && Ui.Get<TextBox>(d, "summary").Text.StartsWith("Dönem başı: 13.000,00 ₺") && Ui.Click(d, "PDF / Yazdır"),
                 () => (f = Ui.Open<DocumentPreviewForm>()) != null && Ui.Get<BusinessDocument>(f, "document") != null && (text = PdfText(f, out raw)).Length > 0,
                 () => Has(text, "CARİ HESAP EKSTRESİ", "Öz Yakıt Ltd.", "Dönem başı: 13.000,00 TL", "Borç: 3.600,00 TL", "Alacak: 6.000,00 TL", "Dönem sonu: 10.600,00 TL", invoiceNo, "Havale", "Sayfa 1 / 1")
-                    && raw.Contains("/Image") && Ui.Get<Button>(f, "logo").Visible);
+                    && raw.Contains("/Image") && Ui.Get<Button>(f, "logo").Visible && (since = DateTime.Now.AddSeconds(-1)) != default && Ui.Click(f, "Yazdır"),
+                () => Ui.Dialog("Print") is { } print && Ui.Click(print, "OK"),
+                // the landscape statement fills the sheet (mono's PageBounds stay portrait: it filled 70 %)
+                () => PrintedWidth(since, invoiceNo) > 0.85);
         }
 
         [Fact]
