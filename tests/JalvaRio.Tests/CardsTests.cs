@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -14,6 +15,10 @@ namespace JalvaRio.Tests
         static string Names(MainForm m, string column) => Table(m, column) is { } t ? string.Join(",", t.Rows.Cast<DataRow>().Select(r => r[column]).OrderBy(n => n)) : "";
         static bool Is(DataRow r, params object[] kv) { for (int i = 0; r != null && i < kv.Length; i += 2) if (!Equals(r[(string)kv[i]], kv[i + 1])) return false; return r != null; }
         static int Id(Stand s, string module, string q) => Json.Id(((System.Collections.IEnumerable)s.Call("v10_list", Json.Obj("module", module, "q", q))["data"]).Cast<object>().First(), "id");
+        // mono: a list scrolled to its right end, unbound while the next module loads, must still paint (no red cross)
+        static bool Sideways(MainForm m) { var g = Ui.Get<DataGridView>(m, "grid"); var bar = (ScrollBar)typeof(DataGridView).GetProperty("HorizontalScrollBar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(g);
+            if (!bar.Visible) return false; bar.Value = bar.Maximum - bar.LargeChange + 1; typeof(ScrollBar).GetMethod("OnScroll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bar, new object[] { new ScrollEventArgs(ScrollEventType.ThumbPosition, bar.Value) });
+            g.DataSource = null; g.Refresh(); return true; }
         static int Count(Stand s, string module) => ((System.Collections.ICollection)s.Call("v10_list", Json.Obj("module", module))["data"]).Count;
 
         [Fact]
@@ -46,7 +51,7 @@ namespace JalvaRio.Tests
                 () => Is(Row(main, "Plaka", "34 KMR 34"), "Sefer", 1m, "Taşınan ton", 4m) && Ui.Click(main, "Kömür / Stok"),
                 () => Is(Row(main, "Kömür", "Kriko Kömür"), "Stok", 8m, "Durum", "Kritik") && Ui.Click(main, "Kasa / Banka"),
                 () => Is(Row(main, "Hesap", "Merkez Kasa"), "Tür", "Kasa", "Bakiye", 1500m) && Ui.Click(main, "Çek / Senet"),
-                () => Is(Row(main, "Evrak", "ÇK-1"), "Tür", "Çek", "Yön", "Alınan", "Cari", "Yıldız Nakliyat", "Tutar ₺", 25000m, "Durum", "Portföy") && Ui.Click(main, "Depo / Saha"),
+                () => Is(Row(main, "Evrak", "ÇK-1"), "Tür", "Çek", "Yön", "Alınan", "Cari", "Yıldız Nakliyat", "Tutar ₺", 25000m, "Durum", "Portföy") && Sideways(main) && Ui.Click(main, "Depo / Saha"),
                 () => Table(main, "Depo / Saha")?.Rows.Count == 2 && (Ui.Get<ComboBox>(main, "statusFilter").SelectedItem = "Pasif") != null,
                 () => Ui.Table(main).DefaultView.Count == 1 && Ui.Table(main).DefaultView[0]["Depo / Saha"].Equals("Eski Saha"));
         }
