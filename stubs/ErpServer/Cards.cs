@@ -80,7 +80,7 @@ namespace ErpServer
             {
                 var tx = Need(c, "transactions", id);
                 // a transfer is two rows written together: the pair goes with it
-                c.T["transactions"].RemoveAll(t => t == tx || S(tx, "type").StartsWith("transfer_") && S(t, "type") == (S(tx, "type") == "transfer_in" ? "transfer_out" : "transfer_in") && System.Math.Abs(I(t, "id") - id) == 1 && N(t, "amount") == N(tx, "amount"));
+                c.T["transactions"].RemoveAll(t => t == tx || I(tx, "transfer_id") > 0 && I(t, "transfer_id") == I(tx, "transfer_id"));
                 var inv = Find(c, "invoices", I(tx, "invoice_id")); if (inv != null) Settle(c, inv);
                 var sh = Find(c, "shipments", I(tx, "shipment_id")); if (sh != null && Live(sh)) sh["status"] = PayStatus(N(sh, "grand_total"), Paid(c, "shipment_id", I(sh, "id")));
                 Audit(c, "delete", "transaction", id, S(tx, "description").Length > 0 ? S(tx, "description") : S(tx, "type") + " " + N(tx, "amount"));

@@ -65,9 +65,10 @@ namespace ErpServer
             if (from == to) throw new ErpError("Kaynak ve hedef hesap aynı olamaz.");
             if (amount <= 0) throw new ErpError("Tutar sıfırdan büyük olmalı.");
             string date = Has(d, "tx_date") ? S(d, "tx_date") : Today(), note = S(d, "description").Trim();
+            int pair = c.Erp.NextId();
             foreach (var (type, account) in new[] { ("transfer_out", from), ("transfer_in", to) })
                 Add(c, "transactions", Obj("tx_date", date, "type", type, "account_id", account, "contact_id", 0, "category_id", 0, "amount", amount, "currency", Currency(c, account),
-                    "description", note.Length > 0 ? note : NameOf(c, "accounts", from) + " → " + NameOf(c, "accounts", to), "invoice_id", 0, "shipment_id", 0, "cancelled", 0));
+                    "description", note.Length > 0 ? note : NameOf(c, "accounts", from) + " → " + NameOf(c, "accounts", to), "invoice_id", 0, "shipment_id", 0, "transfer_id", pair, "cancelled", 0));
             Audit(c, "transfer", "account", from, NameOf(c, "accounts", from) + " → " + NameOf(c, "accounts", to) + " · " + amount.ToString("0.##"));
             return Obj("ok", true);
         }

@@ -55,6 +55,9 @@ namespace ErpServer
             return Obj("data", rows.Skip(offset).Take(100).ToList(), "has_more", rows.Count > offset + 100);
         }
 
+        /// <summary>A weight in a product's unit: tons for Ton (or no unit), kg for Kg.</summary>
+        public static bool InTons(Dictionary<string, object> product) { return S(product, "unit") is "" or "Ton"; }
+        public static decimal FromTons(Dictionary<string, object> product, decimal ton) { return S(product, "unit") == "Kg" ? ton * 1000m : ton; }
         public static bool Live(Dictionary<string, object> r) { return S(r, "status") != "cancelled" && I(r, "cancelled") != 1; }
         public static IEnumerable<Dictionary<string, object>> Transactions(Ctx c) { return c.T["transactions"].Where(Live); }
 

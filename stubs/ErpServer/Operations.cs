@@ -67,7 +67,7 @@ namespace ErpServer
             bool buying = S(inv, "kind") == "purchase";
             Need(inv, "contact_id", buying ? "Tedarikçi cari seçin." : "Cari seçin."); var product = Product(c, Obj("product_id", I(data, "product_id")));
             if (!Has(inv, "issue_date")) inv["issue_date"] = Today();
-            decimal net = NetKg(inv), quantity = Has(data, "quantity") ? N(data, "quantity") : net > 0 ? (S(product, "unit") == "Ton" ? net / 1000m : net) : 0;
+            decimal net = NetKg(inv), quantity = Has(data, "quantity") ? N(data, "quantity") : net > 0 ? (InTons(product) ? net / 1000m : net) : 0;
             if (quantity <= 0) throw new ErpError(purchase ? "Miktar girin veya brüt / dara kg yazın." : "Miktar sıfırdan büyük olmalı.");
             decimal price = Has(data, "unit_price") ? N(data, "unit_price") : N(product, buying ? "buy_price" : "sell_price"), rate = Has(data, "vat_rate") ? N(data, "vat_rate") : N(product, "vat_rate"), paid = N(data, "paid_amount");
             if (price < 0 || rate < 0 || paid < 0) throw new ErpError("Tutarlar negatif olamaz.");
@@ -121,7 +121,7 @@ namespace ErpServer
             if (N(s, "sale_price_per_ton") < 0 || N(s, "vat_rate") < 0 || rate < 0) throw new ErpError("Tutarlar negatif olamaz.");
             s["sale_subtotal"] = sub; s["vat_total"] = vat; s["grand_total"] = sub + vat; s["freight_amount"] = R2(S(s, "freight_calc") == "ton" ? rate * ton : rate);
             if (S(s, "status") != "cancelled") s["status"] = PayStatus(sub + vat, I(s, "id") > 0 ? Paid(c, "shipment_id", I(s, "id")) : 0);
-            if (I(s, "id") > 0) SyncMove(c, "shipment", s, "out", S(product, "unit") == "Kg" ? ton * 1000m : ton, S(s, "shipment_date"), S(s, "shipment_no"));
+            if (I(s, "id") > 0) SyncMove(c, "shipment", s, "out", FromTons(product, ton), S(s, "shipment_date"), S(s, "shipment_no"));
         }
 
         [Act("v10_shipment_create")]

@@ -8,7 +8,7 @@ namespace ErpServer
     public sealed partial class Erp
     {
         /// <summary>The shipment's cost at its product's buy price, or null when the product has none.</summary>
-        static decimal? ShipmentCost(Ctx c, Dictionary<string, object> s) { decimal price = N(Find(c, "products", I(s, "product_id")), "buy_price"); return price > 0 ? N(s, "quantity_ton") * price : (decimal?)null; }
+        static decimal? ShipmentCost(Ctx c, Dictionary<string, object> s) { var product = Find(c, "products", I(s, "product_id")); decimal price = N(product, "buy_price"); return price > 0 ? FromTons(product, N(s, "quantity_ton")) * price : (decimal?)null; }
         static decimal? ShipmentProfit(Ctx c, Dictionary<string, object> s) { var cost = ShipmentCost(c, s); return cost == null ? null : N(s, "sale_subtotal") - cost - N(s, "freight_amount"); }
 
         static Dictionary<string, object> SalesGroup(Ctx c, string name, List<Dictionary<string, object>> group)
@@ -37,8 +37,8 @@ namespace ErpServer
                 return Obj("id", p["id"], "name", S(p, "name"), "unit", S(p, "unit"), "current_stock", qty, "buy_price", N(p, "buy_price"), "sell_price", N(p, "sell_price"), "min_stock", N(p, "min_stock"),
                     "cost_value", cost, "potential_sales", sales, "potential_diff", sales - cost);
             }).ToList();
-            var stockSummary = Obj("ton_stock", stock.Where(p => S(p, "unit") is "" or "Ton").Sum(p => N(p, "current_stock")), "cost_value", stock.Sum(p => N(p, "cost_value")), "potential_sales", stock.Sum(p => N(p, "potential_sales")),
-                "critical_count", stock.Count(p => N(p, "min_stock") > 0 && N(p, "current_stock") <= N(p, "min_stock")));
+            var stockSummary = Obj("ton_stock", stock.Where(InTons).Sum(p => N(p, "current_stock")), "cost_value", stock.Sum(p => N(p, "cost_value")), "potential_sales", stock.Sum(p => N(p, "potential_sales")),
+                "critical_count", stock.Count(p => N(p, "current_stock") < N(p, "min_stock")));
             var warehouses = c.T["warehouses"].Where(w => I(w, "active") == 1).OrderBy(w => S(w, "name")).SelectMany(w => stock.Select(p => Obj("warehouse_id", w["id"], "warehouse_name", S(w, "name"), "product_id", p["id"],
                 "product_name", S(p, "name"), "unit", S(p, "unit"), "qty", Stock(c, I(p, "id"), I(w, "id"))))).Where(r => N(r, "qty") != 0).ToList();
             return Obj("data", Obj("from", from, "to", to, "summary", summary, "stock_summary", stockSummary, "sales_products", products, "sales_months", months, "shipments", shipments, "stock", stock, "warehouses", warehouses));
