@@ -23,6 +23,8 @@ namespace JalvaRio.Tests
             int p = s.Save("product", "name", "Kriko Kömür", "unit", "Ton"), a = s.Save("warehouse", "name", "Merkez Depo"); s.Save("warehouse", "name", "Saha 2");
             s.Call("v10_stock_adjust", Json.Obj("data", Json.Obj("product_id", p, "warehouse_id", a, "direction", "in", "quantity", 5, "reason", "Açılış")));
             StockForm f = null; string csv = Path.GetTempFileName() + ".csv";
+            // mono's file dialog reopens in the folder kept in ~/.mono/mwf_config and refuses to save while that folder is missing (e.g. Desktop://)
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "mwf_config"));
             Ui.Run(() => f = new StockForm(s.Api, p, true),
                 () => Idle(f) && Ui.Get<Label>(f, "heading").Text == "Kriko Kömür · Stok yönetimi" && Balance(f, "Merkez Depo") == 5 && Balance(f, "Saha 2") == 0,
                 () => Ui.Fill(f, "stockWarehouse", "Merkez Depo", "stockAmount", "7", "stockReason", "Sayım") && Ui.Click(f, "Stok düzeltmesini kaydet"),
