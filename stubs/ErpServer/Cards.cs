@@ -82,7 +82,7 @@ namespace ErpServer
                 // a transfer is two rows written together: the pair goes with it
                 c.T["transactions"].RemoveAll(t => t == tx || I(tx, "transfer_id") > 0 && I(t, "transfer_id") == I(tx, "transfer_id"));
                 var inv = Find(c, "invoices", I(tx, "invoice_id")); if (inv != null) Settle(c, inv);
-                var sh = Find(c, "shipments", I(tx, "shipment_id")); if (sh != null && Live(sh)) sh["status"] = PayStatus(N(sh, "grand_total"), Paid(c, "shipment_id", I(sh, "id")));
+                var sh = Find(c, "shipments", I(tx, "shipment_id")); if (sh != null) Settle(c, sh, "shipment_id");
                 Audit(c, "delete", "transaction", id, S(tx, "description").Length > 0 ? S(tx, "description") : S(tx, "type") + " " + N(tx, "amount"));
                 return Obj("data", Obj("deleted", true));
             }

@@ -42,7 +42,7 @@ namespace ErpServer
         static Row DossierCard(string label, decimal value, string unit = "₺") => Obj("label", label, "value", value, "unit", unit);
         static Row Pointing(Row row, string entity, object id) { row["_target_entity"] = entity; row["_target_id"] = id; return row; }
 
-        /// <summary>A contact's movements in date order: invoices, shipments, collections and payments, as ContactBalance counts them.</summary>
+        /// <summary>A contact's movements in date order: invoices, shipments, collections and payments (debit: they owe us more); ContactBalance sums them.</summary>
         public static List<Row> ContactMovements(Ctx c, int contactId)
         {
             var list = new List<Row>();

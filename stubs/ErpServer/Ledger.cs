@@ -70,11 +70,7 @@ namespace ErpServer
         /// <summary>Positive: the contact owes us. Opening + sales + shipments - purchases - collections + payments.</summary>
         public static decimal ContactBalance(Ctx c, int contactId)
         {
-            var contact = Find(c, "contacts", contactId);
-            decimal invoices = c.T["invoices"].Where(i => Live(i) && I(i, "contact_id") == contactId).Sum(i => S(i, "kind") == "purchase" ? -N(i, "grand_total") : N(i, "grand_total"));
-            decimal shipments = c.T["shipments"].Where(s => Live(s) && I(s, "contact_id") == contactId).Sum(s => N(s, "grand_total"));
-            decimal money = Transactions(c).Where(t => I(t, "contact_id") == contactId).Sum(t => S(t, "type") == "collection" ? -N(t, "amount") : S(t, "type") == "payment" ? N(t, "amount") : 0);
-            return N(contact, "opening_balance") + invoices + shipments + money;
+            return N(Find(c, "contacts", contactId), "opening_balance") + ContactMovements(c, contactId).Sum(r => N(r, "debit") - N(r, "credit"));
         }
 
         /// <summary>Opening + collection + income + transfer_in - payment - expense - transfer_out.</summary>

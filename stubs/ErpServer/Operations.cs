@@ -88,12 +88,12 @@ namespace ErpServer
         [Act("v10_purchase_create")] static object PurchaseCreate(Ctx c) { return CreateInvoice(c, true); }
         [Act("v10_invoice_create")] static object InvoiceCreate(Ctx c) { return CreateInvoice(c, false); }
 
-        /// <summary>Status of an invoice from what was paid: open, partial, paid; cancelled stays.</summary>
-        public static void Settle(Ctx c, Dictionary<string, object> inv) { if (S(inv, "status") != "cancelled") inv["status"] = PayStatus(N(inv, "grand_total"), Paid(c, "invoice_id", I(inv, "id"))); }
+        /// <summary>Status of an invoice (or, by shipment_id, a shipment) from what was paid: open, partial, paid; cancelled stays.</summary>
+        public static void Settle(Ctx c, Dictionary<string, object> doc, string key = "invoice_id") { if (S(doc, "status") != "cancelled") doc["status"] = PayStatus(N(doc, "grand_total"), Paid(c, key, I(doc, "id"))); }
 
         static Dictionary<string, object> InvoiceRow(Ctx c, Dictionary<string, object> inv)
         {
-            int id = I(inv, "id"); var item = c.T["invoice_items"].FirstOrDefault(i => I(i, "invoice_id") == id); decimal paid = Paid(c, "invoice_id", id); Settle(c, inv);
+            int id = I(inv, "id"); var item = c.T["invoice_items"].FirstOrDefault(i => I(i, "invoice_id") == id); decimal paid = Paid(c, "invoice_id", id);
             var row = new Dictionary<string, object>(inv);
             row["contact_name"] = NameOf(c, "contacts", inv["contact_id"]); row["product_name"] = NameOf(c, "products", Get(item, "product_id")); row["warehouse_name"] = NameOf(c, "warehouses", Get(inv, "warehouse_id"));
             row["plate"] = NameOf(c, "vehicles", Get(inv, "vehicle_id"), "plate"); row["quantity_total"] = N(item, "quantity"); row["unit_price"] = N(item, "unit_price"); row["unit"] = S(item, "unit");
@@ -146,7 +146,7 @@ namespace ErpServer
         {
             return c.T["shipments"].AsEnumerable().Reverse().Select(s => { var r = new Dictionary<string, object>(s); r["contact_name"] = NameOf(c, "contacts", s["contact_id"]); r["product_name"] = NameOf(c, "products", s["product_id"]);
                 r["source_supplier_name"] = NameOf(c, "contacts", Get(s, "source_supplier_contact_id")); r["carrier_name"] = NameOf(c, "contacts", Get(s, "carrier_contact_id")); r["warehouse_name"] = NameOf(c, "warehouses", Get(s, "warehouse_id"));
-                r["plate"] = NameOf(c, "vehicles", Get(s, "vehicle_id"), "plate"); r["paid_total"] = Paid(c, "shipment_id", I(s, "id")); if (Live(s)) r["status"] = PayStatus(N(s, "grand_total"), N(r, "paid_total")); return r; });
+                r["plate"] = NameOf(c, "vehicles", Get(s, "vehicle_id"), "plate"); r["paid_total"] = Paid(c, "shipment_id", I(s, "id")); return r; });
         }
 
         // ---- weighings ----
