@@ -46,7 +46,6 @@ namespace JalvaRio.Tests
             double N(Match m) => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             return t == null ? 0 : Regex.Matches(t, "xMax=\"([0-9.]+)").Cast<Match>().Max(N) / N(Regex.Match(t, "width=\"([0-9.]+)"));
         }
-        static bool Sel(MainForm m, string column, string text) => Ui.Table(m)?.Columns.Contains(column) == true && Ui.Select(m, column, text);
         static bool Has(string text, params string[] parts) => parts.All(text.Contains);
 
         [Fact]
@@ -58,7 +57,7 @@ namespace JalvaRio.Tests
             Assert.Equal(new[] { 5000m, 6000m }, ledger.Select(r => Json.Number(r, "balance")));
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
                 () => Ui.Click(main, "Cariler"),
-                () => Sel(main, "Cari", "Öz Yakıt Ltd.") && Ui.Click(main, "Cari Ekstre"),
+                () => Ui.Select(main, "Cari", "Öz Yakıt Ltd.") && Ui.Click(main, "Cari Ekstre"),
                 // opening 1000 + shipment 12000 - collection 5000 + invoice 3600 - its payment 1000 = 10600, as the list's balance
                 () => Ready(d = Ui.Open<DossierForm>()) && Tabs(d) == "Kayıt bilgileri,Cari ekstre" && Ui.Get<TabControl>(d, "tabs").SelectedTab.Text == "Cari ekstre"
                     && string.Join(";", Records(d).Select(r => Json.Text(r, "type") + ":" + Json.Number(r, "balance"))) == "Sevkiyat:13000;Tahsilat:8000;Satış faturası:11600;Tahsilat:10600"
@@ -79,7 +78,7 @@ namespace JalvaRio.Tests
             using var s = Arrange(); MainForm main = null; DossierForm d = null; DocumentPreviewForm f = null; string text = "";
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
                 () => Ui.Click(main, "Faturalar"),
-                () => Sel(main, "Fatura", invoiceNo) && Ui.Click(main, "Detay"),
+                () => Ui.Select(main, "Fatura", invoiceNo) && Ui.Click(main, "Detay"),
                 () => Ready(d = Ui.Open<DossierForm>()) && Tabs(d) == "Kayıt bilgileri,Kalemler" && Records(d).Any(r => Json.Text(r, "field") == "Genel toplam ₺" && Json.Text(r, "value") == "3.600,00")
                     && Records(d).Any(r => Json.Text(r, "field") == "Durum" && Json.Text(r, "value") == "Kısmi ödeme") && Cards(d).Contains("Kalan: 2.600,00 ₺") && Ui.All(d).Any(b => b is Button && b.Text == "Cari: Öz Yakıt Ltd. ↗") && Tab(d, "Kalemler"),
                 () => Ready(d) && Json.Text(Records(d)[0], "product_name") == "Antrasit" && !Ui.Get<DataGridView>(d, "grid").Columns["Açıklama"].Visible && Ui.Click(d, "Tüm sütunlar"),
@@ -94,7 +93,7 @@ namespace JalvaRio.Tests
             using var s = Arrange(); MainForm main = null; DossierForm d = null, shipment = null;
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
                 () => Ui.Click(main, "Araç / Şoför"),
-                () => Sel(main, "Plaka", "34 KMR 01") && Ui.Click(main, "Detay"),
+                () => Ui.Select(main, "Plaka", "34 KMR 01") && Ui.Click(main, "Detay"),
                 () => Ready(d = Ui.Open<DossierForm>()) && Tabs(d) == "Kayıt bilgileri,Seferler / sevkiyatlar" && Cards(d).Contains("Taşınan: 10,000 ton") && Tab(d, "Seferler / sevkiyatlar"),
                 () => Ready(d) && Records(d).Count == 1 && (Ui.Get<TextBox>(d, "search").Text = "yok böyle") != null && Ui.Click(d, "Kayıtları getir"),
                 () => Ready(d) && Records(d).Count == 0 && Ui.Get<Label>(d, "note").Text.Contains("Bu aralıkta kayıt bulunamadı.") && Ui.Click(d, "Tüm dönemler"),

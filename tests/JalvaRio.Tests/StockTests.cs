@@ -43,7 +43,6 @@ namespace JalvaRio.Tests
             File.Delete(csv);
         }
 
-        static bool Pick(MainForm m, string column, string text) => Ui.Table(m) is { } t && t.Columns.Contains(column) && Ui.Select(m, column, text);
         // the top row has the status; selects it by a left column
         static bool Top(MainForm m, string status) => Ui.Table(m) is { } t && t.Columns.Contains("Durum") && t.Rows.Count > 0 && t.Rows[0]["Durum"].Equals(status) && Ui.Select(m, "Talep eden", "Ayşe Kaya");
         // Yenile with a far-right cell selected (grid scrolled sideways): the grid, emptied until the rows come, must paint (mono kept its scroll column index)
@@ -65,11 +64,11 @@ namespace JalvaRio.Tests
             Func<string, Row> move = type => Moves(sf).FirstOrDefault(m => Json.Text(m, "source_type") == type);
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
                 () => Ui.Click(main, "Depo / Saha"),
-                () => Pick(main, "Depo / Saha", "Merkez Depo") && Ui.Click(main, "Stok Transferi"),
+                () => Ui.Select(main, "Depo / Saha", "Merkez Depo") && Ui.Click(main, "Stok Transferi"),
                 () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "product_id", "Kriko Kömür", "from_warehouse_id", "Merkez Depo", "to_warehouse_id", "Saha 2", "quantity", "11", "reason", "Sahaya") && Ui.Click(f, "Kaydet"),
                 () => Ui.Texts(f).Contains("Yetersiz stok: Merkez Depo deposunda 10 Ton var; 11 Ton düşülemez.") && Ui.Fill(f, "quantity", "4") && Ui.Click(f, "Kaydet"),
                 () => Idle(main) && Ui.Click(main, "Kömür / Stok"),
-                () => Pick(main, "Kömür", "Kriko Kömür") && Ui.Click(main, "Stok / Hareketler"),
+                () => Ui.Select(main, "Kömür", "Kriko Kömür") && Ui.Click(main, "Stok / Hareketler"),
                 () => (sf = Ui.Open<StockForm>()) != null && Idle(sf) && Balance(sf, "Merkez Depo") == 6 && Balance(sf, "Saha 2") == 4,
                 () => Is(move("shipment"), "_target_entity", "shipment", "_target_id", sh, "document_no", no, "contact_name", "Kaya İnşaat", "quantity", 20)
                     && Is(move("purchase"), "_target_entity", "invoice", "quantity", 30) && Is(move("transfer"), "_target_entity", ""));
@@ -81,7 +80,7 @@ namespace JalvaRio.Tests
             using var s = new Stand().Company(); var (sh, no) = Goods(s); MainForm main = null; EditForm f = null; Form shown = null;
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
                 () => Ui.Click(main, "Satış / Sevkiyat"),
-                () => Pick(main, "Sevkiyat", no) && Ui.Click(main, "Düzeltme Talebi"),
+                () => Ui.Select(main, "Sevkiyat", no) && Ui.Click(main, "Düzeltme Talebi"),
                 () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "tare_kg", "12000", "reason", "Dara yanlış") && Ui.Click(f, "Kaydet"),
                 () => Idle(main) && Json.Number(Json.Get(s.Call("v10_bootstrap", Json.Obj())["data"], "dashboard"), "pending_approvals") == 1 && Ui.Click(main, "Düzeltme Onayları"),
                 () => Top(main, "Bekliyor") && Ui.Click(main, "Karar Ver"),

@@ -102,6 +102,8 @@ namespace JalvaRio.Tests
         /// <summary>The message shown in a dialog's labels (EditForm's error line, LoginForm's message).</summary>
         public static string Texts(Control root) => string.Join("\n", All(root).OfType<Label>().Select(l => l.Text));
         public static DataTable Table(MainForm main) => Get<DataGridView>(main, "grid").DataSource as DataTable;
+        /// <summary>The grid's row whose column has the text; null until a list with that column is bound.</summary>
+        public static DataRow Row(MainForm main, string column, string text) => Table(main) is { } t && t.Columns.Contains(column) ? t.Rows.Cast<DataRow>().FirstOrDefault(r => Convert.ToString(r[column]) == text) : null;
         /// <summary>A mono MessageBox is a Form whose text sits in a private field; Answer clicks one of its buttons.</summary>
         public static Form MessageBox() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name.Contains("MessageBox"));
         public static string MessageText(Form box) => Convert.ToString(box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box));
@@ -109,7 +111,7 @@ namespace JalvaRio.Tests
         /// <summary>Selects the grid row whose column has the text, as a user's click would.</summary>
         public static bool Select(MainForm main, string column, string text)
         {
-            var grid = Get<DataGridView>(main, "grid");
+            var grid = Get<DataGridView>(main, "grid"); if (!grid.Columns.Contains(column)) return false; // until the clicked list is bound
             var row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => Convert.ToString(r.Cells[column].FormattedValue) == text);
             if (row == null) return false; grid.ClearSelection(); grid.CurrentCell = row.Cells[column]; row.Selected = true; return true;
         }
