@@ -8,7 +8,6 @@ namespace ErpServer
     public sealed partial class Erp
     {
         static readonly Dictionary<string, string> CardTables = new Dictionary<string, string> { ["contact"] = "contacts", ["product"] = "products", ["warehouse"] = "warehouses", ["vehicle"] = "vehicles", ["account"] = "accounts", ["instrument"] = "instruments" };
-        static string CardName(string entity, Dictionary<string, object> row) { return S(row, entity == "vehicle" ? "plate" : entity == "instrument" ? "number" : "name"); }
 
         [Act("v10_save")]
         static object SaveCard(Ctx c)
@@ -18,7 +17,7 @@ namespace ErpServer
             var data = c.Data; int id = c.Id;
             var row = id == 0 ? Add(c, table, entity == "instrument" ? Obj() : entity == "product" ? Obj("active", 1, "track_stock", 1) : Obj("active", 1)) : Need(c, table, id);
             foreach (var pair in data) row[pair.Key] = pair.Key == "active" || pair.Key.EndsWith("_id") ? I(data, pair.Key) : pair.Value is string text ? text.Trim() : pair.Value;
-            Audit(c, id == 0 ? "create" : "update", entity, I(row, "id"), CardName(entity, row));
+            Audit(c, id == 0 ? "create" : "update", entity, I(row, "id"), S(row, DossierKinds[entity][2]));
             return Obj("id", I(row, "id"));
         }
 
@@ -90,7 +89,7 @@ namespace ErpServer
             var row = Need(c, table, id); string key = entity + "_id";
             bool used = c.T.Tables.Where(t => t.Key != "audit").SelectMany(t => t.Value).Any(r => r != row && r.Any(p => p.Key.EndsWith(key) && I(r, p.Key) == id));
             if (used) row["active"] = 0; else c.T[table].Remove(row);
-            Audit(c, used ? "archive" : "delete", entity, id, CardName(entity, row) + (used ? " · başka kayıtlarda kullanıldığı için pasife alındı" : ""));
+            Audit(c, used ? "archive" : "delete", entity, id, S(row, DossierKinds[entity][2]) + (used ? " · başka kayıtlarda kullanıldığı için pasife alındı" : ""));
             return Obj("data", Obj("archived", used));
         }
     }

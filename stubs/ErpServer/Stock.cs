@@ -9,7 +9,7 @@ namespace ErpServer
     public sealed partial class Erp
     {
         // The record a move of a document stands for, as DossierForm opens it: purchases are invoices of kind purchase.
-        static readonly Dictionary<string, string[]> MoveSources = new Dictionary<string, string[]> { ["purchase"] = new[] { "invoice", "invoices", "number" }, ["invoice"] = new[] { "invoice", "invoices", "number" }, ["shipment"] = new[] { "shipment", "shipments", "shipment_no" }, ["weighing"] = new[] { "weighing", "weighings", "slip_no" } };
+        static readonly Dictionary<string, string[]> MoveSources = new Dictionary<string, string[]> { ["purchase"] = new[] { "invoice", "invoices", "number" }, ["invoice"] = new[] { "invoice", "invoices", "number" }, ["shipment"] = new[] { "shipment", "shipments", "shipment_no" } };
 
         [Act("v10_stock_detail")]
         static object StockDetail(Ctx c)
