@@ -10,9 +10,9 @@ namespace ErpServer
         [Act("v10_document")]
         static object DocumentAct(Ctx c)
         {
-            string entity = S(c.Body, "entity"), from = Has(c.Body, "from") ? S(c.Body, "from") : "2000-01-01", to = Has(c.Body, "to") ? S(c.Body, "to") : Today();
+            string entity = S(c.Body, "entity");
             if (entity != "contact" && entity != "invoice") throw new ErpError("Bu kayıt için belge hazırlanamaz.");
-            if (string.CompareOrdinal(from, to) > 0) throw new ErpError("Başlangıç tarihi bitiş tarihinden sonra olamaz.");
+            var (from, to) = Range(c);
             var rec = DossierRecord(c, entity, c.Id); int contactId = entity == "contact" ? c.Id : I(rec, "contact_id"); var contact = Find(c, "contacts", contactId);
             var data = Obj("entity", entity, "id", c.Id, "can_manage_logo", S(c.U, "role") == "owner",
                 "company", Obj("company_title", c.T.Name, "address", "", "phone", "", "email", "", "tax_office", "", "tax_no", "", "logo", c.T.Logo),

@@ -56,7 +56,7 @@ namespace ErpServer
         public static Row ContactStatement(Ctx c, int contactId, string from, string to)
         {
             var all = ContactMovements(c, contactId); decimal opening = N(Find(c, "contacts", contactId), "opening_balance") + all.Where(r => string.CompareOrdinal(S(r, "date"), from) < 0).Sum(r => N(r, "debit") - N(r, "credit")), balance = opening;
-            var rows = all.Where(r => string.CompareOrdinal(S(r, "date"), from) >= 0 && string.CompareOrdinal(S(r, "date"), to) <= 0).ToList();
+            var rows = all.Where(r => InRange(S(r, "date"), from, to)).ToList();
             foreach (var r in rows) { r.Remove("_order"); r["balance"] = balance += N(r, "debit") - N(r, "credit"); }
             return Obj("from", from, "to", to, "row_count", rows.Count, "opening", opening, "debit", rows.Sum(r => N(r, "debit")), "credit", rows.Sum(r => N(r, "credit")), "closing", balance, "rows", rows);
         }
@@ -78,12 +78,11 @@ namespace ErpServer
         [Act("v10_dossier")]
         static object DossierAct(Ctx c)
         {
-            string kind = S(c.Body, "entity"), from = Has(c.Body, "from") ? S(c.Body, "from") : "2000-01-01", to = Has(c.Body, "to") ? S(c.Body, "to") : Today(), q = S(c.Body, "q").Trim(), mode = S(c.Body, "mode");
-            if (string.CompareOrdinal(from, to) > 0) throw new ErpError("Başlangıç tarihi bitiş tarihinden sonra olamaz.");
+            string kind = S(c.Body, "entity"), q = S(c.Body, "q").Trim(), mode = S(c.Body, "mode"); var (from, to) = Range(c);
             int id = c.Id; var rec = new Row(DossierRecord(c, kind, id)); string title = S(rec, DossierKinds[kind][2]);
             var cards = new List<Row>(); var links = new List<Row>(); var sections = new List<Row> { Obj("key", "details", "label", "Kayıt bilgileri") };
             string columns = "field|Alan;value|Değer", summary = "", note = "", range = DateTime.ParseExact(from, "yyyy-MM-dd", null).ToString("dd.MM.yyyy") + " – " + DateTime.ParseExact(to, "yyyy-MM-dd", null).ToString("dd.MM.yyyy");
-            List<Row> rows = null; Func<Row, bool> inRange = r => string.CompareOrdinal(S(r, "date"), from) >= 0 && string.CompareOrdinal(S(r, "date"), to) <= 0;
+            List<Row> rows = null; Func<Row, bool> inRange = r => InRange(S(r, "date"), from, to);
             foreach (var pair in rec) { string[] r; if (DossierRefs.TryGetValue(pair.Key, out r) && r[1] != "" && I(rec, pair.Key) > 0 && Find(c, r[0], I(rec, pair.Key)) != null) links.Add(Obj("label", r[2] + ": " + NameOf(c, r[0], pair.Value, r[3]), "entity", r[1], "id", I(rec, pair.Key))); }
             if (kind is "approval" or "audit") { string e = S(rec, kind == "audit" ? "entity" : "entity_type"); if (e == "purchase") e = "invoice"; if (DossierKinds.ContainsKey(e) && I(rec, "entity_id") > 0) links.Add(Obj("label", "İlgili kayıt #" + I(rec, "entity_id"), "entity", e, "id", I(rec, "entity_id"))); }
             switch (kind)
@@ -101,7 +100,7 @@ namespace ErpServer
                     break;
                 case "account":
                     var moves = Transactions(c).Where(t => I(t, "account_id") == id).OrderBy(t => DayOf(t, "tx_date"), StringComparer.Ordinal).ThenBy(t => I(t, "id")).ToList(); decimal bal = N(rec, "opening_balance") + moves.Where(t => string.CompareOrdinal(DayOf(t, "tx_date"), from) < 0).Sum(AccountEffect);
-                    var ledger = moves.Where(t => string.CompareOrdinal(DayOf(t, "tx_date"), from) >= 0 && string.CompareOrdinal(DayOf(t, "tx_date"), to) <= 0).Select(t => Pointing(Obj("date", DayOf(t, "tx_date"), "type", S(t, "type"), "contact_name", NameOf(c, "contacts", Get(t, "contact_id")), "description", S(t, "description"), "category_name", NameOf(c, "categories", Get(t, "category_id")), "incoming", Math.Max(0, AccountEffect(t)), "outgoing", Math.Max(0, -AccountEffect(t)), "balance", bal += AccountEffect(t)), "transaction", t["id"])).ToList();
+                    var ledger = moves.Where(t => InRange(DayOf(t, "tx_date"), from, to)).Select(t => Pointing(Obj("date", DayOf(t, "tx_date"), "type", S(t, "type"), "contact_name", NameOf(c, "contacts", Get(t, "contact_id")), "description", S(t, "description"), "category_name", NameOf(c, "categories", Get(t, "category_id")), "incoming", Math.Max(0, AccountEffect(t)), "outgoing", Math.Max(0, -AccountEffect(t)), "balance", bal += AccountEffect(t)), "transaction", t["id"])).ToList();
                     rec["balance"] = AccountBalance(c, id); sections.Add(Obj("key", "ledger", "label", "Hesap hareketleri"));
                     cards.AddRange(new[] { DossierCard("Güncel bakiye", AccountBalance(c, id)), DossierCard("Dönem girişi", ledger.Sum(r => N(r, "incoming"))), DossierCard("Dönem çıkışı", ledger.Sum(r => N(r, "outgoing"))), DossierCard("Hareket sayısı", ledger.Count, "adet") });
                     if (mode == "ledger") { rows = ledger; columns = "date|Tarih;type|İşlem;contact_name|Cari;description|Açıklama;category_name|Kategori;incoming|Giriş ₺|n;outgoing|Çıkış ₺|n;balance|Bakiye ₺|n"; summary = "Dönem girişi " + Tl(ledger.Sum(r => N(r, "incoming"))) + " ₺ · Dönem çıkışı " + Tl(ledger.Sum(r => N(r, "outgoing"))) + " ₺ · Dönem sonu bakiye " + Tl(bal) + " ₺"; }

@@ -58,6 +58,14 @@ namespace ErpServer
         /// <summary>A weight in a product's unit: tons for Ton (or no unit), kg for Kg.</summary>
         public static bool InTons(Dictionary<string, object> product) { return S(product, "unit") is "" or "Ton"; }
         public static decimal FromTons(Dictionary<string, object> product, decimal ton) { return S(product, "unit") == "Kg" ? ton * 1000m : ton; }
+        /// <summary>A request's from/to (from 2000 up to today when not given); a start after the end is refused.</summary>
+        public static (string from, string to) Range(Ctx c)
+        {
+            string from = Has(c.Body, "from") ? S(c.Body, "from") : "2000-01-01", to = Has(c.Body, "to") ? S(c.Body, "to") : Today();
+            if (string.CompareOrdinal(from, to) > 0) throw new ErpError("Başlangıç tarihi bitiş tarihinden sonra olamaz.");
+            return (from, to);
+        }
+        public static bool InRange(string date, string from, string to) { return string.CompareOrdinal(date, from) >= 0 && string.CompareOrdinal(date, to) <= 0; }
         public static bool Live(Dictionary<string, object> r) { return S(r, "status") != "cancelled" && I(r, "cancelled") != 1; }
         public static IEnumerable<Dictionary<string, object>> Transactions(Ctx c) { return c.T["transactions"].Where(Live); }
 
