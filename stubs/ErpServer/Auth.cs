@@ -48,7 +48,7 @@ namespace ErpServer
             var dashboard = Obj("today_shipments", todays.Count, "today_ton", todays.Sum(s => N(s, "quantity_ton")), "month_ton", shipments.Where(s => S(s, "shipment_date").StartsWith(month)).Sum(s => N(s, "quantity_ton")),
                 "today_sales_ex_vat", todays.Sum(s => N(s, "sale_subtotal")), "receivable", c.T["contacts"].Select(k => ContactBalance(c, I(k, "id"))).Where(b => b > 0).Sum(),
                 "cash", c.T["accounts"].Where(a => I(a, "active") == 1 && S(a, "currency") is "" or "TRY" or "TL").Sum(a => AccountBalance(c, I(a, "id"))), "pending_approvals", c.T["approvals"].Count(a => S(a, "status") == "pending"));
-            var recent = RowsOf(c, "shipments").Where(Live).OrderByDescending(s => S(s, "shipment_date")).ThenByDescending(s => I(s, "id")).Take(12).ToList();
+            var recent = shipments.OrderByDescending(s => S(s, "shipment_date")).ThenByDescending(s => I(s, "id")).Take(12).Select(s => ShipmentRow(c, s)).ToList();
             return Obj("data", Obj("user", user, "dashboard", dashboard, "recent_shipments", recent));
         }
     }

@@ -144,9 +144,13 @@ namespace ErpServer
         [Rows("shipments")]
         static IEnumerable<Dictionary<string, object>> ShipmentRows(Ctx c)
         {
-            return c.T["shipments"].AsEnumerable().Reverse().Select(s => { var r = new Dictionary<string, object>(s); r["contact_name"] = NameOf(c, "contacts", s["contact_id"]); r["product_name"] = NameOf(c, "products", s["product_id"]);
-                r["source_supplier_name"] = NameOf(c, "contacts", Get(s, "source_supplier_contact_id")); r["carrier_name"] = NameOf(c, "contacts", Get(s, "carrier_contact_id")); r["warehouse_name"] = NameOf(c, "warehouses", Get(s, "warehouse_id"));
-                r["plate"] = NameOf(c, "vehicles", Get(s, "vehicle_id"), "plate"); r["paid_total"] = Paid(c, "shipment_id", I(s, "id")); return r; });
+            return c.T["shipments"].AsEnumerable().Reverse().Select(s => ShipmentRow(c, s));
+        }
+        static Dictionary<string, object> ShipmentRow(Ctx c, Dictionary<string, object> s)
+        {
+            var r = new Dictionary<string, object>(s); r["contact_name"] = NameOf(c, "contacts", s["contact_id"]); r["product_name"] = NameOf(c, "products", s["product_id"]);
+            r["source_supplier_name"] = NameOf(c, "contacts", Get(s, "source_supplier_contact_id")); r["carrier_name"] = NameOf(c, "contacts", Get(s, "carrier_contact_id")); r["warehouse_name"] = NameOf(c, "warehouses", Get(s, "warehouse_id"));
+            r["plate"] = NameOf(c, "vehicles", Get(s, "vehicle_id"), "plate"); r["paid_total"] = Paid(c, "shipment_id", I(s, "id")); return r;
         }
 
         // ---- weighings ----
