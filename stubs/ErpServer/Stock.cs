@@ -29,7 +29,7 @@ namespace ErpServer
                 var document = source == null ? null : Find(c, source[1], I(m, "source_id"));
                 var row = Obj("id", I(m, "id"), "move_date", S(m, "move_date"), "warehouse_id", I(m, "warehouse_id"), "warehouse_name", NameOf(c, "warehouses", m["warehouse_id"]), "direction", S(m, "direction"), "quantity", N(m, "quantity"),
                     "source_type", S(m, "source_type"), "stock_effect", I(m, "stock_effect"), "document_no", Has(m, "document_no") || document == null ? S(m, "document_no") : S(document, source[2]),
-                    "contact_name", NameOf(c, "contacts", Has(m, "contact_id") || document == null ? Get(m, "contact_id") : Get(document, "contact_id")), "description", S(m, "reason"));
+                    "contact_name", NameOf(c, "contacts", I(m, "contact_id") > 0 || document == null ? Get(m, "contact_id") : Get(document, "contact_id")), "description", S(m, "reason"));
                 if (document != null) { row["_target_entity"] = source[0]; row["_target_id"] = I(document, "id"); }
                 return row;
             }).ToList();
