@@ -64,7 +64,7 @@ namespace ErpServer
             {
                 data["role_templates"] = RoleTemplates.ToDictionary(p => p.Key, p => (object)Obj("label", p.Value[0], "perms", p.Value.Skip(1).ToList()));
                 data["permission_catalog"] = PermissionCatalog;
-                var user = c.Erp.Users.FirstOrDefault(u => I(u, "id") == I(c.Body, "user_id") && I(u, "tenant_id") == c.T.Id);
+                var user = CompanyUsers(c).FirstOrDefault(u => I(u, "id") == I(c.Body, "user_id"));
                 data["current_permissions"] = user == null ? new List<string>() : Get(user, "permissions");
             }
             return Obj("data", data);

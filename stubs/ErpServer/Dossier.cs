@@ -33,7 +33,7 @@ namespace ErpServer
         public static Row DossierRecord(Ctx c, string kind, int id)
         {
             if (!DossierKinds.ContainsKey(kind)) throw new ErpError("Kayıt türü tanımlı değil: " + kind);
-            var row = kind == "user" ? c.Erp.Users.FirstOrDefault(u => I(u, "id") == id && I(u, "tenant_id") == c.T.Id) : Find(c, DossierKinds[kind][0], id);
+            var row = kind == "user" ? CompanyUsers(c).FirstOrDefault(u => I(u, "id") == id) : Find(c, DossierKinds[kind][0], id);
             return row ?? throw new ErpError("Kayıt bulunamadı.", 404);
         }
         static string Tl(decimal v) => v.ToString("N2", Turkish);
