@@ -34,13 +34,14 @@ namespace ErpServer
             return p.Trim() == q.Trim();
         }
 
+        // tons follow gross and tare: a weighing's or a weighed shipment's quantity_ton is not a field to correct
         [Act("v10_change_request")]
         static object ChangeRequest(Ctx c)
         {
             string entity = S(c.Body, "entity"), reason = S(c.Body, "reason").Trim(); var record = Corrected(c, entity, c.Id);
             if (!Live(record)) throw new ErpError("İptal edilmiş kayıt için düzeltme istenemez.");
             if (reason.Length == 0) throw new ErpError("Düzeltme gerekçesi zorunludur.");
-            var payload = Map(Get(c.Body, "payload")).Where(p => CorrectionKeys.Contains(p.Key) && !(entity == "weighing" && p.Key == "quantity_ton") && !Same(Get(record, p.Key), p.Value)).ToDictionary(p => p.Key, p => p.Value is string text ? (object)text.Trim() : p.Value);
+            var payload = Map(Get(c.Body, "payload")).Where(p => CorrectionKeys.Contains(p.Key) && !((entity == "weighing" || N(record, "net_kg") > 0) && p.Key == "quantity_ton") && !Same(Get(record, p.Key), p.Value)).ToDictionary(p => p.Key, p => p.Value is string text ? (object)text.Trim() : p.Value);
             if (payload.Count == 0) throw new ErpError("İstenen değerler kayıttakilerle aynı; düzeltilecek bir alan yok.");
             Recomputed(c, entity, record, payload, false);
             var old = payload.Keys.ToDictionary(k => k, k => Get(record, k));

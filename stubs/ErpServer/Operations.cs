@@ -49,10 +49,12 @@ namespace ErpServer
         static void Pay(Ctx c, string type, string key, Dictionary<string, object> doc, int accountId, decimal amount, string date, string description)
         {
             if (amount <= 0) throw new ErpError("Tutar sıfırdan büyük olmalı.");
-            if (accountId == 0 || Find(c, "accounts", accountId) == null) throw new ErpError(type == "collection" ? "Tahsilat için kasa / banka hesabı seçin." : "Ödeme için kasa / banka hesabı seçin.");
+            NeedAccount(c, type, accountId);
             Add(c, "transactions", Obj("tx_date", date.Length > 0 ? date : Today(), "type", type, "account_id", accountId, "contact_id", I(doc, "contact_id"), "category_id", 0, "amount", amount,
                 "currency", Currency(c, accountId), "description", description, "invoice_id", key == "invoice_id" ? I(doc, "id") : 0, "shipment_id", key == "shipment_id" ? I(doc, "id") : 0, "cancelled", 0));
         }
+        /// <summary>Refuses a payment without an existing account; called before a document is stored, so a refused request stores nothing.</summary>
+        static void NeedAccount(Ctx c, string type, int accountId) { if (accountId == 0 || Find(c, "accounts", accountId) == null) throw new ErpError(type == "collection" ? "Tahsilat için kasa / banka hesabı seçin." : "Ödeme için kasa / banka hesabı seçin."); }
         static string Currency(Ctx c, int accountId) { string cur = NameOf(c, "accounts", accountId, "currency"); return cur.Length > 0 ? cur : "TRY"; }
         static Dictionary<string, object> Product(Ctx c, Dictionary<string, object> doc) { return Find(c, "products", I(doc, "product_id")) ?? throw new ErpError("Kömür / ürün seçin."); }
 
@@ -73,6 +75,7 @@ namespace ErpServer
             if (price < 0 || rate < 0 || paid < 0) throw new ErpError("Tutarlar negatif olamaz.");
             decimal sub = R2(quantity * price), vat = R2(sub * rate / 100m);
             if (paid > sub + vat) throw new ErpError("Peşin tutar, belge toplamından büyük olamaz.");
+            if (paid > 0) NeedAccount(c, buying ? "payment" : "collection", I(data, "account_id"));
             if (!Has(inv, "number")) inv["number"] = NextNo(c, "invoices", "number", purchase ? "ALS" : buying ? "AFT" : "SFT");
             if (!purchase) inv.Remove("document_type"); else if (!Has(inv, "document_type")) inv["document_type"] = "invoice";
             inv["net_kg"] = net; inv["subtotal"] = sub; inv["discount_total"] = 0m; inv["vat_total"] = vat; inv["grand_total"] = sub + vat; inv["status"] = "open"; inv["record_source"] = purchase ? "Mal kabul" : "Fatura";
@@ -133,7 +136,7 @@ namespace ErpServer
             decimal paid = N(data, "paid_amount"); if (paid < 0) throw new ErpError("Tutarlar negatif olamaz.");
             ComputeShipment(c, s);
             if (paid > N(s, "grand_total")) throw new ErpError("Peşin tahsilat, sevkiyat toplamından büyük olamaz.");
-            if (paid > 0 && (I(s, "account_id") == 0 || Find(c, "accounts", I(s, "account_id")) == null)) throw new ErpError("Tahsilat için kasa / banka hesabı seçin.");
+            if (paid > 0) NeedAccount(c, "collection", I(s, "account_id"));
             if (!Has(s, "shipment_no")) s["shipment_no"] = NextNo(c, "shipments", "shipment_no", "SVK");
             Add(c, "shipments", s); Audit(c, "create", "shipment", I(s, "id"), S(s, "shipment_no") + (paid > 0 ? " · peşin " + paid.ToString("0.##") : ""));
             if (paid > 0) Pay(c, "collection", "shipment_id", s, I(s, "account_id"), paid, S(s, "shipment_date"), "Peşin · " + S(s, "shipment_no"));
