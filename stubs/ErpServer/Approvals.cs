@@ -48,7 +48,7 @@ namespace ErpServer
             var approval = Add(c, "approvals", Obj("entity_type", entity, "entity_id", c.Id, "reason", reason, "old_snapshot_json", Json.Serialize(old), "payload_json", Json.Serialize(payload),
                 "status", "pending", "requester_name", c.UserName, "reviewer_name", "", "review_note", "", "reviewed_at", ""));
             Audit(c, "request_edit", entity, c.Id, "Düzeltme talebi #" + I(approval, "id") + ": " + string.Join(", ", payload.Select(p => p.Key + " " + Convert.ToString(old[p.Key], CultureInfo.InvariantCulture) + " → " + Convert.ToString(p.Value, CultureInfo.InvariantCulture))) + " · " + reason);
-            return Obj("id", I(approval, "id"));
+            return Obj();
         }
 
         [Act("v10_approval_review")]
@@ -67,7 +67,7 @@ namespace ErpServer
             }
             approval["status"] = decision == "approve" ? "approved" : "rejected"; approval["reviewer_name"] = c.UserName; approval["review_note"] = S(c.Body, "note").Trim(); approval["reviewed_at"] = Now();
             Audit(c, decision, entity, id, "Düzeltme talebi #" + c.Id + (decision == "approve" ? " onaylandı" : " reddedildi") + (Has(approval, "review_note") ? " · " + S(approval, "review_note") : ""));
-            return Obj("id", c.Id, "status", approval["status"]);
+            return Obj();
         }
 
         [Rows("approvals")]

@@ -15,7 +15,7 @@ namespace ErpServer
             string entity = S(c.Body, "entity"), table;
             if (!CardTables.TryGetValue(entity, out table)) throw new ErpError("Kayıt türü tanımlı değil: " + entity);
             var data = c.Data; int id = c.Id;
-            var row = id == 0 ? Add(c, table, entity == "instrument" ? Obj() : entity == "product" ? Obj("active", 1, "track_stock", 1) : Obj("active", 1)) : Need(c, table, id);
+            var row = id == 0 ? Add(c, table, entity == "instrument" ? Obj() : Obj("active", 1)) : Need(c, table, id);
             foreach (var pair in data) row[pair.Key] = pair.Key == "active" || pair.Key.EndsWith("_id") ? I(data, pair.Key) : pair.Value is string text ? text.Trim() : pair.Value;
             Audit(c, id == 0 ? "create" : "update", entity, I(row, "id"), S(row, DossierKinds[entity][2]));
             return Obj("id", I(row, "id"));
@@ -39,7 +39,7 @@ namespace ErpServer
         /// <summary>The product list's Durum: Pasif for an archived card, Kritik below its minimum, Stok yok at zero, else Hazır.</summary>
         public static string StockState(Dictionary<string, object> product, decimal stock)
         {
-            return I(product, "active") == 0 ? "Pasif" : Has(product, "track_stock") && I(product, "track_stock") == 0 ? "Takip dışı" : stock <= 0 ? "Stok yok" : stock < N(product, "min_stock") ? "Kritik" : "Hazır";
+            return I(product, "active") == 0 ? "Pasif" : stock <= 0 ? "Stok yok" : stock < N(product, "min_stock") ? "Kritik" : "Hazır";
         }
 
         [Rows("vehicles")]
@@ -83,14 +83,14 @@ namespace ErpServer
                 var inv = Find(c, "invoices", I(tx, "invoice_id")); if (inv != null) Settle(c, inv);
                 var sh = Find(c, "shipments", I(tx, "shipment_id")); if (sh != null) Settle(c, sh, "shipment_id");
                 Audit(c, "delete", "transaction", id, S(tx, "description").Length > 0 ? S(tx, "description") : S(tx, "type") + " " + N(tx, "amount"));
-                return Obj("data", Obj("deleted", true));
+                return Obj();
             }
             if (!CardTables.TryGetValue(entity, out table)) throw new ErpError("Kayıt türü tanımlı değil: " + entity);
             var row = Need(c, table, id); string key = entity + "_id";
             bool used = c.T.Tables.Where(t => t.Key != "audit").SelectMany(t => t.Value).Any(r => r != row && r.Any(p => p.Key.EndsWith(key) && I(r, p.Key) == id));
             if (used) row["active"] = 0; else c.T[table].Remove(row);
             Audit(c, used ? "archive" : "delete", entity, id, S(row, DossierKinds[entity][2]) + (used ? " · başka kayıtlarda kullanıldığı için pasife alındı" : ""));
-            return Obj("data", Obj("archived", used));
+            return Obj();
         }
     }
 }

@@ -39,7 +39,7 @@ namespace ErpServer
             if (!png && !jpeg) throw new ErpError("Logo PNG veya JPEG olmalı.");
             if (bytes.Length > 1048576) throw new ErpError("Logo en fazla 1 MB olabilir.");
             c.T.Logo = logo; Audit(c, "update", "company", c.T.Id, "Firma logosu değiştirildi");
-            return Obj("data", Obj("logo", logo));
+            return Obj();
         }
     }
 }

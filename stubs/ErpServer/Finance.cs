@@ -19,7 +19,7 @@ namespace ErpServer
             if (!Has(t, "tx_date")) t["tx_date"] = Today();
             t["amount"] = N(t, "amount"); t["currency"] = Currency(c, I(t, "account_id")); t["invoice_id"] = 0; t["shipment_id"] = 0; t["cancelled"] = 0;
             Add(c, "transactions", t); Audit(c, "create", "transaction", I(t, "id"), TxLabel(type) + " " + N(t, "amount").ToString("0.##"));
-            return Obj("id", I(t, "id"));
+            return Obj();
         }
         static string TxLabel(string type) { return type == "collection" ? "Tahsilat" : type == "payment" ? "Ödeme" : type == "income" ? "Gelir" : type == "expense" ? "Gider" : type; }
 
@@ -40,7 +40,7 @@ namespace ErpServer
             if (amount > remaining) throw new ErpError("Tutar, kalan tutardan (" + remaining.ToString("N2", Turkish) + " ₺) büyük olamaz.");
             Pay(c, S(inv, "kind") == "purchase" ? "payment" : "collection", "invoice_id", inv, I(c.Body, "account_id"), amount, S(c.Body, "tx_date"), S(c.Body, "description").Trim());
             Settle(c, inv); Audit(c, "payment", S(inv, "kind") == "purchase" ? "purchase" : "invoice", c.Id, S(inv, "number") + " · " + amount.ToString("0.##"));
-            return Obj("id", c.Id, "status", inv["status"]);
+            return Obj();
         }
 
         /// <summary>Cancels an invoice or purchase: its stock moves and its payments no longer count.</summary>
@@ -53,7 +53,7 @@ namespace ErpServer
             foreach (var m in c.T["stock_moves"].Where(m => S(m, "source_type") is "purchase" or "invoice" && I(m, "source_id") == c.Id)) m["stock_effect"] = 0;
             foreach (var t in c.T["transactions"].Where(t => I(t, "invoice_id") == c.Id)) t["cancelled"] = 1;
             Audit(c, "cancel", S(inv, "kind") == "purchase" ? "purchase" : "invoice", c.Id, S(inv, "number"));
-            return Obj("id", c.Id);
+            return Obj();
         }
 
         /// <summary>Money from one account to another: a transfer_out and a transfer_in row.</summary>
@@ -70,7 +70,7 @@ namespace ErpServer
                 Add(c, "transactions", Obj("tx_date", date, "type", type, "account_id", account, "contact_id", 0, "category_id", 0, "amount", amount, "currency", Currency(c, account),
                     "description", note.Length > 0 ? note : NameOf(c, "accounts", from) + " → " + NameOf(c, "accounts", to), "invoice_id", 0, "shipment_id", 0, "transfer_id", pair, "cancelled", 0));
             Audit(c, "transfer", "account", from, NameOf(c, "accounts", from) + " → " + NameOf(c, "accounts", to) + " · " + amount.ToString("0.##"));
-            return Obj("ok", true);
+            return Obj();
         }
 
         // ---- quotes (one item through the client's form) ----
@@ -92,7 +92,7 @@ namespace ErpServer
             var item = c.T["quote_items"].FirstOrDefault(i => I(i, "quote_id") == id) ?? Add(c, "quote_items", Obj("quote_id", id));
             foreach (var kv in Obj("product_id", I(product, "id"), "description", S(product, "name"), "quantity", quantity, "unit", S(product, "unit"), "unit_price", price, "discount_rate", disc, "vat_rate", rate, "line_total", sub - discount)) item[kv.Key] = kv.Value;
             Audit(c, editing ? "update" : "create", "quote", id, S(q, "number"));
-            return Obj("id", id, "number", q["number"]);
+            return Obj();
         }
 
         [Act("v10_quote_detail")]
@@ -109,7 +109,7 @@ namespace ErpServer
             var q = Need(c, "quotes", c.Id);
             c.T["quotes"].Remove(q); c.T["quote_items"].RemoveAll(i => I(i, "quote_id") == c.Id);
             Audit(c, "delete", "quote", c.Id, S(q, "number"));
-            return Obj("id", c.Id);
+            return Obj();
         }
 
         [Rows("quotes")]

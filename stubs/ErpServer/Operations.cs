@@ -172,7 +172,7 @@ namespace ErpServer
             if (!Has(w, "weigh_date")) w["weigh_date"] = Today();
             ComputeWeighing(c, w); if (!Has(w, "slip_no")) w["slip_no"] = NextNo(c, "weighings", "slip_no", "KNT");
             Add(c, "weighings", w); Audit(c, "create", "weighing", I(w, "id"), S(w, "slip_no"));
-            return Obj("id", I(w, "id"), "slip_no", w["slip_no"]);
+            return Obj();
         }
 
         [Rows("weighings")]

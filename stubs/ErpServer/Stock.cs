@@ -33,7 +33,8 @@ namespace ErpServer
                 if (document != null) { row["_target_entity"] = source[0]; row["_target_id"] = I(document, "id"); }
                 return row;
             }).ToList();
-            return Obj("data", Obj("product", Obj("id", productId, "name", S(product, "name"), "unit", S(product, "unit"), "current_stock", Stock(c, productId), "min_stock", N(product, "min_stock"), "track_stock", Has(product, "track_stock") ? I(product, "track_stock") : 1),
+            // track_stock: StockForm saves only while it is 1, and no product is kept out of stock tracking
+            return Obj("data", Obj("product", Obj("name", S(product, "name"), "unit", S(product, "unit"), "current_stock", Stock(c, productId), "min_stock", N(product, "min_stock"), "track_stock", 1),
                 "balances", balances, "movements", movements, "total", list.Count));
         }
 
@@ -69,9 +70,9 @@ namespace ErpServer
             if (!Has(c.Data, "counted_quantity") || N(c.Data, "counted_quantity") < 0) throw new ErpError("Sayılan miktar sıfır veya daha büyük olmalı.");
             decimal counted = N(c.Data, "counted_quantity"), current = Stock(c, I(product, "id"), I(warehouse, "id")), diff = counted - current;
             if (diff == 0) throw new ErpError("Sayılan miktar mevcut bakiyeyle aynı (" + Qty(current, product) + "); kaydedilecek fark yok.");
-            var move = Move(c, "stock_count", I(product, "id"), I(warehouse, "id"), diff > 0 ? "in" : "out", Math.Abs(diff), reason, date);
+            Move(c, "stock_count", I(product, "id"), I(warehouse, "id"), diff > 0 ? "in" : "out", Math.Abs(diff), reason, date);
             Audit(c, "update", "product", I(product, "id"), "Stok sayımı · " + S(warehouse, "name") + ": " + Qty(current, product) + " → " + Qty(counted, product) + " (fark " + (diff > 0 ? "+" : "") + diff.ToString("0.###", Turkish) + ") · " + reason);
-            return Obj("id", I(move, "id"));
+            return Obj();
         }
 
         [Act("v10_stock_adjust")]
@@ -82,9 +83,9 @@ namespace ErpServer
             if (direction != "in" && direction != "out") throw new ErpError("Giriş veya çıkış seçin.");
             if (quantity <= 0) throw new ErpError("Miktar sıfırdan büyük olmalı.");
             if (direction == "out") Enough(c, product, warehouse, quantity);
-            var move = Move(c, "adjustment", I(product, "id"), I(warehouse, "id"), direction, quantity, reason, date);
+            Move(c, "adjustment", I(product, "id"), I(warehouse, "id"), direction, quantity, reason, date);
             Audit(c, "update", "product", I(product, "id"), (direction == "in" ? "Manuel stok girişi · " : "Manuel stok çıkışı · ") + S(warehouse, "name") + ": " + Qty(quantity, product) + " · " + reason);
-            return Obj("id", I(move, "id"));
+            return Obj();
         }
 
         [Act("v10_stock_transfer")]
@@ -97,10 +98,10 @@ namespace ErpServer
             if (quantity <= 0) throw new ErpError("Miktar sıfırdan büyük olmalı.");
             Enough(c, product, source, quantity);
             string note = reason + " (" + S(source, "name") + " → " + S(target, "name") + ")";
-            var move = Move(c, "transfer", I(product, "id"), I(source, "id"), "out", quantity, note, date);
+            Move(c, "transfer", I(product, "id"), I(source, "id"), "out", quantity, note, date);
             Move(c, "transfer", I(product, "id"), I(target, "id"), "in", quantity, note, date);
             Audit(c, "transfer", "product", I(product, "id"), "Depo transferi · " + S(source, "name") + " → " + S(target, "name") + ": " + Qty(quantity, product) + " · " + reason);
-            return Obj("id", I(move, "id"));
+            return Obj();
         }
     }
 }

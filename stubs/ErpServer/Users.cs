@@ -53,7 +53,7 @@ namespace ErpServer
             user["active"] = S(user, "role") == "owner" || !data.ContainsKey("active") ? 1 : I(data, "active");
             if (password.Length > 0) user["password_hash"] = Hash(password);
             Audit(c, I(c.Body, "id") == 0 ? "create" : "update", "user", id, name + " · " + RoleLabel(role));
-            return Obj("id", id);
+            return Obj();
         }
         static string RoleLabel(string role) { string[] t; return RoleTemplates.TryGetValue(role, out t) ? t[0] : "Özel yetki"; }
     }
