@@ -15,7 +15,7 @@ namespace ErpServer
             string entity = S(c.Body, "entity"), table;
             if (!CardTables.TryGetValue(entity, out table)) throw new ErpError("Kayıt türü tanımlı değil: " + entity);
             var data = c.Data; int id = c.Id;
-            var row = id == 0 ? Add(c, table, entity == "instrument" ? Obj() : Obj("active", 1)) : Need(c, table, id);
+            var row = id == 0 ? Add(c, table, entity == "instrument" ? Obj() : entity == "product" ? Obj("active", 1, "track_stock", 1) : Obj("active", 1)) : Need(c, table, id);
             foreach (var pair in data) row[pair.Key] = pair.Key == "active" || pair.Key.EndsWith("_id") ? I(data, pair.Key) : pair.Value is string text ? text.Trim() : pair.Value;
             Audit(c, id == 0 ? "create" : "update", entity, I(row, "id"), S(row, DossierKinds[entity][2]));
             return Obj("id", I(row, "id"));

@@ -1,7 +1,7 @@
 // Stand-in for the Kömür ERP server: the shared tables and the figures derived from them.
 // Tables of a company (Tenant[name]); every row has id and created_at, numbers are decimal, dates yyyy-MM-dd, flags 1|0:
 //  contacts (name, type customer|supplier|both, tax_office, tax_no, phone, email, address, opening_balance, credit_limit, notes, active)
-//  products (name, sku, barcode, coal_type, origin, unit, buy_price, sell_price, vat_rate, min_stock, active)
+//  products (name, sku, barcode, coal_type, origin, unit, buy_price, sell_price, vat_rate, min_stock, track_stock, active)
 //  warehouses (name, address, active), vehicles (plate, driver_name, driver_phone, carrier_contact_id, capacity_ton, notes, active)
 //  accounts (name, type cash|bank|credit_card, bank_name, iban, currency, opening_balance, active), categories (name, type income|expense)
 //  instruments (kind, direction, contact_id, issue_date, due_date, amount, bank, number, status, description)
