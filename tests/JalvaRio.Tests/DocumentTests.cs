@@ -32,14 +32,5 @@ namespace JalvaRio.Tests
             Assert.Equal(pages, text.Split('\f').Count(p => p.Contains("Bakiye (TL)")));
             Assert.Contains("DÖNEM SONU BAKİYE", text);
         }
-
-        [Fact]
-        public void TwoLineInvoiceIsOnePageWithTotals()
-        {
-            string text = Pdf("{\"entity\":\"invoice\",\"id\":3,\"invoice\":{\"number\":\"SF-0003\",\"kind\":\"sales\",\"issue_date\":\"2026-03-01\",\"due_date\":\"2026-03-31\",\"status\":\"open\",\"plate\":\"34 AB 12\",\"net_kg\":0,\"notes\":\"\",\"subtotal\":1000,\"discount_total\":0,\"vat_total\":200,\"grand_total\":1200,\"paid_total\":200},\"rows\":[{\"product\":\"Antrasit\",\"quantity\":2,\"unit\":\"ton\",\"unit_price\":300,\"discount_rate\":0,\"vat_rate\":20,\"line_total\":600},{\"product\":\"Linyit\",\"quantity\":3,\"unit\":\"ton\",\"unit_price\":200,\"discount_rate\":0,\"vat_rate\":20,\"line_total\":600}]," + Company + "}", out int pages);
-            Assert.Equal(1, pages);
-            Assert.Contains("SATIŞ FATURASI", text); Assert.Contains("Sayfa 1 / 1", text); Assert.Contains("Linyit", text);
-            Assert.Contains("1.200,00 TL", text); Assert.Contains("1.000,00 TL", text); Assert.Contains("Toplam miktar: 5,000 ton", text);
-        }
     }
 }

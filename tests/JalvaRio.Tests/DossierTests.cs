@@ -53,10 +53,12 @@ namespace JalvaRio.Tests
         {
             using var s = Arrange(); MainForm main = null; DossierForm d = null; DocumentPreviewForm f = null; string text = "", raw = ""; var since = DateTime.Now;
             using (var png = new Bitmap(40, 20)) using (var ms = new MemoryStream()) { Graphics.FromImage(png).Clear(Color.Gold); png.Save(ms, System.Drawing.Imaging.ImageFormat.Png); s.Call("v10_document_logo", Json.Obj("logo", Convert.ToBase64String(ms.ToArray()))); }
-            var ledger = Json.Rows(Json.Get(Json.Get(s.Call("v10_dossier", Json.Obj("entity", "account", "id", account, "mode", "ledger")), "data"), "rows"));
-            Assert.Equal(new[] { 5000m, 6000m }, ledger.Select(r => Json.Number(r, "balance")));
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
-                () => Ui.Click(main, "Cariler"),
+                () => Ui.Click(main, "Kasa / Banka"),
+                () => Ui.Select(main, "Hesap", "Merkez Kasa") && Ui.Click(main, "Detay"),
+                () => Ready(d = Ui.Open<DossierForm>()) && Tab(d, "Hesap hareketleri"),
+                () => Ready(d) && string.Join(";", Records(d).Select(r => Json.Number(r, "balance"))) == "5000;6000" && (d.DialogResult = DialogResult.Cancel) != 0,
+                () => Ui.Open<DossierForm>() == null && Ui.Click(main, "Cariler"),
                 () => Ui.Select(main, "Cari", "Öz Yakıt Ltd.") && Ui.Click(main, "Cari Ekstre"),
                 // opening 1000 + shipment 12000 - collection 5000 + invoice 3600 - its payment 1000 = 10600, as the list's balance
                 () => Ready(d = Ui.Open<DossierForm>()) && Tabs(d) == "Kayıt bilgileri,Cari ekstre" && Ui.Get<TabControl>(d, "tabs").SelectedTab.Text == "Cari ekstre"

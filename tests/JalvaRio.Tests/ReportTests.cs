@@ -12,7 +12,7 @@ namespace JalvaRio.Tests
 {
     public class ReportTests
     {
-        static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
+        static string Today => DateTime.Today.ToString("yyyy-MM-dd");
 
         /// <summary>25 t of Kriko Kömür bought at 4.000 and 20 t shipped today at 5.200 (freight 150 / ton, 24.800 collected in cash);
         /// with unknownCost also 10 t of Toz Kömür (no buy price on its card) bought and 5 t shipped at 4.000 (freight 1.000 a trip).</summary>
@@ -36,6 +36,9 @@ namespace JalvaRio.Tests
         static string[] Kpis(MainForm main) => Ui.Get<FlowLayoutPanel>(main, "kpis").Controls.Cast<Control>().Select(c => c.AccessibleName).ToArray();
         static string Cell(object v) => v is decimal d ? d.ToString("0.##", CultureInfo.InvariantCulture) : v is DateTime t ? t.ToString("dd.MM.yyyy") : Convert.ToString(v);
         static string[] Lines(MainForm main) => Ui.Table(main) is DataTable t ? t.Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray.Select(Cell))).ToArray() : new string[0];
+        // a user's click on a KPI card: on the main window its cursor is the hand
+        static bool Card(MainForm main, string caption) => Ui.Get<FlowLayoutPanel>(main, "kpis").Controls.Cast<Control>().FirstOrDefault(c => c.AccessibleName.StartsWith(caption + ":")) is { Cursor: var cursor } card && cursor == Cursors.Hand
+            && main.BeginInvoke(new Action(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(card, new object[] { EventArgs.Empty }))) != null;
         static bool Report(MainForm main, int kind) { Ui.Get<ComboBox>(main, "reportKind").SelectedIndex = kind; return true; }
         // to the last column, as a user scrolls sideways: mono then threw in the grid's OnPaint once the next load unbound it (painted at once here)
         static bool Right(MainForm main) { var g = Ui.Get<DataGridView>(main, "grid"); g.DataSourceChanged += (_, _) => g.Refresh(); g.CurrentCell = g[g.ColumnCount - 1, 0]; return g.HorizontalScrollingOffset > 0; }
@@ -48,7 +51,8 @@ namespace JalvaRio.Tests
                 () => Kpis(main).Length == 6,
                 () => Kpis(main).SequenceEqual(new[] { "Bugün sevkiyat: 1", "Bugün tonaj: 20,00 ton", "Bu ay tonaj: 20,00 ton", "Bugün satış: 104.000,00 ₺", "Toplam alacak: 100.000,00 ₺", "Kasa / Banka · TL: 34.800,00 ₺" })
                     && Lines(main).Single().EndsWith("|Ak Yapı|Kriko Kömür|34 KMR 34|20|104000|124800|3000")
-                    && Ui.Get<List<KeyValuePair<string, decimal>>>(Ui.Get<ShipmentChart>(main, "shipmentChart"), "values").Single() is { Key: "KRİKO KÖMÜR", Value: 20m });
+                    && Ui.Get<List<KeyValuePair<string, decimal>>>(Ui.Get<ShipmentChart>(main, "shipmentChart"), "values").Single() is { Key: "KRİKO KÖMÜR", Value: 20m } && Card(main, "Bugün sevkiyat"),
+                () => Ui.Get<Label>(main, "listTitle").Text == "Satış / Sevkiyat kayıtları" && ((NavigationButton)Ui.Get<Dictionary<string, Button>>(main, "nav")["shipments"]).Selected && Ui.Row(main, "Müşteri", "Ak Yapı") != null);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace JalvaRio.Tests
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
                 () => Ui.Open<LoginForm>() is { } login && Ui.Click(login, "Hesabınız yok mu? Yeni firma hesabı oluşturun"),
                 () => (signUp = Ui.Dialog("Yeni firma hesabı")) != null && Ui.Fill(signUp, "name", "Ayşe Kaya", "company_name", "Kaya Kömür", "email", "ayse@kaya.test", "password", "gizli1234", "password_confirmation", "gizli12345") && Ui.Click(signUp, "Hesabımı oluştur"),
-                () => Ui.Texts(signUp).Contains("Şifreler birbiriyle aynı değil.") && s.Server != null,
+                () => Ui.Texts(signUp).Contains("Şifreler birbiriyle aynı değil."),
                 () => Ui.Fill(signUp, "password_confirmation", "gizli1234") && Ui.Click(signUp, "Hesabımı oluştur"),
                 () => SignedIn(main, "Kaya Kömür\nAyşe Kaya"),
                 () => Ui.Get<System.Collections.Generic.Dictionary<string, Button>>(main, "nav").Values.All(b => b.Visible));

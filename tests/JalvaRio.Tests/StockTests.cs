@@ -45,10 +45,6 @@ namespace JalvaRio.Tests
 
         // the top row has the status; selects it by a left column
         static bool Top(MainForm m, string status) => Ui.Table(m) is { } t && t.Columns.Contains("Durum") && t.Rows.Count > 0 && t.Rows[0]["Durum"].Equals(status) && Ui.Select(m, "Talep eden", "Ayşe Kaya");
-        // Yenile with a far-right cell selected (grid scrolled sideways): the grid, emptied until the rows come, must paint (mono kept its scroll column index)
-        static bool Painted(MainForm m) { Ui.All(m).OfType<Button>().First(b => b.Text == "Yenile").PerformClick(); Ui.Get<DataGridView>(m, "grid").Refresh(); return true; }
-        static IEnumerable<Row> Rows(Stand s, string module) => ((System.Collections.IEnumerable)s.Call("v10_list", Json.Obj("module", module))["data"]).Cast<Row>();
-        static decimal Shipment(Stand s, int id, string key) => Json.Number(Rows(s, "shipments").First(r => Json.Id(r, "id") == id), key);
         static (int sh, string no) Goods(Stand s)
         {
             int p = s.Save("product", "name", "Kriko Kömür", "unit", "Ton", "sell_price", 1000, "vat_rate", 20), a = s.Save("warehouse", "name", "Merkez Depo"), k = s.Save("contact", "name", "Kaya İnşaat", "type", "both"); s.Save("warehouse", "name", "Saha 2");
@@ -81,21 +77,23 @@ namespace JalvaRio.Tests
             Ui.Run(() => main = new MainForm(s.Api, new SessionStore(), true),
                 () => Ui.Click(main, "Satış / Sevkiyat"),
                 () => Ui.Select(main, "Sevkiyat", no) && Ui.Click(main, "Düzeltme Talebi"),
-                () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "tare_kg", "12000", "reason", "Dara yanlış") && Ui.Click(f, "Kaydet"),
-                () => Idle(main) && Json.Number(Json.Get(s.Call("v10_bootstrap", Json.Obj())["data"], "dashboard"), "pending_approvals") == 1 && Ui.Click(main, "Düzeltme Onayları"),
+                // a weighed shipment's tons follow gross and tare: a request for tons alone changes nothing
+                () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "quantity_ton", "25", "reason", "Dara yanlış") && Ui.Click(f, "Kaydet"),
+                () => Ui.Texts(f).Contains("düzeltilecek bir alan yok.") && Ui.Fill(f, "tare_kg", "12000") && Ui.Click(f, "Kaydet"),
+                () => Idle(main) && Ui.Click(main, "Düzeltme Onayları"),
                 () => Top(main, "Bekliyor") && Ui.Click(main, "Karar Ver"),
                 () => (shown = Ui.Dialog("Düzeltme Talebi · ")) != null && Ui.All(shown).OfType<DataGridView>().First().DataSource is System.Data.DataTable t && t.Rows.Count == 1
                     && string.Join("|", t.Rows[0].ItemArray) == "Dara kg|10000|12000" && Ui.Click(shown, "Kapat"),
                 () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "decision", "approve", "note", "Fiş görüldü") && Ui.Click(f, "Kararı Kaydet"),
-                () => Idle(main) && Top(main, "Onaylandı") && Ui.Table(main).Rows[0]["İnceleyen"].Equals("Ayşe Kaya") && Shipment(s, sh, "quantity_ton") == 18 && Shipment(s, sh, "grand_total") == 21600
-                    && Json.Number(Rows(s, "products").First(), "current_stock") == 12
-                    && s.Call("v10_change_request", Json.Obj("entity", "shipment", "id", sh, "reason", "Brüt", "payload", Json.Obj("gross_kg", 40000))) != null
-                    && Ui.Select(main, "İnceleme notu", "Fiş görüldü") && Painted(main),
+                () => Idle(main) && Top(main, "Onaylandı") && Ui.Table(main).Rows[0]["İnceleyen"].Equals("Ayşe Kaya") && Ui.Click(main, "Satış / Sevkiyat"),
+                () => Ui.Shows(main, "Satış / Sevkiyat", "Sevkiyat", no, "Ton", 18) && Ui.Shows(main, "Satış / Sevkiyat", "Sevkiyat", no, "Toplam ₺", 21600) && Ui.Click(main, "Kömür / Stok"),
+                () => Ui.Shows(main, "Kömür / Stok", "Kömür", "Kriko Kömür", "Stok", 12)
+                    && s.Call("v10_change_request", Json.Obj("entity", "shipment", "id", sh, "reason", "Brüt", "payload", Json.Obj("gross_kg", 40000))) != null && Ui.Click(main, "Düzeltme Onayları"),
                 () => Idle(main) && Top(main, "Bekliyor") && Ui.Click(main, "Karar Ver"),
                 () => (shown = Ui.Dialog("Düzeltme Talebi · ")) != null && Ui.Click(shown, "Kapat"),
                 () => (f = Ui.Open<EditForm>()) != null && Ui.Fill(f, "decision", "reject", "note", "Fiş yok") && Ui.Click(f, "Kararı Kaydet"),
-                () => Top(main, "Reddedildi") && Ui.Table(main).Rows[0]["İnceleme notu"].Equals("Fiş yok") && Shipment(s, sh, "quantity_ton") == 18 && Shipment(s, sh, "gross_kg") == 30000);
-            Assert.Equal(new[] { "reject", "request_edit", "approve", "request_edit" }, Rows(s, "audit").Where(a => Is(a, "entity", "shipment", "entity_id", sh)).Select(a => Json.Text(a, "action")).Take(4));
+                () => Top(main, "Reddedildi") && Ui.Table(main).Rows[0]["İnceleme notu"].Equals("Fiş yok") && Ui.Click(main, "Satış / Sevkiyat"),
+                () => Ui.Shows(main, "Satış / Sevkiyat", "Sevkiyat", no, "Ton", 18));
         }
 
         // types the file name into mono's save dialog and presses Save

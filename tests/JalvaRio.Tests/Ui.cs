@@ -19,6 +19,8 @@ namespace JalvaRio.Tests
         public readonly ErpServer.Server Server; public readonly ApiClient Api;
         public Stand()
         {
+            // a test runs on one day: stamps, "today" and the forms' date ranges agree (StockForm keeps the end date it opened with)
+            while (DateTime.Now.AddMinutes(2).Date != DateTime.Today) Thread.Sleep(1000);
             var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
             Server = new ErpServer.Server(port).Start(); Api = new ApiClient(Server.Url, null, true);
         }
@@ -104,6 +106,9 @@ namespace JalvaRio.Tests
         public static DataTable Table(MainForm main) => Get<DataGridView>(main, "grid").DataSource as DataTable;
         /// <summary>The grid's row whose column has the text; null until a list with that column is bound.</summary>
         public static DataRow Row(MainForm main, string column, string text) => Table(main) is { } t && t.Columns.Contains(column) ? t.Rows.Cast<DataRow>().FirstOrDefault(r => Convert.ToString(r[column]) == text) : null;
+        public static bool Loaded(MainForm main, string title) => Get<Label>(main, "listTitle").Text == title + " kayıtları" && !Get<bool>(main, "loading");
+        /// <summary>The loaded list of the module shows the figure in the row of the name.</summary>
+        public static bool Shows(MainForm main, string title, string column, string name, string figure, decimal value) => Loaded(main, title) && Row(main, column, name) is { } r && (decimal)r[figure] == value;
         /// <summary>A mono MessageBox is a Form whose text sits in a private field; Answer clicks one of its buttons.</summary>
         public static Form MessageBox() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name.Contains("MessageBox"));
         public static string MessageText(Form box) => Convert.ToString(box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box));
