@@ -33,8 +33,7 @@ namespace ErpServer
                 if (document != null) { row["_target_entity"] = source[0]; row["_target_id"] = I(document, "id"); }
                 return row;
             }).ToList();
-            // track_stock: StockForm saves only while it is 1, and no product is kept out of stock tracking
-            return Obj("data", Obj("product", Obj("name", S(product, "name"), "unit", S(product, "unit"), "current_stock", Stock(c, productId), "min_stock", N(product, "min_stock"), "track_stock", 1),
+            return Obj("data", Obj("product", Obj("name", S(product, "name"), "unit", S(product, "unit"), "current_stock", Stock(c, productId), "min_stock", N(product, "min_stock"), "track_stock", I(product, "track_stock")),
                 "balances", balances, "movements", movements, "total", list.Count));
         }
 
