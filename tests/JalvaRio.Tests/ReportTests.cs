@@ -52,7 +52,7 @@ namespace JalvaRio.Tests
                 () => Kpis(main).SequenceEqual(new[] { "Bugün sevkiyat: 1", "Bugün tonaj: 20,00 ton", "Bu ay tonaj: 20,00 ton", "Bugün satış: 104.000,00 ₺", "Toplam alacak: 100.000,00 ₺", "Kasa / Banka · TL: 34.800,00 ₺" })
                     && Lines(main).Single().EndsWith("|Ak Yapı|Kriko Kömür|34 KMR 34|20|104000|124800|3000")
                     && Ui.Get<List<KeyValuePair<string, decimal>>>(Ui.Get<ShipmentChart>(main, "shipmentChart"), "values").Single() is { Key: "KRİKO KÖMÜR", Value: 20m } && Card(main, "Bugün sevkiyat"),
-                () => Ui.Get<Label>(main, "listTitle").Text == "Satış / Sevkiyat kayıtları" && ((NavigationButton)Ui.Get<Dictionary<string, Button>>(main, "nav")["shipments"]).Selected && Ui.Row(main, "Müşteri", "Ak Yapı") != null);
+                () => Ui.Loaded(main, "Satış / Sevkiyat") && ((NavigationButton)Ui.Get<Dictionary<string, Button>>(main, "nav")["shipments"]).Selected && Ui.Row(main, "Müşteri", "Ak Yapı") != null);
         }
 
         [Fact]
