@@ -75,7 +75,13 @@ namespace JalvaRio.Tests
                 () => Report(main, 2) && Right(main) && (Ui.Get<ComboBox>(main, "reportPeriod").SelectedIndex = 3) == 3,
                 () => Ui.Get<object>(main, "reportData") != null && Lines(main).Length == 0 && Kpis(main)[0] == "Sevkiyat tonajı: 0,00 ton",
                 () => { Ui.Get<DateTimePicker>(main, "to").Value = new DateTime(2020, 1, 1); waited = DateTime.Now; return Ui.Get<Label>(main, "status").Text.StartsWith("Tarih aralığı geçersiz"); },
-                () => DateTime.Now - waited > TimeSpan.FromSeconds(1.5) && Ui.Get<object>(main, "reportData") == null && Ui.Get<ComboBox>(main, "reportPeriod").Text == "Özel aralık");
+                () => DateTime.Now - waited > TimeSpan.FromSeconds(1.5) && Ui.Get<object>(main, "reportData") == null && Ui.Get<ComboBox>(main, "reportPeriod").Text == "Özel aralık",
+                // left backward, the range still lets the reports open from another module, with its pickers to mend it
+                () => Ui.Click(main, "Kasa / Banka"),
+                () => Ui.Loaded(main, "Kasa / Banka") && Ui.Click(main, "Kömür Raporları"),
+                () => Ui.Get<Label>(main, "title").Text == "Kömür Raporları" && Ui.Get<Label>(main, "empty").Text.StartsWith("Tarih aralığı geçersiz") && Ui.Get<DateTimePicker>(main, "to").Visible
+                    && (Ui.Get<DateTimePicker>(main, "to").Value = DateTime.Today) == DateTime.Today,
+                () => Lines(main).Length == 2 && Lines(main)[0].StartsWith(today + "|"));
         }
 
         [Fact]
