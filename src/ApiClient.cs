@@ -83,8 +83,8 @@ namespace JalvaRio
                             catch (InvalidOperationException) { throw new ApiException((int)response.StatusCode, "Sunucu geçersiz yanıt verdi."); }
                             if (!response.IsSuccessStatusCode || !object.Equals(Json.Get(data, "ok"), true))
                             {
-                                string message2 = Json.Text(data, "error");
-                                throw new ApiException((int)response.StatusCode, message2.Length > 0 ? message2 : "Sunucu isteği tamamlayamadı.");
+                                string error = Json.Text(data, "error");
+                                throw new ApiException((int)response.StatusCode, error.Length > 0 ? error : "Sunucu isteği tamamlayamadı.");
                             }
                             return data;
                         }

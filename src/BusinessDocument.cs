@@ -56,7 +56,7 @@ namespace JalvaRio
                 Paragraph total=section.AddParagraph("DÖNEM SONU BAKİYE  "+Money(data,"closing")); total.Format.Font.Size=12;total.Format.Font.Bold=true;total.Format.Alignment=ParagraphAlignment.Right;total.Format.SpaceBefore=10;
             } else {
                 string status = Catalog.Display("status", Json.Get(inv,"status")); if(Json.Text(inv,"status")=="historical") status="Geçmiş kayıt";
-                Paragraph meta2=section.AddParagraph("Durum: "+status+(Json.Text(inv,"plate")==""?"":"   •   Plaka: "+Json.Text(inv,"plate"))+(Json.Number(inv,"net_kg")==0?"":"   •   Net: "+Json.Number(inv,"net_kg").ToString("N3",Turkish)+" kg")); meta2.Format.SpaceAfter=8;
+                Paragraph statusLine=section.AddParagraph("Durum: "+status+(Json.Text(inv,"plate")==""?"":"   •   Plaka: "+Json.Text(inv,"plate"))+(Json.Number(inv,"net_kg")==0?"":"   •   Net: "+Json.Number(inv,"net_kg").ToString("N3",Turkish)+" kg")); statusLine.Format.SpaceAfter=8;
                 Table t=Table(section,new[]{56.0,29,29,17,17,32},new[]{"Kömür / ürün","Miktar / birim","Birim fiyat TL","İsk. %","KDV %","Toplam TL"},1);
                 int i=0; foreach(Dictionary<string,object> r in rows){
                     string product = Json.Text(r,"product"); if(Json.Text(r,"description")!=product && Json.Text(r,"description")!="") product += "\n"+Json.Text(r,"description");

@@ -121,7 +121,7 @@ namespace JalvaRio
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 string temp = Path.Combine(Path.GetDirectoryName(dialog.FileName),
-                    ".ixmevia-pdf-" + Guid.NewGuid().ToString("N") + ".tmp");
+                    ".jalvario-pdf-" + Guid.NewGuid().ToString("N") + ".tmp");
                 try
                 {
                     document.Save(temp);
