@@ -88,7 +88,7 @@ namespace JalvaRio
         public void Save(string path){ renderer.Save(path); }
         public Bitmap Preview(int page,int width){PdfSharp.Drawing.XSize s=PageSize(page);Bitmap image=new Bitmap(width,(int)Math.Ceiling(width*s.Height/s.Width));using(Graphics g=Graphics.FromImage(image)){g.Clear(System.Drawing.Color.White);g.PageUnit=GraphicsUnit.Point;g.ScaleTransform((float)(width*72/(s.Width*g.DpiX)),(float)(width*72/(s.Width*g.DpiY)));Draw(g,page);}return image;}
         public void Draw(Graphics graphics,int page){using(PdfSharp.Drawing.XGraphics g=PdfSharp.Drawing.XGraphics.FromGraphics(graphics,PageSize(page)))renderer.DocumentRenderer.RenderPage(g,page);}
-        public PdfSharp.Drawing.XSize PageSize(int page){PdfSharp.Pdf.PdfPage p=renderer.PdfDocument.Pages[page-1];PdfSharp.Drawing.XUnit w=p.Width;return new PdfSharp.Drawing.XSize(w.Point,p.Height.Point);}
+        public PdfSharp.Drawing.XSize PageSize(int page){PdfSharp.Pdf.PdfPage p=renderer.PdfDocument.Pages[page-1];return new PdfSharp.Drawing.XSize(p.Width.Point,p.Height.Point);}
         public void Dispose(){renderer.PdfDocument.Dispose();}
     }
 }

@@ -82,8 +82,8 @@ namespace JalvaRio
             try
             {
                 var response = await api.SendAsync("v10_document", payload, cancel.Token, false);
-                var data = Json.Get(response, "data"); var payloadData = data;
-                var loaded = await Task.Run(() => new BusinessDocument(payloadData));
+                var data = Json.Get(response, "data");
+                var loaded = await Task.Run(() => new BusinessDocument(data));
                 if (closed) { loaded.Dispose(); return; }
                 if (this.document != null) this.document.Dispose();
                 this.document = loaded; page = 1;

@@ -27,12 +27,11 @@ namespace JalvaRio {
    var submit=Theme.Button("Giriş Yap",true);submit.AutoSize=false;submit.Bounds=new Rectangle(253,335,382,44);
    var message=new Label{ForeColor=Color.Firebrick,Font=new Font("Segoe UI",9),Bounds=new Rectangle(253,391,382,58)};
    var register=new LinkLabel{Text="Hesabınız yok mu? Yeni firma hesabı oluşturun",Bounds=new Rectangle(253,456,382,32),LinkColor=Theme.Ink,AccessibleName="Hesap oluştur"};
-   register.LinkClicked+=async(s,e)=>{
+   register.LinkClicked+=(s,e)=>{
     submit.Enabled=register.Enabled=false;
     try{using(var d=new EditForm("Yeni firma hesabı",Registration.Fields(),Json.Obj(),async data=>{var response=await api.SendAsync("register",Registration.Payload(data),lifetime.Token);
      api.Token=Json.Text(response,"token"); if(string.IsNullOrEmpty(api.Token))throw new InvalidOperationException("Hesap açıldı ancak oturum alınamadı. Giriş ekranından devam edin."); if(!fixture)store.Save(api.Token);},"Hesabımı oluştur")){if(d.ShowDialog(this)==DialogResult.OK){password.Clear();DialogResult=DialogResult.OK;Close();}}}
     finally{if(!IsDisposed)submit.Enabled=register.Enabled=true;}
-    await Task.FromResult(0);
    };
    Controls.AddRange(new Control[]{left,title,sub,emailLabel,emailSurface,passwordLabel,passwordSurface,submit,message,register});AcceptButton=submit;
    submit.Click+=async(s,e)=>{submit.Enabled=register.Enabled=false;message.Text="Bağlanılıyor…";try{

@@ -65,7 +65,7 @@ public sealed class MainForm:Form{
   overview=new(){Height=190,Padding=new(0,0,0,14),Visible=false};shipmentChart=new(){Dock=DockStyle.Fill};
   var right=new Panel{Dock=DockStyle.Right,Width=332,Padding=new(14,0,0,0)};var quickCard=new SurfacePanel{Dock=DockStyle.Fill,Padding=new(15,10,15,8)};attention=new(){Dock=DockStyle.Top,Height=24,Text="Hızlı işlemler",Font=new("Segoe UI Semibold",10F),ForeColor=Theme.Ink,BackColor=Color.White};
   var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,BackColor=Color.White,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new(0,6,0,0)};
-  foreach(var target in new[]{"shipments","purchases","transactions"}){var item=new{target};string label=target=="shipments"?"Yeni sevkiyat":target=="purchases"?"Mal kabul oluştur":"Tahsilat / ödeme kaydet";var button=Theme.Button(label,target=="shipments");button.AutoSize=false;button.MinimumSize=Size.Empty;button.Width=278;button.Height=32;button.Margin=new(0,0,0,4);((ActionButton)button).IconKey=target;button.Click+=async(_,_)=>{await LoadViewAsync(item.target);await ActionAsync(()=>EditRecordAsync(false));};quick[target]=button;actions.Controls.Add(button);}quickCard.Controls.Add(actions);quickCard.Controls.Add(attention);right.Controls.Add(quickCard);overview.Controls.Add(shipmentChart);overview.Controls.Add(right);
+  foreach(var target in new[]{"shipments","purchases","transactions"}){string label=target=="shipments"?"Yeni sevkiyat":target=="purchases"?"Mal kabul oluştur":"Tahsilat / ödeme kaydet";var button=Theme.Button(label,target=="shipments");button.AutoSize=false;button.MinimumSize=Size.Empty;button.Width=278;button.Height=32;button.Margin=new(0,0,0,4);((ActionButton)button).IconKey=target;button.Click+=async(_,_)=>{await LoadViewAsync(target);await ActionAsync(()=>EditRecordAsync(false));};quick[target]=button;actions.Controls.Add(button);}quickCard.Controls.Add(actions);quickCard.Controls.Add(attention);right.Controls.Add(quickCard);overview.Controls.Add(shipmentChart);overview.Controls.Add(right);
   var content=new SurfacePanel{Dock=DockStyle.Fill,Padding=new(15,6,15,12)};
   var listHead=new Panel{Dock=DockStyle.Top,Height=60,BackColor=Color.White};
   listTitle=new(){Text="Son sevkiyatlar",Bounds=new Rectangle(0,8,500,25),Font=new("Segoe UI Semibold",12F,FontStyle.Bold),ForeColor=Theme.Ink,AutoEllipsis=true};listNote=new(){Text="İşletmenizin son hareketleri",Bounds=new Rectangle(1,34,600,20),Font=new("Segoe UI",9F),ForeColor=Theme.Muted,AutoEllipsis=true};
@@ -202,12 +202,11 @@ public sealed class MainForm:Form{
 
  async Task EditRecordAsync(bool editing)
  {
-  Func<Dictionary<string,object?>,Task>?save=null;
   Module module=current;Dictionary<string,object?>?existing=editing?Selected():null;if(editing&&existing==null)return;
   string kind=module.Entity.Length>0?module.Entity:new Dictionary<string,string>{{"purchases","purchase"},{"shipments","shipment"},{"weighings","weighing"},{"invoices","invoice"},{"quotes","quote"},{"users","user"},{"transactions","transaction"}}[module.Key];
   int id=editing?Json.Id(existing,"id"):0;
   Dictionary<string,object?>response=new[]{"contact","product","warehouse","account"}.Contains(kind)?Json.Obj():await OptionsAsync(kind,id);
-  if((object)current!=module)return;
+  if(current!=module)return;
   Dictionary<string,object?>?original=existing==null?Json.Obj():new(existing);if(kind=="quote"&&editing){var detail=await api.SendAsync("v10_quote_detail",Json.Obj("id",id),views.Token);Dictionary<string,object?>quote=Json.Map(Json.Get(detail,"data"));List<Dictionary<string,object?>>items=Json.Rows(Json.Get(quote,"items"));if(items.Count!=1)throw new InvalidOperationException("Birden fazla kalem içeren teklifleri web panelinden düzenleyin; mevcut kalemler korunur.");original=new(Json.Map(Json.Get(quote,"quote")));foreach(var item in items[0])if(item.Key!="id")original[item.Key]=item.Value;}
   if(kind=="user"){object? values=Json.Get(response,"current_permissions");original["permissions"]=values is System.Collections.IEnumerable list?string.Join(",",list.Cast<object>().Select(Convert.ToString)):"";}
   List<Field>fields=Catalog.Fields(kind,response,editing);
@@ -215,10 +214,9 @@ public sealed class MainForm:Form{
   if(kind=="shipment"&&!Can("shipments.financial"))fields.RemoveAll(f=>new[]{"sale_price_per_ton","vat_rate","carrier_contact_id","freight_calc","freight_rate","paid_amount","account_id"}.Contains(f.Key));
   string action=module.Entity.Length>0?"v10_save":new Dictionary<string,string>{{"purchase","v10_purchase_create"},{"shipment","v10_shipment_create"},{"weighing","v10_weighing_create"},{"invoice","v10_invoice_create"},{"quote","v10_quote_save"},{"user","v10_user_save"},{"transaction","v10_transaction_create"}}[kind];
   string caption=(editing?"Düzenle · ":"Yeni · ")+module.Title;
-  async Task Reload()=>await LoadViewAsync(module.Key);
-  using EditForm form=new(caption,fields,original,save=async data=>await api.SendAsync(action,Json.Obj("entity",kind,"id",id,"data",data),System.Threading.CancellationToken.None,true),"Kaydet");
+  using EditForm form=new(caption,fields,original,async data=>await api.SendAsync(action,Json.Obj("entity",kind,"id",id,"data",data),System.Threading.CancellationToken.None,true),"Kaydet");
   if(form.ShowDialog(this)!=DialogResult.OK)return;
-  await Reload();
+  await LoadViewAsync(module.Key);
  }
 
  async Task DeleteAsync(){Dictionary<string,object?>?selected=Selected();if(selected==null)return;Module module=current;int id=Json.Id(selected,"id");if(MessageBox.Show(this,$"{module.Title} · ID {id}\n\nBu kayıt için silme / iptal işlemi uygulansın mı? Kullanılan kartlar sunucu kurallarına göre korunur veya arşivlenir.","İşlemi doğrulayın",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;
@@ -258,18 +256,17 @@ public sealed class MainForm:Form{
   int id=Json.Id(selected,"id");
   if(kind=="review"){ShowApproval(selected!);if(Json.Text(selected,"status")!="pending")return;}
   Dictionary<string,object?>options=kind is"review"or"correction"?Json.Obj():await OptionsAsync(kind=="payment"||kind=="transfer"?"transaction":"stock");
-  if((object)current!=module)return;
+  if(current!=module)return;
   Dictionary<string,object?>original=kind=="correction"?new(selected!):Json.Obj();
   if(module.Key=="products")original["product_id"]=id;if(module.Key=="warehouses")original["operation"]="transfer";if(kind=="payment")original["amount"]=Json.Get(selected,"remaining");
   List<Field>fields=Catalog.Fields(kind,options,false);if(module.Key=="weighings")fields.RemoveAll(f=>f.Key=="quantity_ton");
-  async Task Reload()=>await LoadViewAsync(module.Key);
   using EditForm form=new(special.Text+" · "+module.Title,fields,original,async data=>{
    string action=kind=="review"?"v10_approval_review":kind=="payment"?"v10_invoice_payment":kind=="correction"?"v10_change_request":kind=="transfer"?"v10_account_transfer":Json.Text(data,"operation")=="transfer"?"v10_stock_transfer":"v10_stock_adjust";
    if(kind=="review"){data["id"]=id;await api.SendAsync(action,data,System.Threading.CancellationToken.None,true);return;}
    if(kind=="payment"){data["id"]=id;await api.SendAsync(action,data,System.Threading.CancellationToken.None,true);return;}
    if(kind=="correction"){string reason=Json.Text(data,"reason");data.Remove("reason");await api.SendAsync(action,Json.Obj("entity",module.Key=="weighings"?"weighing":"shipment","id",id,"reason",reason,"payload",data),System.Threading.CancellationToken.None,true);return;}
    await api.SendAsync(action,Json.Obj("data",data),System.Threading.CancellationToken.None,true);
-  },kind=="review"?"Kararı Kaydet":"Kaydet");if(form.ShowDialog(this)==DialogResult.OK)await Reload();
+  },kind=="review"?"Kararı Kaydet":"Kaydet");if(form.ShowDialog(this)==DialogResult.OK)await LoadViewAsync(module.Key);
  }
 
  void InitializeWorkflows()

@@ -23,8 +23,7 @@ namespace JalvaRio
             {
                 client.Token = fixture ? args[2] : store.Load();
                 if (!fixture) client.Log = store.WriteLog;
-                ThreadExceptionEventHandler handler = delegate(object s, ThreadExceptionEventArgs e) { if (!fixture) store.WriteLog("UI error " + e.Exception.GetType().Name); MessageBox.Show("Ekran işlemi tamamlanamadı. Ara / Yenile ile tekrar deneyebilirsiniz.", "Kömür ERP", MessageBoxButtons.OK, MessageBoxIcon.Warning); };
-                Application.ThreadException += handler;
+                Application.ThreadException += delegate(object s, ThreadExceptionEventArgs e) { if (!fixture) store.WriteLog("UI error " + e.Exception.GetType().Name); MessageBox.Show("Ekran işlemi tamamlanamadı. Ara / Yenile ile tekrar deneyebilirsiniz.", "Kömür ERP", MessageBoxButtons.OK, MessageBoxIcon.Warning); };
                 Application.Run(new MainForm(client, store, fixture));
             }
         }
