@@ -26,8 +26,8 @@ namespace JalvaRio
             g.ScaleTransform(bounds.Width / 512f, bounds.Height / 512f);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (GraphicsPath plate = new GraphicsPath())
-            using (SolidBrush ink = new SolidBrush(Color.FromArgb(22, 28, 36)))
-            using (SolidBrush gold = new SolidBrush(Color.FromArgb(242, 183, 61)))
+            using (SolidBrush ink = new SolidBrush(Theme.Navy))
+            using (SolidBrush gold = new SolidBrush(Theme.Amber))
             using (SolidBrush lightGold = new SolidBrush(Color.FromArgb(255, 213, 122)))
             {
                 plate.AddArc(0, 0, 192, 192, 180, 90);
