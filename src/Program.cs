@@ -3,8 +3,6 @@ using System.Net;
 using System.Windows.Forms;
 using System.Globalization;
 using System.Threading;
-using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace JalvaRio
 {

@@ -3,9 +3,7 @@ using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace JalvaRio
 {
@@ -36,7 +34,7 @@ namespace JalvaRio
                 string key = columns[index][0];
                 column.MinimumWidth = 70;
                 column.SortMode = stableOrder ? DataGridViewColumnSortMode.NotSortable : DataGridViewColumnSortMode.Automatic;
-                column.Width = key == "id" ? 70 : key.Contains("date") || key == "date" ? 116 : column.ValueType == typeof(decimal) ? 132 : 165;
+                column.Width = key == "id" ? 70 : key.Contains("date") ? 116 : column.ValueType == typeof(decimal) ? 132 : 165;
                 column.Width = Math.Max(column.Width, TextRenderer.MeasureText(column.HeaderText, grid.ColumnHeadersDefaultCellStyle.Font).Width + 34);
                 if (key.Contains("description") || key == "notes" || key == "reason" || key == "detail" || key == "value") column.Width = 320;
                 if (key == "unit" || key == "currency") column.Width = 100;
