@@ -71,6 +71,6 @@ namespace ErpServer
         }
 
         [Rows("approvals")]
-        static IEnumerable<Dictionary<string, object>> ApprovalRows(Ctx c) { return c.T["approvals"].AsEnumerable().Reverse().Select(a => new Dictionary<string, object>(a)); }
+        static IEnumerable<Dictionary<string, object>> ApprovalRows(Ctx c) { return c.Tenant["approvals"].AsEnumerable().Reverse().Select(a => new Dictionary<string, object>(a)); }
     }
 }

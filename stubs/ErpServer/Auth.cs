@@ -19,9 +19,9 @@ namespace ErpServer
             if (password.Length < 8) throw new ErpError("Şifre en az 8 karakter olmalı.");
             if (c.Erp.Users.Any(u => S(u, "email") == email)) throw new ErpError("Bu e-posta adresiyle kayıtlı bir hesap var.");
             int id = c.Erp.NextId();
-            c.T = c.Erp.Tenants[id] = new Tenant { Id = id, Name = company };
-            c.U = Obj("id", id, "tenant_id", id, "name", name, "email", email, "password_hash", Hash(password), "role", "owner", "access_role", "manager", "active", 1, "permissions", new List<string>(), "created_at", Now());
-            c.Erp.Users.Add(c.U);
+            c.Tenant = c.Erp.Tenants[id] = new Tenant { Id = id, Name = company };
+            c.User = Obj("id", id, "tenant_id", id, "name", name, "email", email, "password_hash", Hash(password), "role", "owner", "access_role", "manager", "active", 1, "permissions", new List<string>(), "created_at", Now());
+            c.Erp.Users.Add(c.User);
             foreach (var category in new[] { "Nakliye|expense", "Akaryakıt|expense", "Personel|expense", "Kira|expense", "Diğer gelir|income" })
                 Add(c, "categories", Obj("name", category.Split('|')[0], "type", category.Split('|')[1]));
             Audit(c, "create", "user", id, "Firma hesabı açıldı: " + company);
@@ -41,13 +41,13 @@ namespace ErpServer
         [Act("v10_bootstrap")]
         static object Bootstrap(Ctx c)
         {
-            var user = Obj("id", I(c.U, "id"), "tenant_id", c.T.Id, "name", S(c.U, "name"), "company_name", c.T.Name, "role", S(c.U, "role"), "permissions", Get(c.U, "permissions"));
+            var user = Obj("id", I(c.User, "id"), "tenant_id", c.Tenant.Id, "name", S(c.User, "name"), "company_name", c.Tenant.Name, "role", S(c.User, "role"), "permissions", Get(c.User, "permissions"));
             string today = Today(), month = today.Substring(0, 7);
-            var shipments = c.T["shipments"].Where(Live).ToList();
+            var shipments = c.Tenant["shipments"].Where(Live).ToList();
             var todays = shipments.Where(s => S(s, "shipment_date") == today).ToList();
             var dashboard = Obj("today_shipments", todays.Count, "today_ton", todays.Sum(s => N(s, "quantity_ton")), "month_ton", shipments.Where(s => S(s, "shipment_date").StartsWith(month)).Sum(s => N(s, "quantity_ton")),
-                "today_sales_ex_vat", todays.Sum(s => N(s, "sale_subtotal")), "receivable", c.T["contacts"].Select(k => ContactBalance(c, I(k, "id"))).Where(b => b > 0).Sum(),
-                "cash", c.T["accounts"].Where(a => I(a, "active") == 1 && S(a, "currency") is "" or "TRY" or "TL").Sum(a => AccountBalance(c, I(a, "id"))), "pending_approvals", c.T["approvals"].Count(a => S(a, "status") == "pending"));
+                "today_sales_ex_vat", todays.Sum(s => N(s, "sale_subtotal")), "receivable", c.Tenant["contacts"].Select(k => ContactBalance(c, I(k, "id"))).Where(b => b > 0).Sum(),
+                "cash", c.Tenant["accounts"].Where(a => I(a, "active") == 1 && S(a, "currency") is "" or "TRY" or "TL").Sum(a => AccountBalance(c, I(a, "id"))), "pending_approvals", c.Tenant["approvals"].Count(a => S(a, "status") == "pending"));
             var recent = shipments.OrderByDescending(s => S(s, "shipment_date")).ThenByDescending(s => I(s, "id")).Take(12).Select(s => ShipmentRow(c, s)).ToList();
             return Obj("data", Obj("user", user, "dashboard", dashboard, "recent_shipments", recent));
         }

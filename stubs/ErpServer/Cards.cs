@@ -23,12 +23,12 @@ namespace ErpServer
 
         // ---- the rows of the card lists: every stored field (the edit form starts from the row) and the derived columns ----
         static Dictionary<string, object> With(Dictionary<string, object> row, params object[] kv) { var r = new Dictionary<string, object>(row); foreach (var p in Obj(kv)) r[p.Key] = p.Value; return r; }
-        static IEnumerable<Dictionary<string, object>> Newest(Ctx c, string table) { return c.T[table].OrderByDescending(r => I(r, "id")); }
+        static IEnumerable<Dictionary<string, object>> Newest(Ctx c, string table) { return c.Tenant[table].OrderByDescending(r => I(r, "id")); }
 
         [Rows("contacts")] static IEnumerable<Dictionary<string, object>> ContactRows(Ctx c) { return Newest(c, "contacts").Select(r => With(r, "balance", ContactBalance(c, I(r, "id")))); }
         [Rows("warehouses")] static IEnumerable<Dictionary<string, object>> WarehouseRows(Ctx c) { return Newest(c, "warehouses"); }
         [Rows("accounts")] static IEnumerable<Dictionary<string, object>> AccountRows(Ctx c) { return Newest(c, "accounts").Select(r => With(r, "balance", AccountBalance(c, I(r, "id")))); }
-        [Rows("instruments")] static IEnumerable<Dictionary<string, object>> InstrumentRows(Ctx c) { return c.T["instruments"].OrderBy(r => S(r, "due_date")).Select(r => With(r, "contact_name", NameOf(c, "contacts", Get(r, "contact_id")))); }
+        [Rows("instruments")] static IEnumerable<Dictionary<string, object>> InstrumentRows(Ctx c) { return c.Tenant["instruments"].OrderBy(r => S(r, "due_date")).Select(r => With(r, "contact_name", NameOf(c, "contacts", Get(r, "contact_id")))); }
         [Rows("audit")] static IEnumerable<Dictionary<string, object>> AuditRows(Ctx c) { return Newest(c, "audit"); }
 
         [Rows("products")]
@@ -47,7 +47,7 @@ namespace ErpServer
         {
             return Newest(c, "vehicles").Select(r =>
             {
-                var trips = c.T["shipments"].Where(s => Live(s) && I(s, "vehicle_id") == I(r, "id")).ToList();
+                var trips = c.Tenant["shipments"].Where(s => Live(s) && I(s, "vehicle_id") == I(r, "id")).ToList();
                 return With(r, "carrier_name", NameOf(c, "contacts", Get(r, "carrier_contact_id")), "total_trips", trips.Count, "total_carried_ton", trips.Sum(s => N(s, "quantity_ton")));
             });
         }
@@ -57,9 +57,9 @@ namespace ErpServer
         [Act("v10_options")]
         static object Options(Ctx c)
         {
-            var contacts = Pick(c.T["contacts"], "id", "name", "type");
-            var data = Obj("contacts", contacts, "products", Pick(c.T["products"], "id", "name", "unit"), "warehouses", Pick(c.T["warehouses"], "id", "name"), "accounts", Pick(c.T["accounts"], "id", "name"),
-                "categories", Pick(c.T["categories"], "id", "name", "type"), "carriers", contacts.Where(k => S(k, "type") != "customer").Select(k => Obj("id", k["id"], "name", k["name"])).ToList(), "vehicles", Pick(c.T["vehicles"], "id", "plate"));
+            var contacts = Pick(c.Tenant["contacts"], "id", "name", "type");
+            var data = Obj("contacts", contacts, "products", Pick(c.Tenant["products"], "id", "name", "unit"), "warehouses", Pick(c.Tenant["warehouses"], "id", "name"), "accounts", Pick(c.Tenant["accounts"], "id", "name"),
+                "categories", Pick(c.Tenant["categories"], "id", "name", "type"), "carriers", contacts.Where(k => S(k, "type") != "customer").Select(k => Obj("id", k["id"], "name", k["name"])).ToList(), "vehicles", Pick(c.Tenant["vehicles"], "id", "plate"));
             if (S(c.Body, "form") == "user")
             {
                 data["role_templates"] = RoleTemplates.ToDictionary(p => p.Key, p => (object)Obj("label", p.Value[0], "perms", p.Value.Skip(1).ToList()));
@@ -79,7 +79,7 @@ namespace ErpServer
             {
                 var tx = Need(c, "transactions", id);
                 // a transfer is two rows written together: the pair goes with it
-                c.T["transactions"].RemoveAll(t => t == tx || I(tx, "transfer_id") > 0 && I(t, "transfer_id") == I(tx, "transfer_id"));
+                c.Tenant["transactions"].RemoveAll(t => t == tx || I(tx, "transfer_id") > 0 && I(t, "transfer_id") == I(tx, "transfer_id"));
                 var inv = Find(c, "invoices", I(tx, "invoice_id")); if (inv != null) Settle(c, inv);
                 var sh = Find(c, "shipments", I(tx, "shipment_id")); if (sh != null) Settle(c, sh, "shipment_id");
                 Audit(c, "delete", "transaction", id, S(tx, "description").Length > 0 ? S(tx, "description") : S(tx, "type") + " " + N(tx, "amount"));
@@ -87,8 +87,8 @@ namespace ErpServer
             }
             if (!CardTables.TryGetValue(entity, out table)) throw new ErpError("Kayıt türü tanımlı değil: " + entity);
             var row = Need(c, table, id); string key = entity + "_id";
-            bool used = c.T.Tables.Where(t => t.Key != "audit").SelectMany(t => t.Value).Any(r => r != row && r.Any(p => p.Key.EndsWith(key) && I(r, p.Key) == id));
-            if (used) row["active"] = 0; else c.T[table].Remove(row);
+            bool used = c.Tenant.Tables.Where(t => t.Key != "audit").SelectMany(t => t.Value).Any(r => r != row && r.Any(p => p.Key.EndsWith(key) && I(r, p.Key) == id));
+            if (used) row["active"] = 0; else c.Tenant[table].Remove(row);
             Audit(c, used ? "archive" : "delete", entity, id, S(row, DossierKinds[entity][2]) + (used ? " · başka kayıtlarda kullanıldığı için pasife alındı" : ""));
             return Obj();
         }

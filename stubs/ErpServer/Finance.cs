@@ -50,8 +50,8 @@ namespace ErpServer
             var inv = Need(c, "invoices", c.Id);
             if (S(inv, "status") == "cancelled") throw new ErpError("Belge zaten iptal edilmiş.");
             inv["status"] = "cancelled";
-            foreach (var m in c.T["stock_moves"].Where(m => S(m, "source_type") is "purchase" or "invoice" && I(m, "source_id") == c.Id)) m["stock_effect"] = 0;
-            foreach (var t in c.T["transactions"].Where(t => I(t, "invoice_id") == c.Id)) t["cancelled"] = 1;
+            foreach (var m in c.Tenant["stock_moves"].Where(m => S(m, "source_type") is "purchase" or "invoice" && I(m, "source_id") == c.Id)) m["stock_effect"] = 0;
+            foreach (var t in c.Tenant["transactions"].Where(t => I(t, "invoice_id") == c.Id)) t["cancelled"] = 1;
             Audit(c, "cancel", S(inv, "kind") == "purchase" ? "purchase" : "invoice", c.Id, S(inv, "number"));
             return Obj();
         }
@@ -89,7 +89,7 @@ namespace ErpServer
             if (!Has(q, "number")) q["number"] = NextNo(c, "quotes", "number", "TKL");
             q["subtotal"] = sub; q["discount_total"] = discount; q["vat_total"] = vat; q["grand_total"] = sub - discount + vat;
             if (!editing) Add(c, "quotes", q); int id = I(q, "id");
-            var item = c.T["quote_items"].FirstOrDefault(i => I(i, "quote_id") == id) ?? Add(c, "quote_items", Obj("quote_id", id));
+            var item = c.Tenant["quote_items"].FirstOrDefault(i => I(i, "quote_id") == id) ?? Add(c, "quote_items", Obj("quote_id", id));
             foreach (var kv in Obj("product_id", I(product, "id"), "description", S(product, "name"), "quantity", quantity, "unit", S(product, "unit"), "unit_price", price, "discount_rate", disc, "vat_rate", rate, "line_total", sub - discount)) item[kv.Key] = kv.Value;
             Audit(c, editing ? "update" : "create", "quote", id, S(q, "number"));
             return Obj();
@@ -100,19 +100,19 @@ namespace ErpServer
         {
             var q = Need(c, "quotes", c.Id);
             return Obj("data", Obj("quote", Obj("number", q["number"], "quote_date", Get(q, "quote_date"), "valid_until", Get(q, "valid_until"), "contact_id", I(q, "contact_id"), "status", Get(q, "status"), "notes", S(q, "notes")),
-                "items", c.T["quote_items"].Where(i => I(i, "quote_id") == c.Id).Select(i => Obj("id", i["id"], "product_id", I(i, "product_id"), "quantity", i["quantity"], "unit_price", i["unit_price"], "discount_rate", i["discount_rate"], "vat_rate", i["vat_rate"])).ToList()));
+                "items", c.Tenant["quote_items"].Where(i => I(i, "quote_id") == c.Id).Select(i => Obj("id", i["id"], "product_id", I(i, "product_id"), "quantity", i["quantity"], "unit_price", i["unit_price"], "discount_rate", i["discount_rate"], "vat_rate", i["vat_rate"])).ToList()));
         }
 
         [Act("v10_quote_delete")]
         static object QuoteDelete(Ctx c)
         {
             var q = Need(c, "quotes", c.Id);
-            c.T["quotes"].Remove(q); c.T["quote_items"].RemoveAll(i => I(i, "quote_id") == c.Id);
+            c.Tenant["quotes"].Remove(q); c.Tenant["quote_items"].RemoveAll(i => I(i, "quote_id") == c.Id);
             Audit(c, "delete", "quote", c.Id, S(q, "number"));
             return Obj();
         }
 
         [Rows("quotes")]
-        static IEnumerable<Dictionary<string, object>> QuoteRows(Ctx c) { return c.T["quotes"].AsEnumerable().Reverse().Select(q => { var r = new Dictionary<string, object>(q); r["contact_name"] = NameOf(c, "contacts", Get(q, "contact_id")); return r; }); }
+        static IEnumerable<Dictionary<string, object>> QuoteRows(Ctx c) { return c.Tenant["quotes"].AsEnumerable().Reverse().Select(q => { var r = new Dictionary<string, object>(q); r["contact_name"] = NameOf(c, "contacts", Get(q, "contact_id")); return r; }); }
     }
 }

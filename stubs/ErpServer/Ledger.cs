@@ -67,12 +67,12 @@ namespace ErpServer
         }
         public static bool InRange(string date, string from, string to) { return string.CompareOrdinal(date, from) >= 0 && string.CompareOrdinal(date, to) <= 0; }
         public static bool Live(Dictionary<string, object> r) { return S(r, "status") != "cancelled" && I(r, "cancelled") != 1; }
-        public static IEnumerable<Dictionary<string, object>> Transactions(Ctx c) { return c.T["transactions"].Where(Live); }
+        public static IEnumerable<Dictionary<string, object>> Transactions(Ctx c) { return c.Tenant["transactions"].Where(Live); }
 
         /// <summary>Stock of a product, in one warehouse or (0) in all: the moves that count (stock_effect 1), in less out.</summary>
         public static decimal Stock(Ctx c, int productId, int warehouseId = 0)
         {
-            return c.T["stock_moves"].Where(m => I(m, "product_id") == productId && I(m, "stock_effect") == 1 && (warehouseId == 0 || I(m, "warehouse_id") == warehouseId)).Sum(m => S(m, "direction") == "in" ? N(m, "quantity") : -N(m, "quantity"));
+            return c.Tenant["stock_moves"].Where(m => I(m, "product_id") == productId && I(m, "stock_effect") == 1 && (warehouseId == 0 || I(m, "warehouse_id") == warehouseId)).Sum(m => S(m, "direction") == "in" ? N(m, "quantity") : -N(m, "quantity"));
         }
 
         /// <summary>Positive: the contact owes us. Opening + sales + shipments - purchases - collections + payments.</summary>

@@ -25,8 +25,8 @@ namespace ErpServer
         /// <summary>The next document number of a table: PREFIX-YYYY-0001.</summary>
         static string NextNo(Ctx c, string table, string key, string prefix)
         {
-            string head = prefix + "-" + DateTime.Today.Year + "-"; int n = c.T[table].Count(r => S(r, key).StartsWith(head)) + 1;
-            while (c.T[table].Any(r => S(r, key) == head + n.ToString("0000"))) n++;
+            string head = prefix + "-" + DateTime.Today.Year + "-"; int n = c.Tenant[table].Count(r => S(r, key).StartsWith(head)) + 1;
+            while (c.Tenant[table].Any(r => S(r, key) == head + n.ToString("0000"))) n++;
             return head + n.ToString("0000");
         }
         static void Need(Dictionary<string, object> row, string key, string message) { if (I(row, key) == 0) throw new ErpError(message); }
@@ -41,7 +41,7 @@ namespace ErpServer
         static void SyncMove(Ctx c, string sourceType, Dictionary<string, object> doc, string direction, decimal quantity, string date, string number)
         {
             int id = I(doc, "id");
-            var move = c.T["stock_moves"].FirstOrDefault(m => S(m, "source_type") == sourceType && I(m, "source_id") == id) ?? Add(c, "stock_moves", Obj("source_type", sourceType, "source_id", id));
+            var move = c.Tenant["stock_moves"].FirstOrDefault(m => S(m, "source_type") == sourceType && I(m, "source_id") == id) ?? Add(c, "stock_moves", Obj("source_type", sourceType, "source_id", id));
             move["product_id"] = I(doc, "product_id"); move["warehouse_id"] = I(doc, "warehouse_id"); move["direction"] = direction; move["quantity"] = quantity;
             move["move_date"] = date; move["document_no"] = number; move["contact_id"] = I(doc, "contact_id"); move["stock_effect"] = Live(doc) ? 1 : 0; move["reason"] = "";
         }
@@ -96,15 +96,15 @@ namespace ErpServer
 
         static Dictionary<string, object> InvoiceRow(Ctx c, Dictionary<string, object> inv)
         {
-            int id = I(inv, "id"); var item = c.T["invoice_items"].FirstOrDefault(i => I(i, "invoice_id") == id); decimal paid = Paid(c, "invoice_id", id);
+            int id = I(inv, "id"); var item = c.Tenant["invoice_items"].FirstOrDefault(i => I(i, "invoice_id") == id); decimal paid = Paid(c, "invoice_id", id);
             var row = new Dictionary<string, object>(inv);
             row["contact_name"] = NameOf(c, "contacts", inv["contact_id"]); row["product_name"] = NameOf(c, "products", Get(item, "product_id")); row["warehouse_name"] = NameOf(c, "warehouses", Get(inv, "warehouse_id"));
             row["plate"] = NameOf(c, "vehicles", Get(inv, "vehicle_id"), "plate"); row["quantity_total"] = N(item, "quantity"); row["unit_price"] = N(item, "unit_price"); row["unit"] = S(item, "unit");
             row["paid_total"] = paid; row["remaining"] = S(inv, "status") == "cancelled" ? 0 : N(inv, "grand_total") - paid;
             return row;
         }
-        [Rows("purchases")] static IEnumerable<Dictionary<string, object>> PurchaseRows(Ctx c) { return c.T["invoices"].Where(i => S(i, "kind") == "purchase").Reverse().Select(i => InvoiceRow(c, i)); }
-        [Rows("invoices")] static IEnumerable<Dictionary<string, object>> InvoiceRows(Ctx c) { return c.T["invoices"].AsEnumerable().Reverse().Select(i => InvoiceRow(c, i)); }
+        [Rows("purchases")] static IEnumerable<Dictionary<string, object>> PurchaseRows(Ctx c) { return c.Tenant["invoices"].Where(i => S(i, "kind") == "purchase").Reverse().Select(i => InvoiceRow(c, i)); }
+        [Rows("invoices")] static IEnumerable<Dictionary<string, object>> InvoiceRows(Ctx c) { return c.Tenant["invoices"].AsEnumerable().Reverse().Select(i => InvoiceRow(c, i)); }
 
         // ---- shipments ----
         static readonly string[] ShipmentKeys = { "shipment_date", "due_date", "shipment_no", "contact_id", "product_id", "warehouse_id", "vehicle_id", "source_supplier_contact_id", "gross_kg", "tare_kg", "quantity_ton",
@@ -147,7 +147,7 @@ namespace ErpServer
         [Rows("shipments")]
         static IEnumerable<Dictionary<string, object>> ShipmentRows(Ctx c)
         {
-            return c.T["shipments"].AsEnumerable().Reverse().Select(s => ShipmentRow(c, s));
+            return c.Tenant["shipments"].AsEnumerable().Reverse().Select(s => ShipmentRow(c, s));
         }
         static Dictionary<string, object> ShipmentRow(Ctx c, Dictionary<string, object> s)
         {
@@ -178,7 +178,7 @@ namespace ErpServer
         [Rows("weighings")]
         static IEnumerable<Dictionary<string, object>> WeighingRows(Ctx c)
         {
-            return c.T["weighings"].AsEnumerable().Reverse().Select(w => { var r = new Dictionary<string, object>(w); r["contact_name"] = NameOf(c, "contacts", Get(w, "contact_id")); r["product_name"] = NameOf(c, "products", Get(w, "product_id"));
+            return c.Tenant["weighings"].AsEnumerable().Reverse().Select(w => { var r = new Dictionary<string, object>(w); r["contact_name"] = NameOf(c, "contacts", Get(w, "contact_id")); r["product_name"] = NameOf(c, "products", Get(w, "product_id"));
                 r["warehouse_name"] = NameOf(c, "warehouses", Get(w, "warehouse_id")); r["plate"] = NameOf(c, "vehicles", Get(w, "vehicle_id"), "plate"); return r; });
         }
     }

@@ -31,7 +31,7 @@ namespace ErpServer
             var products = shipments.GroupBy(s => NameOf(c, "products", Get(s, "product_id"))).Select(g => SalesGroup(c, g.Key.Length == 0 ? "Ürün belirtilmemiş" : g.Key, g.ToList())).OrderByDescending(r => N(r, "ton")).ThenBy(r => S(r, "name")).ToList();
             var months = shipments.GroupBy(s => S(s, "shipment_date").Substring(0, Math.Min(7, S(s, "shipment_date").Length))).OrderBy(g => g.Key).Select(g => SalesGroup(c, g.Key, g.ToList())).ToList();
             foreach (var s in shipments) { var profit = ShipmentProfit(c, s); s["cost_state"] = profit == null ? "Maliyet eksik" : "Maliyet kayıtlı"; s["profit"] = profit == null ? "—" : profit.Value.ToString("N2", Turkish); }
-            var stock = c.T["products"].Where(p => I(p, "active") == 1).OrderBy(p => S(p, "name")).Select(p =>
+            var stock = c.Tenant["products"].Where(p => I(p, "active") == 1).OrderBy(p => S(p, "name")).Select(p =>
             {
                 decimal qty = Stock(c, I(p, "id")), cost = qty * N(p, "buy_price"), sales = qty * N(p, "sell_price");
                 return Obj("id", p["id"], "name", S(p, "name"), "unit", S(p, "unit"), "current_stock", qty, "buy_price", N(p, "buy_price"), "sell_price", N(p, "sell_price"), "min_stock", N(p, "min_stock"),
@@ -39,7 +39,7 @@ namespace ErpServer
             }).ToList();
             var stockSummary = Obj("ton_stock", stock.Where(InTons).Sum(p => N(p, "current_stock")), "cost_value", stock.Sum(p => N(p, "cost_value")), "potential_sales", stock.Sum(p => N(p, "potential_sales")),
                 "critical_count", stock.Count(p => N(p, "current_stock") < N(p, "min_stock")));
-            var warehouses = c.T["warehouses"].Where(w => I(w, "active") == 1).OrderBy(w => S(w, "name")).SelectMany(w => stock.Select(p => Obj("warehouse_id", w["id"], "warehouse_name", S(w, "name"), "product_id", p["id"],
+            var warehouses = c.Tenant["warehouses"].Where(w => I(w, "active") == 1).OrderBy(w => S(w, "name")).SelectMany(w => stock.Select(p => Obj("warehouse_id", w["id"], "warehouse_name", S(w, "name"), "product_id", p["id"],
                 "product_name", S(p, "name"), "unit", S(p, "unit"), "qty", Stock(c, I(p, "id"), I(w, "id"))))).Where(r => N(r, "qty") != 0).ToList();
             return Obj("data", Obj("from", from, "to", to, "summary", summary, "stock_summary", stockSummary, "sales_products", products, "sales_months", months, "shipments", shipments, "stock", stock, "warehouses", warehouses));
         }

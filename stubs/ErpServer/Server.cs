@@ -58,10 +58,10 @@ namespace ErpServer
     /// <summary>One request: the signed-in user, their company and the body.</summary>
     public sealed class Ctx
     {
-        public Erp Erp; public Tenant T; public Dictionary<string, object> U, Body;
+        public Erp Erp; public Tenant Tenant; public Dictionary<string, object> User, Body;
         public Dictionary<string, object> Data => Erp.Map(Erp.Get(Body, "data"));
         public int Id => Erp.I(Body, "id");
-        public string UserName => Erp.S(U, "name");
+        public string UserName => Erp.S(User, "name");
     }
 
     /// <summary>A company's records: one list of rows per table, each row a JSON-like dictionary with an "id".</summary>
@@ -93,9 +93,9 @@ namespace ErpServer
                 {
                     int userId;
                     if (token.Length == 0 || !tokens.TryGetValue(token, out userId)) throw new ErpError("Oturum süresi doldu. Lütfen yeniden giriş yapın.", 401);
-                    c.U = Users.First(u => I(u, "id") == userId);
-                    if (I(c.U, "active") != 1) throw new ErpError("Kullanıcı hesabı pasif.", 401);
-                    c.T = Tenants[I(c.U, "tenant_id")];
+                    c.User = Users.First(u => I(u, "id") == userId);
+                    if (I(c.User, "active") != 1) throw new ErpError("Kullanıcı hesabı pasif.", 401);
+                    c.Tenant = Tenants[I(c.User, "tenant_id")];
                 }
                 if (!Actions.TryGetValue(action, out method)) throw new ErpError("Bilinmeyen işlem: " + action, 404);
                 object result;
@@ -120,8 +120,8 @@ namespace ErpServer
         public static string Today() { return DateTime.Today.ToString("yyyy-MM-dd"); }
 
         // ---- storing and finding records: every action goes through these ----
-        public static Dictionary<string, object> Add(Ctx c, string table, Dictionary<string, object> row) { row["id"] = c.Erp.NextId(); if (!row.ContainsKey("created_at")) row["created_at"] = Now(); c.T[table].Add(row); return row; }
-        public static Dictionary<string, object> Find(Ctx c, string table, int id) { return c.T[table].FirstOrDefault(r => I(r, "id") == id); }
+        public static Dictionary<string, object> Add(Ctx c, string table, Dictionary<string, object> row) { row["id"] = c.Erp.NextId(); if (!row.ContainsKey("created_at")) row["created_at"] = Now(); c.Tenant[table].Add(row); return row; }
+        public static Dictionary<string, object> Find(Ctx c, string table, int id) { return c.Tenant[table].FirstOrDefault(r => I(r, "id") == id); }
         public static Dictionary<string, object> Need(Ctx c, string table, int id) { return Find(c, table, id) ?? throw new ErpError("Kayıt bulunamadı.", 404); }
         public static string NameOf(Ctx c, string table, object id, string key = "name") { var r = Find(c, table, I(Obj("v", id), "v")); return r == null ? "" : S(r, key); }
         public static void Audit(Ctx c, string action, string entity, int id, string detail) { Add(c, "audit", Obj("actor_name", c.UserName, "action", action, "entity", entity, "entity_id", id, "detail", detail)); }

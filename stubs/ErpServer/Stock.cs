@@ -16,8 +16,8 @@ namespace ErpServer
         {
             var product = Need(c, "products", I(c.Body, "product_id")); int productId = I(product, "id"), warehouseId = I(c.Body, "warehouse_id");
             var (from, to) = Range(c);
-            var moves = c.T["stock_moves"].Where(m => I(m, "product_id") == productId).ToList();
-            var balances = c.T["warehouses"].Where(w => I(w, "active") == 1 || moves.Any(m => I(m, "warehouse_id") == I(w, "id")))
+            var moves = c.Tenant["stock_moves"].Where(m => I(m, "product_id") == productId).ToList();
+            var balances = c.Tenant["warehouses"].Where(w => I(w, "active") == 1 || moves.Any(m => I(m, "warehouse_id") == I(w, "id")))
                 .Select(w => Obj("id", I(w, "id"), "name", S(w, "name"), "quantity", Stock(c, productId, I(w, "id")), "active", I(w, "active"))).ToList();
             if (moves.Any(m => Find(c, "warehouses", I(m, "warehouse_id")) == null)) balances.Add(Obj("id", 0, "name", "Depo atanmamış", "quantity", Stock(c, productId) - balances.Sum(b => N(b, "quantity")), "active", 1));
             var list = moves.Where(m => InRange(S(m, "move_date"), from, to) && (warehouseId == 0 || I(m, "warehouse_id") == warehouseId) && (I(c.Body, "include_history") == 1 || I(m, "stock_effect") == 1))

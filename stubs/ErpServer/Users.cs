@@ -29,7 +29,7 @@ namespace ErpServer
             ["manager"] = new[] { "Firma yöneticisi" }.Concat(PermissionCatalog.Keys.Where(p => p != "users.manage")).ToArray(),
         };
 
-        static IEnumerable<Dictionary<string, object>> CompanyUsers(Ctx c) { return c.Erp.Users.Where(u => I(u, "tenant_id") == c.T.Id); }
+        static IEnumerable<Dictionary<string, object>> CompanyUsers(Ctx c) { return c.Erp.Users.Where(u => I(u, "tenant_id") == c.Tenant.Id); }
 
         [Rows("users")]
         static IEnumerable<Dictionary<string, object>> UserRows(Ctx c)
@@ -46,7 +46,7 @@ namespace ErpServer
             if (id == 0 && password.Length == 0 || password.Length > 0 && password.Length < 8) throw new ErpError("Şifre en az 8 karakter olmalı.");
             if (c.Erp.Users.Any(u => S(u, "email") == email && I(u, "id") != id)) throw new ErpError("Bu e-posta adresiyle kayıtlı bir kullanıcı var.");
             var user = id == 0 ? null : CompanyUsers(c).FirstOrDefault(u => I(u, "id") == id) ?? throw new ErpError("Kullanıcı bulunamadı.", 404);
-            if (user == null) { id = c.Erp.NextId(); user = Obj("id", id, "tenant_id", c.T.Id, "role", "staff", "created_at", Now()); c.Erp.Users.Add(user); }
+            if (user == null) { id = c.Erp.NextId(); user = Obj("id", id, "tenant_id", c.Tenant.Id, "role", "staff", "created_at", Now()); c.Erp.Users.Add(user); }
             string[] template;
             var permissions = RoleTemplates.TryGetValue(role, out template) ? template.Skip(1).ToList() : S(data, "permissions").Split(',').Select(p => p.Trim()).Where(PermissionCatalog.ContainsKey).Distinct().ToList();
             user["name"] = name; user["email"] = email; user["access_role"] = template == null ? "custom" : role; user["permissions"] = permissions;
